@@ -1,0 +1,40 @@
+using System;
+
+namespace RALNONO.Common.Net
+{
+  /// <summary>
+  /// POP3 Serverとの接続に失敗したとき。
+  /// </summary>
+  public class Pop3ConnectException : Pop3Exception
+  {
+    // エラー時の基底メッセージ
+    private const string error = "POP3 Serverとの接続にエラーが生じました。\r\n";
+
+    #region コンストラクタ
+    /// <summary>
+    /// このクラスへの参照を生成します。
+    /// </summary>
+    /// <remarks>既定のエラー内容が格納されます。</remarks>
+    internal Pop3ConnectException() : base(error) { }
+
+    /// <summary>
+    /// エラー内容を指定して、このクラスへの参照を生成します。
+    /// </summary>
+    /// <param name="message">エラーの内容</param>
+    internal Pop3ConnectException(string message) : base(message) { }
+
+    /// <summary>
+    /// エラー内容と標準例外クラスを指定して、このクラスへの参照を生成します。
+    /// </summary>
+    /// <param name="message">エラーの内容</param>
+    /// <param name="exception">例外オブジェクト</param>
+    internal Pop3ConnectException(string message, Exception exception) : base(message, exception) { }
+
+    /// <summary>
+    /// 標準例外クラスを指定して、このクラスへの参照を生成します。
+    /// </summary>
+    /// <param name="exception">エラーの内容</param>
+    internal Pop3ConnectException(Exception exception) : base(error + exception.Message, exception) { }
+    #endregion
+  }
+}
