@@ -182,7 +182,8 @@ namespace RALNONO.Common.Net
                                 attachment.ContentDescription = GetHeaderMember(partHeaders, "Content-Description: ").Replace("\r\n", string.Empty);
                                 attachment.ContentDisposition = GetHeaderMember(partHeaders, "Content-Disposition: ").Replace("\r\n", string.Empty);
                                 attachment.ContentTransferEncoding = GetHeaderMember(partHeaders, "Content-Transfer-Encoding: ").Replace("\r\n", string.Empty);
-                                attachment.Body = GetBodies(part);
+                                // A part ends with the CRLF before the next boundary, not with the ".\r\n" that ends a whole message.
+                                attachment.Body = part.Substring(startIndex + 4).TrimEnd('\r', '\n');
                             }
                             else
                             {

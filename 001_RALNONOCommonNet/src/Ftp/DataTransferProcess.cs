@@ -68,7 +68,8 @@ namespace RALNONO.Common.Net.Ftp
         {
             // Only one data socket is kept, so any earlier one is shut down before it is replaced.
             if(dtpSocket != null) {
-                dtpSocket.Shutdown(SocketShutdown.Both);
+                // A stored file's data socket is already closed, and a listening socket has nothing to shut down.
+                if(dtpSocket.Connected) dtpSocket.Shutdown(SocketShutdown.Both);
                 dtpSocket.Close();
             }
             try {
@@ -109,7 +110,8 @@ namespace RALNONO.Common.Net.Ftp
         public void ConnectWithPORT()
         {
             if(dtpSocket != null) {
-                dtpSocket.Shutdown(SocketShutdown.Both);
+                // A stored file's data socket is already closed, and a listening socket has nothing to shut down.
+                if(dtpSocket.Connected) dtpSocket.Shutdown(SocketShutdown.Both);
                 dtpSocket.Close();
             }
             try {
