@@ -157,9 +157,9 @@ namespace RALNONO.Ge.ClickOnce.WrappedClickOnce
                             // The last two path parts are dropped. For example, C:\A\B\cur\Data
                             // splits into 5 nodes; the first 3 join to C:\A\B, and appending the
                             // version and \Data gives C:\A\B\<appVersion>\Data.
-                            string[] dataDirNodes = DataDirectory.Split(new char[] { '\\' });
-                            string prevDataDir = string.Join(@"\", dataDirNodes, 0, dataDirNodes.Length - 2)
-                                + @"\" + appVersion + @"\Data";
+                            string[] dataDirNodes = DataDirectory.Split(new char[] { Path.DirectorySeparatorChar });
+                            string prevDataDir = string.Join(Path.DirectorySeparatorChar.ToString(), dataDirNodes, 0, dataDirNodes.Length - 2)
+                                + Path.DirectorySeparatorChar + appVersion + Path.DirectorySeparatorChar + "Data";
                             return prevDataDir;
                         }
                     }
@@ -183,12 +183,29 @@ namespace RALNONO.Ge.ClickOnce.WrappedClickOnce
         /// <summary>
         /// Gets the bytes of the manifest
         /// </summary>
-        public byte[] ApplicationManifestBytes { get { return AppDomain.CurrentDomain.ActivationContext.ApplicationManifestBytes; } }
+        public byte[] ApplicationManifestBytes { get { return ActivationManifestBytes("ApplicationManifestBytes", ".manifest"); } }
 
         /// <summary>
         /// Gets the deployment manifest bytes
         /// </summary>
-        public byte[] DeployManifestBytes { get { return AppDomain.CurrentDomain.ActivationContext.DeploymentManifestBytes; } }
+        public byte[] DeployManifestBytes { get { return ActivationManifestBytes("DeploymentManifestBytes", ".application"); } }
+
+        /// <summary>
+        /// Reads a manifest of the activation context. Mono's ActivationContext has no manifest
+        /// bytes; then the copy that the ClickOnce store keeps in the "manifests" folder beside the
+        /// application folder (where ManifestChecker also finds the previous version's) is read.
+        /// </summary>
+        private static byte[] ActivationManifestBytes(string property, string extension)
+        {
+            PropertyInfo bytes = typeof(ActivationContext).GetProperty(property);
+            if (bytes != null)
+            {
+                return (byte[])bytes.GetValue(AppDomain.CurrentDomain.ActivationContext, null);
+            }
+
+            string folder = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            return File.ReadAllBytes(Path.Combine(Path.Combine(Path.GetDirectoryName(folder), "manifests"), Path.GetFileName(folder) + extension));
+        }
 
         private SerializableDeployManifestInfo onlineDeployInfo = null;
 
