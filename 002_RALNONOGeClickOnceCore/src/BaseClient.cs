@@ -447,7 +447,7 @@ namespace RALNONO.Ge.ClickOnce.Core
             // Closes all trace listeners, so nothing traced after this point reaches the log file.
             this.GetTraceLog(dialogMessage);
 
-            using (StartupErrorDialog dialog = new StartupErrorDialog())
+            using (InstallErrorDialog dialog = new InstallErrorDialog())
             {
                 dialog.Icon = this.MainIcon;
                 dialog.ApplicationName = this.appName;
@@ -769,7 +769,7 @@ namespace RALNONO.Ge.ClickOnce.Core
         private void ShowStartupCheckDialog()
         {
             // Owns its own message loop on this thread, polling the close flag every 100 ms.
-            using (ClickOnceCheckDialog checkDialog = new ClickOnceCheckDialog())
+            using (ClickOnceInstallDialog checkDialog = new ClickOnceInstallDialog())
             {
                 checkDialog.StartPosition = FormStartPosition.WindowsDefaultLocation;
                 checkDialog.ShowInTaskbar = true;

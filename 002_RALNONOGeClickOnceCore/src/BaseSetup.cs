@@ -485,7 +485,7 @@ namespace RALNONO.Ge.ClickOnce.Core
                 this.GetClickOnceLog(message);
                 this.GetTraceLog(message);
                 //エラー(エラー終了ダイアログを表示する)
-                using (StartupErrorDialog dialog = new StartupErrorDialog())
+                using (InstallErrorDialog dialog = new InstallErrorDialog())
                 {
                     dialog.ApplicationName = this.DisplayName;
                     dialog.Icon = this.Icon;
@@ -780,7 +780,7 @@ namespace RALNONO.Ge.ClickOnce.Core
             // スタートアップトレースログ情報を取得し、レポートする
             this.GetTraceLog(detail);
 
-            using (StartupErrorDialog dialog = new StartupErrorDialog())
+            using (InstallErrorDialog dialog = new InstallErrorDialog())
             {
                 dialog.Icon = this.Icon;
                 dialog.ApplicationName = this.SetupName;

@@ -87,6 +87,14 @@ namespace RALNONO.Ge.ClickOnce.Core
         {
             set { lblExplanation.Text = value; }
         }
+
+        /// <summary>
+        /// Shows the continue button, which closes the dialog with Retry.
+        /// </summary>
+        public bool CanRetry
+        {
+            set { btnContinue.Visible = value; }
+        }
         #endregion
 
 
