@@ -162,7 +162,8 @@ namespace RALNONO.Ge.ClickOnce.Core
                 ? new Uri(this.deployManifestUri, this.updateLocation.MakeRelativeUri(url)) : url;
             if (source.IsFile)
             {
-                return File.Exists(source.LocalPath) ? File.ReadAllBytes(source.LocalPath) : null;
+                var path = Uri.UnescapeDataString(source.LocalPath);
+                return File.Exists(path) ? File.ReadAllBytes(path) : null;
             }
 
             try

@@ -24,7 +24,7 @@ namespace RALNONO.Ge.ClickOnce.Core
         /// </summary>
         public Stream GetFileByStream(string url)
         {
-            var path = new Uri(this.deployManifestUri, this.updateLocation.MakeRelativeUri(new Uri(url))).LocalPath;
+            var path = Uri.UnescapeDataString(new Uri(this.deployManifestUri, this.updateLocation.MakeRelativeUri(new Uri(url))).LocalPath);
             var stream = new MemoryStream();
             stream.WriteByte((byte)CompressType.Uncompress);
             using (var file = File.OpenRead(path))

@@ -79,9 +79,9 @@ namespace RALNONO.Stubs.ClickOncePublish
             }
 
             application.ResolveFiles();
-            application.UpdateFileInfo("v4.8");
+            application.UpdateFileInfo("v3.5");
             var applicationPath = Path.Combine(target, entry + ".manifest");
-            ManifestWriter.WriteManifest(application, applicationPath, "v4.8");
+            ManifestWriter.WriteManifest(application, applicationPath, "v3.5");
 
             foreach (var deployName in args[2].Split(';'))
             {
@@ -104,8 +104,8 @@ namespace RALNONO.Stubs.ClickOncePublish
                 deploy.AssemblyReferences.Add(manifestReference);
                 deploy.EntryPoint = manifestReference;
                 deploy.ResolveFiles();
-                deploy.UpdateFileInfo("v4.8");
-                ManifestWriter.WriteManifest(deploy, Path.Combine(publish, deployName + ".application"), "v4.8");
+                deploy.UpdateFileInfo("v3.5");
+                ManifestWriter.WriteManifest(deploy, Path.Combine(publish, deployName + ".application"), "v3.5");
                 Console.WriteLine("published " + deployName + " " + version);
             }
 

@@ -212,8 +212,7 @@ namespace System.Deployment.Application
             }
 
             var product = string.IsNullOrEmpty(Deploy.Product) ? Path.GetFileNameWithoutExtension(Deploy.AssemblyIdentity.Name) : Deploy.Product;
-            var keyName = BitConverter.ToString(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(AppKey))).Replace("-", string.Empty).Substring(0, 16).ToLowerInvariant();
-            using (var key = Registry.CurrentUser.CreateSubKey(UninstallPath + @"\" + keyName))
+            using (var key = Registry.CurrentUser.CreateSubKey(UninstallPath + @"\" + UninstallKeyName))
             {
                 key.SetValue("DisplayName", product);
                 key.SetValue("DisplayVersion", Deploy.AssemblyIdentity.Version);
@@ -229,6 +228,28 @@ namespace System.Deployment.Application
 
             Log("Installed " + DeployIdentity + " into " + ApplicationFolder);
         }
+
+        /// <summary>Removes every version of the application, its data and its registry entries.</summary>
+        public void Uninstall()
+        {
+            foreach (var install in Installs(AppKey))
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(DeploymentPath + @"\SideBySide\2.0\Visibility\" + install.KeyForm, false);
+            }
+
+            Registry.CurrentUser.DeleteSubKeyTree(UninstallPath + @"\" + UninstallKeyName, false);
+            foreach (var folder in new[] { Path.Combine(Root, AppKey), Path.Combine(Root, "Data", AppKey) })
+            {
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+            }
+
+            Log("Uninstalled " + DeployIdentity);
+        }
+
+        private string UninstallKeyName => BitConverter.ToString(SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes(AppKey))).Replace("-", string.Empty).Substring(0, 16).ToLowerInvariant();
 
         /// <summary>What an .appref-ms holds: the deployment URL and the deployment identity.</summary>
         public string ShortcutAppId => UpdateLocation.AbsoluteUri + "#" + DeployIdentity;

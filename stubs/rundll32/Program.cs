@@ -2,6 +2,7 @@
 // application, for the three entry points this project uses:
 //   ShOpenVerbShortcut <.appref-ms path>   ShOpenVerbApplication <deployment URL>
 //   ShOpenVerbExtension {CLSID} <file>     (the file association that ExtensionSettings writes)
+//   ShArpMaintain <deployment identity>    (the Uninstall entry's command: a dialog that removes the application)
 // It finds the newest install in the ClickOnce stand-in's store and runs its entry exe the way the
 // ClickOnce host does: in an application domain whose base is the application folder and whose
 // activation context (the application's full identity) and activation data (the opened file) are
@@ -53,6 +54,14 @@ namespace RALNONO.Stubs.Rundll32
 
                     activationData = new[] { argument.Substring(clsid.Length).Trim().Trim('"') };
                     break;
+                case "ShArpMaintain":
+                    install = ClickOnceStore.FindNewest(argument.Split(',')[0].Trim());
+                    if (install != null && MaintenanceDialog.Confirm(install.Deploy.Product ?? install.AppKey))
+                    {
+                        install.Uninstall();
+                    }
+
+                    return install == null ? 1 : 0;
                 default:
                     Console.Error.WriteLine("rundll32: unknown entry point " + verb);
                     return 2;

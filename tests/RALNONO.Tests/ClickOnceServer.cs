@@ -19,7 +19,7 @@ namespace RALNONO.Tests
     /// </summary>
     internal sealed class ClickOnceServer : IDisposable
     {
-        private readonly HttpListener listener = new HttpListener();
+        private readonly StaticServer server;
         private readonly string build;
 
         public ClickOnceServer()
@@ -34,22 +34,14 @@ namespace RALNONO.Tests
                 File.Copy(file, Path.Combine(build, Path.GetFileName(file)));
             }
 
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            listener.Prefixes.Add("http://localhost:" + Port + "/");
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            server = new StaticServer(Path.Combine(Folder, "publish"));
         }
 
         public string Name { get; }
 
         public string Folder { get; }
 
-        public int Port { get; }
-
-        public Uri DeploymentUri => new Uri("http://localhost:" + Port + "/" + Name + ".application");
+        public Uri DeploymentUri => new Uri(server.Url + Name + ".application");
 
         public string Publish(string version, string extra = "extra")
         {
@@ -107,7 +99,7 @@ namespace RALNONO.Tests
 
         public void Dispose()
         {
-            listener.Close();
+            server.Dispose();
             foreach (var folder in new[] { Folder, Path.Combine(StoreRoot, Name), Path.Combine(StoreRoot, "Data", Name) })
             {
                 if (Directory.Exists(folder))
@@ -130,35 +122,6 @@ namespace RALNONO.Tests
 
                     uninstall.DeleteSubKeyTree(key);
                 }
-            }
-        }
-
-        private void Serve()
-        {
-            try
-            {
-                while (true)
-                {
-                    var context = listener.GetContext();
-                    var path = Path.Combine(Folder, "publish", Uri.UnescapeDataString(context.Request.Url.AbsolutePath).TrimStart('/'));
-                    if (File.Exists(path))
-                    {
-                        var bytes = File.ReadAllBytes(path);
-                        context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    }
-                    else
-                    {
-                        context.Response.StatusCode = 404;
-                    }
-
-                    context.Response.Close();
-                }
-            }
-            catch (HttpListenerException)
-            {
-            }
-            catch (ObjectDisposedException)
-            {
             }
         }
     }

@@ -75,7 +75,7 @@ namespace RALNONO.Tests
             process.Dispose();
         }
 
-        private static string Xdotool(string arguments)
+        public static string Xdotool(string arguments)
         {
             var startInfo = new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true };
             using (var xdotool = Process.Start(startInfo))
