@@ -287,8 +287,8 @@ namespace RALNONO.Ge.ClickOnce.Core
                     // With no activation data the string starts with a space.
                     string arguments = this.CreateLoaderArguments();
 
-                    // The loader must sit in the launcher's own startup folder.
-                    string processPath = Application.StartupPath + "\\" + this.LoaderExeName;
+                    // The loader must sit in the launcher's own application folder (the ClickOnce host makes it the domain's base).
+                    string processPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, this.LoaderExeName);
 
                     ApplicationStarter starter = new ApplicationStarter(processPath);
 

@@ -27,6 +27,7 @@ namespace RALNONO.Ge.ClickOnce.Core
     public class ClickOnceInstaller : IDisposable
     {
         private InPlaceHostingManager manager;
+        private Uri installUri;
         private bool isDownloadFileGroup = true;
         private string productName;
         private string applicationFolder;
@@ -39,7 +40,8 @@ namespace RALNONO.Ge.ClickOnce.Core
         /// <param name="installUri">デプロイマニフェストのURL</param>
         public ClickOnceInstaller(string installUri)
         {
-            this.manager = new InPlaceHostingManager(new Uri(installUri), false);
+            this.installUri = new Uri(installUri);
+            this.manager = new InPlaceHostingManager(this.installUri, false);
         }
 
         /// <summary>
@@ -210,6 +212,7 @@ namespace RALNONO.Ge.ClickOnce.Core
                 var type = typeof(WrappedApplicationDeployment);
                 var deployment = (WrappedApplicationDeployment)domain.CreateInstanceAndUnwrap(type.Assembly.FullName, type.FullName, false,
                     BindingFlags.NonPublic | BindingFlags.Instance, null, null, null, null);
+                BaseLoader.UseProxyOf(deployment, this.installUri);
                 var events = new FileGroupEvents(this, dialog);
                 deployment.DownloadFileGroupProgressChanged += events.ProgressChanged;
                 deployment.DownloadFileGroupCompleted += events.Completed;

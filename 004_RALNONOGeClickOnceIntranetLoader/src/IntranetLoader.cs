@@ -84,7 +84,7 @@ namespace RALNONO.Ge.ClickOnce.Intranet.Loader
 			// \Apps\2.0\Data\RQRUBM9F.16T\JZ1LW1NG.98S\bulea..tion_eae1b81aae937778_0001.0000_845c1c53fd3de956       
 			// 上記フォルダ構造で、アプリケーション名の前に７桁（J.Z1LW1NG.98S）のランダムなサブフォルダが作成されているので
 			// ルートから見つける
-			string[] strs = str.Split('\\');
+			string[] strs = str.Split(Path.DirectorySeparatorChar);
 			if (strs.Length < 4)
 			{
 				return Application.LocalUserAppDataPath;

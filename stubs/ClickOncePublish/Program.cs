@@ -87,7 +87,7 @@ namespace RALNONO.Stubs.ClickOncePublish
             {
                 var deploy = new DeployManifest(".NETFramework,Version=v4.8")
                 {
-                    DeploymentUrl = args[5].Replace(Uri.EscapeDataString(args[2]), Uri.EscapeDataString(deployName)),
+                    DeploymentUrl = new Uri(new Uri(args[5]), Uri.EscapeUriString(deployName + ".application")).AbsoluteUri,
                     Install = true,
                     MapFileExtensions = true,
                     Product = deployName,

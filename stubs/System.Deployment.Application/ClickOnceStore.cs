@@ -1,10 +1,11 @@
 // Stand-in for the ClickOnce store and download engine behind System.Deployment.Application (the
 // dfsvc host), which Mono does not have. Installed applications live under
 // <LocalApplicationData>/Apps/2.0 in ClickOnce's shape:
-//   <app>/<key form>/                 the files of one version (the application folder)
-//   <app>/manifests/<key form>.application and .manifest   the manifests it was installed from
-//   <app>/manifests/<key form>.source  the URL it was installed from
-//   Data/<app>/<key form>/Data         its data folder
+//   <app>/store/<key form>/            the files of one version (the application folder)
+//   <app>/store/manifests/<key form>.application and .manifest   the manifests it was installed from
+//   <app>/store/manifests/<key form>.source  the URL it was installed from
+//   Data/<app>/store/<key form>/Data    its data folder
+// (two folder levels below Apps\2.0, where ClickOnce has two random names, as IntranetLoader expects)
 // and each install writes the HKCU Uninstall entry and SideBySide Visibility key that ClickOnce writes.
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -30,9 +31,11 @@ namespace System.Deployment.Application
 
         public string KeyForm { get; private set; }
 
-        public string ApplicationFolder => Path.Combine(Root, AppKey, KeyForm);
+        public string ApplicationFolder => Path.Combine(Root, AppKey, Store, KeyForm);
 
-        public string DataDirectory => Path.Combine(Root, "Data", AppKey, KeyForm, "Data");
+        public string DataDirectory => Path.Combine(Root, "Data", AppKey, Store, KeyForm, "Data");
+
+        private const string Store = "store";
 
         public DeployManifest Deploy { get; private set; }
 
@@ -53,7 +56,7 @@ namespace System.Deployment.Application
 
         public string ApplicationIdentity => Identity(Application.AssemblyIdentity);
 
-        private static string ManifestsFolder(string appKey) => Path.Combine(Root, appKey, "manifests");
+        private static string ManifestsFolder(string appKey) => Path.Combine(Root, appKey, Store, "manifests");
 
         /// <summary>The install whose application folder holds this folder, or null.</summary>
         public static ClickOnceStore FindByFolder(string folder)
@@ -66,7 +69,7 @@ namespace System.Deployment.Application
             }
 
             var parts = full.Substring(root.Length + 1).Split(Path.DirectorySeparatorChar);
-            return parts.Length >= 2 ? Load(parts[0], parts[1]) : null;
+            return parts.Length >= 3 && parts[1] == Store ? Load(parts[0], parts[2]) : null;
         }
 
         /// <summary>The newest install of a deployment, found by the name in its deployment identity.</summary>

@@ -83,7 +83,7 @@ namespace RALNONO.Tests
                 }
             }
 
-            return Directory.GetDirectories(Path.Combine(StoreRoot, Name)).Where(d => Path.GetFileName(d) != "manifests").OrderBy(d => d).Last();
+            return Directory.GetDirectories(Path.Combine(StoreRoot, Name, "store")).Where(d => Path.GetFileName(d) != "manifests").OrderBy(d => d).Last();
         }
 
         public static string StoreRoot => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Apps", "2.0");

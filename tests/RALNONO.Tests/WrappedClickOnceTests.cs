@@ -31,7 +31,7 @@ namespace RALNONO.Tests
                 Assert.StartsWith(server.DeploymentUri + "#" + server.Name + ".application, Version=1.1.0.0", deployment.UpdatedApplicationFullName);
                 Assert.True(Directory.Exists(deployment.DataDirectory));
                 Assert.Equal(Path.GetFileName(first), deployment.KerForm);
-                Assert.Equal(Path.Combine(ClickOnceServer.StoreRoot, "Data", server.Name, Path.GetFileName(first), "Data"), deployment.PreviousDataDirectory);
+                Assert.Equal(Path.Combine(ClickOnceServer.StoreRoot, "Data", server.Name, "store", Path.GetFileName(first), "Data"), deployment.PreviousDataDirectory);
                 Assert.Contains("name=\"RALNONO.Ge.Deployment.Patch.ClickOnce.exe\" version=\"1.1.0.0\"", System.Text.Encoding.UTF8.GetString(deployment.ApplicationManifestBytes));
             }
         }
