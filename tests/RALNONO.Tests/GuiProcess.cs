@@ -25,6 +25,7 @@ namespace RALNONO.Tests
             };
             startInfo.EnvironmentVariables["MONO_IOMAP"] = "all";
             startInfo.EnvironmentVariables["HOME"] = home;
+            startInfo.EnvironmentVariables["PATH"] = Environment.GetEnvironmentVariable("PATH");
             process = Process.Start(startInfo);
             process.OutputDataReceived += (s, e) => Output.Add(e.Data);
             process.ErrorDataReceived += (s, e) => Output.Add(e.Data);
@@ -40,7 +41,7 @@ namespace RALNONO.Tests
             var until = DateTime.Now.AddSeconds(seconds);
             while (DateTime.Now < until && !process.HasExited)
             {
-                var windows = Xdotool("search --onlyvisible --name \"^" + title + "$\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                var windows = Xdotool("search --onlyvisible --pid " + process.Id + " --name \"^" + title + "$\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 if (windows.Length >= count)
                 {
                     Thread.Sleep(500);
