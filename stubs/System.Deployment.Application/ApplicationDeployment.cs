@@ -89,6 +89,7 @@ namespace System.Deployment.Application
                         online.DownloadFiles(null, install, (done, total) => ClickOnceStore.Raise(operation, s => UpdateProgressChanged?.Invoke(this, (DeploymentProgressChangedEventArgs)s),
                             new DeploymentProgressChangedEventArgs(done, total, DeploymentProgressState.DownloadingApplicationFiles, null)), () => updateCancelled);
                         online.Register();
+                        online.CopyDataFrom(install);
                     }
                 }
                 catch (Exception e)

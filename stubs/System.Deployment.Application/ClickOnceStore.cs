@@ -232,6 +232,20 @@ namespace System.Deployment.Application
             Log("Installed " + DeployIdentity + " into " + ApplicationFolder);
         }
 
+        /// <summary>Copies the data folder of the version this one updates, as ClickOnce does on an update.</summary>
+        public void CopyDataFrom(ClickOnceStore previous)
+        {
+            foreach (var file in Directory.GetFiles(previous.DataDirectory, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(DataDirectory, file.Substring(previous.DataDirectory.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                if (!File.Exists(target))
+                {
+                    File.Copy(file, target);
+                }
+            }
+        }
+
         /// <summary>Removes every version of the application, its data and its registry entries.</summary>
         public void Uninstall()
         {

@@ -81,7 +81,7 @@ namespace RALNONO.Tests
 
             Run("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ClickOncePublish.exe") + "\" \"" + Path.GetDirectoryName(build) + "\" \"" + folder.Combine("root", AppFolder, "x") + "/..\" "
                 + "\"CREACOMPO II Torso(x64);CREACOMPO II Torso\" 1.0.0.0 RALNONO.Ge.ClickOnce.Intranet.Crea2TorsoClient.exe "
-                + "\"http://clickonce.example/Home/Application/Crea2Torso/CREACOMPO II Torso(x64).application\" MainGroup=CREACOMPOIITorsoLoader.exe,CREACOMPOIITorso.exe");
+                + "\"http://clickonce.example/Home/Application/Crea2Torso/CREACOMPO II Torso(x64).application\" MainGroup=CREACOMPOIITorso.exe");
             foreach (var file in Directory.GetFiles(Path.Combine(Repository, "008_RALNONOGeClickOnceIntranetCrea2T", "bin", "Debug")))
             {
                 File.Copy(file, folder.Combine("setup", Path.GetFileName(file)), true);
