@@ -32,6 +32,8 @@ namespace RALNONO.Tests
                 Assert.Contains("<Host>127.0.0.1</Host>", File.ReadAllText(location));
             }
 
+            // The loader waits two seconds for the main program to settle before it ends.
+            Thread.Sleep(4000);
             StopMainProgram();
         }
 
