@@ -11,19 +11,16 @@ namespace System.Deployment.Application
 {
     public class DownloadProgressChangedEventArgs : ProgressChangedEventArgs
     {
-        internal DownloadProgressChangedEventArgs(long bytesDownloaded, long totalBytesToDownload, DeploymentProgressState state)
+        internal DownloadProgressChangedEventArgs(long bytesDownloaded, long totalBytesToDownload)
             : base(totalBytesToDownload == 0 ? 100 : (int)(bytesDownloaded * 100 / totalBytesToDownload), null)
         {
             BytesDownloaded = bytesDownloaded;
             TotalBytesToDownload = totalBytesToDownload;
-            State = state;
         }
 
         public long BytesDownloaded { get; }
 
         public long TotalBytesToDownload { get; }
-
-        public DeploymentProgressState State { get; }
     }
 
     public class GetManifestCompletedEventArgs : AsyncCompletedEventArgs
@@ -39,8 +36,6 @@ namespace System.Deployment.Application
         public string ProductName => manifests?.Deploy.Product;
 
         public Version Version => manifests?.Version;
-
-        public bool IsCached => manifests != null && ClickOnceStore.Installs(manifests.AppKey).Any(i => i.KeyForm == manifests.KeyForm);
 
         public XmlReader DeploymentManifest => manifests == null ? null : XmlReader.Create(new MemoryStream(manifests.DeployBytes));
 
@@ -117,7 +112,7 @@ namespace System.Deployment.Application
                 try
                 {
                     manifests.DownloadFiles(null, ClickOnceStore.Installs(manifests.AppKey).LastOrDefault(), (done, total) => ClickOnceStore.Raise(operation, s => DownloadProgressChanged?.Invoke(this, (DownloadProgressChangedEventArgs)s),
-                        new DownloadProgressChangedEventArgs(done, total, DeploymentProgressState.DownloadingApplicationFiles)), () => cancelled);
+                        new DownloadProgressChangedEventArgs(done, total)), () => cancelled);
                     manifests.Register();
                 }
                 catch (Exception e)

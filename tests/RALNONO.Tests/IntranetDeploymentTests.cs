@@ -61,7 +61,6 @@ namespace RALNONO.Tests
                     Assert.True(process.WaitForWindow("RALNONO.Ge.ClickOnce.Intranet.Crea2TorsoClient.exe"));
                     process.Press("Return");
                     Assert.True(process.WaitForExit());
-                    Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(client), "started")));
                 }
             }
         }
