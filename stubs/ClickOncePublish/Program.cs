@@ -90,6 +90,7 @@ namespace RALNONO.Stubs.ClickOncePublish
                     DeploymentUrl = new Uri(new Uri(args[5]), Uri.EscapeUriString(deployName + ".application")).AbsoluteUri,
                     Install = true,
                     MapFileExtensions = true,
+                    CreateDesktopShortcut = true,
                     Product = deployName,
                     Publisher = "RALNONO",
                     MinimumRequiredVersion = null,

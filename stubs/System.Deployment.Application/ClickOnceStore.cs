@@ -52,6 +52,8 @@ namespace System.Deployment.Application
         /// <summary>The deployment provider URL, or where it was installed from when the manifest names none.</summary>
         public Uri UpdateLocation => string.IsNullOrEmpty(Deploy.DeploymentUrl) ? Source : new Uri(Deploy.DeploymentUrl);
 
+        private string Product => string.IsNullOrEmpty(Deploy.Product) ? Path.GetFileNameWithoutExtension(Deploy.AssemblyIdentity.Name) : Deploy.Product;
+
         public string DeployIdentity => Identity(Deploy.AssemblyIdentity);
 
         public string ApplicationIdentity => Identity(Application.AssemblyIdentity);
@@ -214,22 +216,43 @@ namespace System.Deployment.Application
                 key.SetValue(KeyForm, Deploy.AssemblyIdentity.Version);
             }
 
-            var product = string.IsNullOrEmpty(Deploy.Product) ? Path.GetFileNameWithoutExtension(Deploy.AssemblyIdentity.Name) : Deploy.Product;
             using (var key = Registry.CurrentUser.CreateSubKey(UninstallPath + @"\" + UninstallKeyName))
             {
-                key.SetValue("DisplayName", product);
+                key.SetValue("DisplayName", Product);
                 key.SetValue("DisplayVersion", Deploy.AssemblyIdentity.Version);
                 key.SetValue("DisplayIcon", "dfshim.dll,2");
                 key.SetValue("Publisher", Deploy.Publisher ?? string.Empty);
                 key.SetValue("ShortcutAppId", ShortcutAppId);
-                key.SetValue("ShortcutFileName", product);
+                key.SetValue("ShortcutFileName", Product);
                 key.SetValue("ShortcutFolderName", Deploy.Publisher ?? string.Empty);
-                key.SetValue("SupportShortcutFileName", product + " online support");
+                key.SetValue("SupportShortcutFileName", Product + " online support");
                 key.SetValue("UninstallString", "rundll32.exe dfshim.dll,ShArpMaintain " + DeployIdentity);
                 key.SetValue("UrlUpdateInfo", UpdateLocation.AbsoluteUri);
             }
 
+            foreach (var shortcut in Shortcuts())
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(shortcut));
+                File.WriteAllText(shortcut, ShortcutAppId, Encoding.Unicode);
+            }
+
             Log("Installed " + DeployIdentity + " into " + ApplicationFolder);
+        }
+
+        /// <summary>
+        /// The .appref-ms shortcuts ClickOnce makes: <Programs>\<publisher>\<product> in the start menu, and
+        /// one on the desktop when the manifest asks for it. Mono has no Programs folder; it is then where
+        /// Windows keeps it below the roaming application data.
+        /// </summary>
+        private IEnumerable<string> Shortcuts()
+        {
+            var programs = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
+            programs = programs.Length > 0 ? programs : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs");
+            yield return Path.Combine(programs, Deploy.Publisher ?? string.Empty, Product + ".appref-ms");
+            if (Deploy.CreateDesktopShortcut)
+            {
+                yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), Product + ".appref-ms");
+            }
         }
 
         /// <summary>Copies the data folder of the version this one updates, as ClickOnce does on an update.</summary>
@@ -255,6 +278,11 @@ namespace System.Deployment.Application
             }
 
             Registry.CurrentUser.DeleteSubKeyTree(UninstallPath + @"\" + UninstallKeyName, false);
+            foreach (var shortcut in Shortcuts().Where(File.Exists))
+            {
+                File.Delete(shortcut);
+            }
+
             foreach (var folder in new[] { Path.Combine(Root, AppKey), Path.Combine(Root, "Data", AppKey) })
             {
                 if (Directory.Exists(folder))
