@@ -35,7 +35,7 @@ namespace RALNONO.Ge.ClickOnce.Core
                 this.ApplicationName = uninstallKey.DisplayName;
                 var fileName = uninstallKey.ShortcutFileName + ".appref-ms";
                 this.DesktopApprefPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), fileName);
-                // Mono has no Programs folder: it is then where Windows keeps it below the roaming application data.
+                // MonoにはProgramsフォルダーがないので、Windowsと同じくローミングのアプリケーションデータの下とする
                 var programs = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
                 programs = programs.Length > 0 ? programs : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs");
                 this.MenuApprefPath = Path.Combine(Path.Combine(programs, uninstallKey.ShortcutFolderName), fileName);
