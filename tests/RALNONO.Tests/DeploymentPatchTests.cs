@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -9,7 +11,9 @@ namespace RALNONO.Tests
 {
     /// <summary>
     /// The client path of the deployment patch (009): from a publish tree and an installed app, it
-    /// asks for the license server, checks the server's installer and points the setup at it.
+    /// asks for the license server, checks the server's installer and points the setup at it. Its
+    /// server path: with the Crea2Server wizard installed, it copies the patch file that started it
+    /// into the wizard's folder and starts the wizard.
     /// </summary>
     public class DeploymentPatchTests
     {
@@ -57,6 +61,35 @@ namespace RALNONO.Tests
 
                 Assert.Contains("value=\"\"", File.ReadAllText(folder.Combine("CREACOMPOIITorsoSetup.exe.config")));
                 Assert.False(File.Exists(folder.Combine("setup-ran")));
+            }
+        }
+
+        [Fact]
+        public void ServerPatchLandsInTheWizardFolderBesideTheNewestOlderCopyAndStartsTheWizard()
+        {
+            using (var wizard = new Crea2Server("TS01_2.0.0.1_Patch.exe", "TS01_2.0.0.2_Patch.exe"))
+            using (var patch = wizard.StartPatch("TS01_2.0.1.0_Patch.exe"))
+            {
+                Assert.True(patch.WaitForExit());
+                Assert.True(IntranetDeploymentTests.WaitFor(() => patch.Output.Contains("patch file: " + wizard.Folder.Combine("TS01", "TS01_2.0.1.0_Patch.exe")), 30));
+                Assert.Equal(new[] { "TS01_2.0.0.2_Patch.exe", "TS01_2.0.1.0_Patch.exe" }, wizard.PatchFiles());
+            }
+        }
+
+        [Theory]
+        [InlineData("TS01_2.0.1.0_Patch.exe")] // the same file
+        [InlineData("TS01_2.0.2.0_Patch.exe")] // a newer version
+        public void ServerPatchStopsWhenTheSameOrANewerVersionIsThere(string there)
+        {
+            using (var wizard = new Crea2Server(there))
+            using (var patch = wizard.StartPatch("TS01_2.0.1.0_Patch.exe"))
+            {
+                Assert.True(patch.WaitForWindow(Caption, 2));
+                patch.Press("Return");
+                Assert.True(patch.WaitForExit());
+                Assert.Equal(new[] { there }, wizard.PatchFiles());
+                Assert.Equal("old copy", File.ReadAllText(wizard.Folder.Combine("TS01", there)));
+                Assert.DoesNotContain("Wizard stand-in started", patch.Output);
             }
         }
 
@@ -118,6 +151,60 @@ namespace RALNONO.Tests
                 }
             }) { IsBackground = true }.Start();
             return listener;
+        }
+
+        /// <summary>
+        /// The Crea2Server wizard (stand-in) installed where its HKLM Uninstall entry says, with copies
+        /// of patch files in its TS01 folder; the patch program is started by a patch file, a copy of
+        /// /bin/sh, as its parent process.
+        /// </summary>
+        private sealed class Crea2Server : IDisposable
+        {
+            private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Crea2Server";
+
+            public Crea2Server(params string[] copies)
+            {
+                foreach (var file in Directory.GetFiles(Path.Combine(IntranetDeploymentTests.Repository, "stubs", "Wizard", "bin", "Debug")))
+                {
+                    File.Copy(file, Folder.Combine(Path.GetFileName(file)));
+                }
+
+                foreach (var copy in copies)
+                {
+                    Folder.Write(Path.Combine("TS01", copy), "old copy");
+                }
+
+                using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(UninstallKey))
+                {
+                    key.SetValue("DisplayName", "Crea2Server");
+                    key.SetValue("InstallLocation", Folder.Path);
+                }
+            }
+
+            public TestFolder Folder { get; } = new TestFolder();
+
+            private TestFolder PatchFolder { get; } = new TestFolder();
+
+            public GuiProcess StartPatch(string patchFile)
+            {
+                var program = PatchFolder.CopyProgram("RALNONO.Ge.Deployment.Patch.ClickOnce.exe");
+                var launcher = PatchFolder.Combine(patchFile);
+                File.Copy("/bin/sh", launcher);
+                System.Diagnostics.Process.Start("chmod", "+x \"" + launcher + "\"").WaitForExit();
+                return new GuiProcess(program, PatchFolder.Path, "-c \"mono '" + program + "'; :\"", launcher);
+            }
+
+            public string[] PatchFiles()
+            {
+                return Directory.GetFiles(Folder.Combine("TS01")).Select(Path.GetFileName).OrderBy(name => name, StringComparer.Ordinal).ToArray();
+            }
+
+            public void Dispose()
+            {
+                Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(UninstallKey, false);
+                Folder.Dispose();
+                PatchFolder.Dispose();
+            }
         }
     }
 }

@@ -13,10 +13,12 @@ namespace RALNONO.Tests
     internal sealed class GuiProcess : IDisposable
     {
         private readonly Process process;
+        private string window;
 
-        public GuiProcess(string exePath, string home, string arguments = "")
+        /// <param name="launcher">The file that starts the program; by default mono, with the program as its first argument.</param>
+        public GuiProcess(string exePath, string home, string arguments = "", string launcher = null)
         {
-            var startInfo = new ProcessStartInfo("mono", "\"" + exePath + "\" " + arguments)
+            var startInfo = new ProcessStartInfo(launcher ?? "mono", launcher == null ? "\"" + exePath + "\" " + arguments : arguments)
             {
                 UseShellExecute = false,
                 WorkingDirectory = Path.GetDirectoryName(exePath),
@@ -35,7 +37,7 @@ namespace RALNONO.Tests
 
         public List<string> Output { get; } = new List<string>();
 
-        /// <summary>Waits until this many windows with this title are shown.</summary>
+        /// <summary>Waits until this many windows with this title are shown; keys then go to the newest of them.</summary>
         public bool WaitForWindow(string title, int count = 1, int seconds = 30)
         {
             var until = DateTime.Now.AddSeconds(seconds);
@@ -44,6 +46,7 @@ namespace RALNONO.Tests
                 var windows = Xdotool("search --onlyvisible --pid " + process.Id + " --name \"^" + title + "$\"").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 if (windows.Length >= count)
                 {
+                    window = windows[windows.Length - 1];
                     Thread.Sleep(500);
                     return true;
                 }
@@ -54,10 +57,10 @@ namespace RALNONO.Tests
             return false;
         }
 
-        /// <summary>Presses a key in the focused window.</summary>
+        /// <summary>Presses a key in the window that WaitForWindow found, whichever window has the focus.</summary>
         public void Press(string key)
         {
-            Xdotool("key " + key);
+            Xdotool("key --window " + window + " " + key);
             Thread.Sleep(500);
         }
 

@@ -153,7 +153,7 @@ namespace RALNONO.Tests
             }
         }
 
-        private static string Repository => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+        internal static string Repository => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
 
         /// <summary>Publishes the client, the loader and the main program, and lays out the setup with host=127.0.0.1.</summary>
         private static TestFolder Prepare()
@@ -213,7 +213,7 @@ namespace RALNONO.Tests
             }
         }
 
-        private static bool WaitFor(Func<bool> condition, int seconds)
+        internal static bool WaitFor(Func<bool> condition, int seconds)
         {
             var until = DateTime.Now.AddSeconds(seconds);
             while (DateTime.Now < until)
