@@ -250,10 +250,16 @@ namespace RALNONO.Common.Net
         {
             string lowerHeaders = headers.ToLower();
             string lowerMember = member.ToLower();
-            int index = lowerHeaders.IndexOf(lowerMember);
+            // A header name counts at the start of a line only, so "X-Original-To: " is not "To: ".
+            int index = ("\n" + lowerHeaders).IndexOf("\n" + lowerMember);
             if (index != -1)
             {
                 int lineEnd = lowerHeaders.IndexOf("\r\n", index);
+                // A part's headers have no CRLF after their last line.
+                if (lineEnd == -1)
+                {
+                    lineEnd = headers.Length;
+                }
                 if (lineEnd > index)
                 {
                     int nextLine = lineEnd + 2;
@@ -261,7 +267,7 @@ namespace RALNONO.Common.Net
                     {
                         if ((lineEnd = headers.IndexOf("\r\n", nextLine)) == -1)
                         {
-                            lineEnd = headers.Length - 1;
+                            lineEnd = headers.Length;
                             break;
                         }
                         if (lineEnd == nextLine)

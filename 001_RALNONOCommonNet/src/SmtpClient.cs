@@ -1083,13 +1083,10 @@ namespace RALNONO.Common.Net
 				}
 				else
 				{
-					int nReadSize;
-					do
-					{
-						// The blocking read repeats until at least one byte arrives.
-						nReadSize = state.Socket.Receive(
-							state.Buffer, 0, state.BufferSize, SocketFlags.None);
-					}while(nReadSize <= 0);
+					// The blocking read waits until bytes arrive; a zero-byte read means the peer
+					// closed the connection, and it ends the read with nothing appended.
+					int nReadSize = state.Socket.Receive(
+						state.Buffer, 0, state.BufferSize, SocketFlags.None);
 
 					state.MessageBuilder.Append (
 						System.Text.Encoding.ASCII.GetString(state.Buffer, 0, nReadSize));

@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using RALNONO.Common.Net;
 using RALNONO.Common.Net.Chat;
@@ -22,11 +23,14 @@ namespace RALNONO.Tests
     public class CommonNetTests
     {
         private const string Mail =
-            "From: <bob@example.com>\r\nTo: <alice@example.com>\r\nSubject: =?iso-2022-jp?B?GyRCJUYlOSVIGyhC?=\r\n"
+            "X-Original-To: alice@localhost\r\nDelivered-To: alice@localhost\r\n"
+            + "From: <bob@example.com>\r\nTo: <alice@example.com>\r\nSubject: =?iso-2022-jp?B?GyRCJUYlOSVIGyhC?=\r\n"
             + "MIME-Version: 1.0\r\nContent-Type: multipart/mixed;\r\n\tboundary=\"b1\"\r\n\r\n"
-            + "--b1\r\nContent-Type: text/plain\r\n\r\nbody text\r\n"
+            + "--b1\r\nContent-Type: text/plain\r\nContent-Transfer-Encoding: 7bit\r\n\r\nbody text\r\n"
             + "--b1\r\nContent-Type: text/plain\r\nContent-Disposition: attachment;\r\n\tfilename=\"a.txt\"\r\n\r\nYXR0YWNoZWQ=\r\n"
             + "--b1--\r\n";
+
+        private const string Listing = "-rw-r--r-- 1 ftp ftp 100 Dec 13 10:00 down.txt\r\n";
 
         [Fact]
         public void SmtpSendsAMailWithAnAttachment()
@@ -105,7 +109,9 @@ namespace RALNONO.Tests
                 var mail = pop.MailBox[0];
                 Assert.Equal("テスト", mail.Subject);
                 Assert.Equal("<bob@example.com>", mail.From);
-                Assert.Contains("attachment", mail.Attachments[1].ContentDisposition);
+                Assert.Equal("<alice@example.com>", mail.To);
+                Assert.Equal("7bit", mail.Attachments[0].ContentTransferEncoding);
+                Assert.Equal("attachment;filename=\"a.txt\"", mail.Attachments[1].ContentDisposition);
                 Assert.Equal("YXR0YWNoZWQ=", mail.Attachments[1].Body);
                 Assert.Contains("DELE 2", peer.Transcript.ToString());
                 Assert.Contains("RSET", peer.Transcript.ToString());
@@ -113,9 +119,10 @@ namespace RALNONO.Tests
         }
 
         [Theory]
-        [InlineData("secret")]
-        [InlineData("wrong")]
-        public void FtpPutsListsAndGetsAFileInPassiveMode(string password)
+        [InlineData("secret", DataConnectionMode.PassiveMode)]
+        [InlineData("secret", DataConnectionMode.ActiveMode)]
+        [InlineData("wrong", DataConnectionMode.PassiveMode)]
+        public void FtpPutsListsAndGetsAFile(string password, DataConnectionMode mode)
         {
             var folder = Path.Combine(Path.GetTempPath(), "ftp-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
@@ -136,17 +143,25 @@ namespace RALNONO.Tests
                         return;
                     }
 
-                    ftp.Authorization("alice", password);
-                    ftp.FtpSetCurrentDirectory("pub");
-                    ftp.FtpPutFile(FileTransferType.Binary, DataConnectionMode.PassiveMode, "up.txt");
-                    Assert.Equal(content, Encoding.ASCII.GetString(stored));
+                    // The peer closes each data connection after a pause, and answers RETR with 150 and 226 in one write.
+                    var job = Task.Run(() =>
+                    {
+                        ftp.Authorization("alice", password);
+                        ftp.FtpSetCurrentDirectory("pub");
+                        ftp.FtpPutFile(FileTransferType.Binary, mode, "up.txt");
+                        Assert.Equal(content, Encoding.ASCII.GetString(stored));
 
-                    ftp.FtpGetList(FileTransferType.ASCII, DataConnectionMode.PassiveMode);
-                    Assert.Contains("down.txt", ftp.CommandResult);
+                        ftp.FtpGetList(FileTransferType.ASCII, mode);
+                        Assert.Equal(Listing, ftp.CommandResult);
 
-                    ftp.FtpGetFile(FileTransferType.Binary, DataConnectionMode.PassiveMode, "down.txt");
-                    Assert.Equal(content, File.ReadAllText(Path.Combine(folder, "down.txt")));
-                    ftp.Close();
+                        ftp.FtpGetFile(FileTransferType.Binary, mode, "down.txt");
+                        Assert.Equal(content, File.ReadAllText(Path.Combine(folder, "down.txt")));
+
+                        ftp.FtpGetList(FileTransferType.ASCII, mode);
+                        Assert.Equal(Listing, ftp.CommandResult);
+                        ftp.Close();
+                    });
+                    Assert.True(job.Wait(30000));
                 }
                 finally
                 {
@@ -393,36 +408,58 @@ namespace RALNONO.Tests
                     passive = data;
                     var port = ((IPEndPoint)data.LocalEndpoint).Port;
                     return "227 Entering Passive Mode (127,0,0,1," + (port / 256) + "," + (port % 256) + ")\r\n";
+                case "PORT":
+                    var address = words[1].Split(',');
+                    passive = null;
+                    active = new IPEndPoint(IPAddress.Parse(string.Join(".", address, 0, 4)), int.Parse(address[4]) * 256 + int.Parse(address[5]));
+                    return "200 ok\r\n";
                 case "STOR":
                     peer.Writer.Write("150 ok\r\n");
-                    using (var client = passive.AcceptTcpClient())
+                    using (var client = DataConnection())
                     using (var buffer = new MemoryStream())
                     {
                         client.GetStream().CopyTo(buffer);
                         stored = buffer.ToArray();
                     }
 
-                    passive.Stop();
                     return "226 done\r\n";
                 case "LIST":
                 case "RETR":
-                    var payload = words[0] == "LIST" ? Encoding.ASCII.GetBytes("-rw-r--r-- 1 ftp ftp 100 Dec 13 10:00 down.txt\r\n") : stored;
-                    peer.Writer.Write("150 ok\r\n");
-                    using (var client = passive.AcceptTcpClient())
+                    var payload = words[0] == "LIST" ? Encoding.ASCII.GetBytes(Listing) : stored;
+                    peer.Writer.Write(words[0] == "LIST" ? "150 ok\r\n" : "150 ok\r\n226 done\r\n");
+                    using (var client = DataConnection())
                     {
                         client.GetStream().Write(payload, 0, payload.Length);
+                        Thread.Sleep(200);
                     }
 
-                    passive.Stop();
                     Thread.Sleep(200);
-                    return "226 done\r\n";
+                    return words[0] == "LIST" ? "226 done\r\n" : null;
                 case "QUIT": return "221 bye\r\n";
                 default: return "500 unknown\r\n";
             }
         }
 
+        /// <summary>The data connection: accepted in passive mode, made to the client's PORT address in active mode.</summary>
+        private static TcpClient DataConnection()
+        {
+            if (passive != null)
+            {
+                var accepted = passive.AcceptTcpClient();
+                passive.Stop();
+                return accepted;
+            }
+
+            var client = new TcpClient();
+            client.Connect(active);
+            return client;
+        }
+
         [ThreadStatic]
         private static TcpListener passive;
+
+        [ThreadStatic]
+        private static IPEndPoint active;
 
         private static void NtpTimestamp(byte[] data, int offset, DateTime time)
         {

@@ -255,6 +255,8 @@ namespace RALNONO.Common.Net.Ftp
                 // Accept takes the server's connection on the listening socket, which stays open.
                 Socket acceptSocket = socket.Accept();
                 mySocktState.Socket = acceptSocket;
+                // Each new data connection starts with no text of the earlier ones.
+                mySocktState.MessageBuilder.Length = 0;
                 return acceptSocket;
             }
             else if(mode == DataConnectionMode.PassiveMode ) {

@@ -440,8 +440,11 @@ namespace RALNONO.Common.Net.Ftp {
                         dtp.SaveReceivedData( connMode, fullname, asynchronous );
                         
                         // The completion reply is appended, so resCode holds both the preliminary
-                        // reply and the final one.
-                        resCode += this.ReceiveData();
+                        // reply and the final one. It can come in the same read as the preliminary
+                        // reply, and is read only when it has not.
+                        if( !HasCompletionReply( resCode ) ) {
+                            resCode += this.ReceiveData();
+                        }
                     }
                     break;
 
@@ -458,7 +461,9 @@ namespace RALNONO.Common.Net.Ftp {
                         if( CheckReplyCode( resCode, "125" ) || CheckReplyCode( resCode, "150" ) ) {
                             dtp.SendFileData( connMode, transType, fullname, asynchronous );
                         
-                            resCode += this.ReceiveData();
+                            if( !HasCompletionReply( resCode ) ) {
+                                resCode += this.ReceiveData();
+                            }
                         }
                     }
                     break;
@@ -602,6 +607,14 @@ namespace RALNONO.Common.Net.Ftp {
 
             // The whole buffered text is returned, not only the three-digit code.
             return piState.MessageBuilder.ToString();
+        }
+
+        /// <summary>
+        /// Whether a transfer's reply text holds the completion reply after the preliminary 125 or 150
+        /// </summary>
+        /// <param name="message">RecvString</param>
+        private static bool HasCompletionReply( string message ) {
+            return System.Text.RegularExpressions.Regex.IsMatch( message, @"\n[2-5]\d\d " );
         }
 
         /// <summary>
