@@ -1,7 +1,7 @@
 // Stand-in for WMI (System.Management), which Mono does not implement: its searcher throws
 // NotImplementedException. It answers the one query the deployment patch (009) makes,
 // "SELECT ... FROM Win32_Process WHERE ProcessId = N", from this machine's process table
-// (/proc/N/stat), with the CIM uint32 properties ProcessId and ParentProcessId as WMI gives them.
+// (/proc/N/stat), with the CIM uint32 property ParentProcessId as WMI gives it.
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
@@ -35,7 +35,6 @@ namespace System.Management
                 var fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
                 objects.Add(new ManagementBaseObject(new Dictionary<string, object>
                 {
-                    { "ProcessId", uint.Parse(match.Groups[1].Value) },
                     { "ParentProcessId", uint.Parse(fields[1]) },
                 }));
             }
