@@ -148,7 +148,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
 
                             if (maxVersion.Major != newVersion.Major)
                             {
-                                MessageBox.Show(waittingForm, string.Format(Resources.CanNotApplyPatch, newVersion.Major, newVersion.Minor, newVersion), Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                                MessageBox.Show(waittingForm, string.Format(Resources.CanNotApplyPatch, newVersion.Major, newVersion.Minor, maxVersion), Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                                 return;
                             }
 

@@ -148,6 +148,7 @@ namespace RALNONO.Tests
                     {
                         ftp.Authorization("alice", password);
                         ftp.FtpSetCurrentDirectory("pub");
+                        Assert.False(ftp.FtpCreateDirectory("made"));
                         ftp.FtpPutFile(FileTransferType.Binary, mode, "up.txt");
                         Assert.Equal(content, Encoding.ASCII.GetString(stored));
 
@@ -401,6 +402,7 @@ namespace RALNONO.Tests
                 case "USER": return "331 password please\r\n";
                 case "PASS": return words[1] == "secret" ? "230 logged in\r\n" : "530 login incorrect\r\n";
                 case "CWD": return "250 ok\r\n";
+                case "MKD": return "257 \"/pub/made\" created\r\n";
                 case "TYPE": return "200 ok\r\n";
                 case "PASV":
                     var data = new TcpListener(IPAddress.Loopback, 0);

@@ -230,7 +230,7 @@ namespace RALNONO.Common.Net.Ftp {
         /// <param name="directory">Directory</param>
         public bool FtpCreateDirectory( string directory ) {
             ExecuteCommand( FtpCommands.MKD, directory );
-            return !CheckReplyCode( resCode, "250" );
+            return !CheckReplyCode( resCode, "257" );
         }
 
         /// <summary>
