@@ -200,10 +200,13 @@ namespace RALNONO.Common.Net
             }
             catch (WebException exception)
             {
-                response = exception.Response as HttpWebResponse;
-                if ((response != null) && (response.StatusCode == HttpStatusCode.ProxyAuthenticationRequired))
+                // The error response is closed too, so its connection goes back to the pool.
+                using (response = exception.Response as HttpWebResponse)
                 {
-                    return true;
+                    if ((response != null) && (response.StatusCode == HttpStatusCode.ProxyAuthenticationRequired))
+                    {
+                        return true;
+                    }
                 }
             }
             catch

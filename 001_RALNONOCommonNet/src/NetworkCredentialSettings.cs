@@ -95,7 +95,8 @@ namespace RALNONO.Common.Net
                 {
                     return true;
                 }
-                string directoryName = Path.GetDirectoryName(this.filePath);
+                // A bare file name resolves against the current directory.
+                string directoryName = Path.GetDirectoryName(Path.GetFullPath(this.filePath));
                 if (Directory.Exists(directoryName))
                 {
                     return true;
@@ -149,7 +150,7 @@ namespace RALNONO.Common.Net
                 {
                     if ((value != string.Empty) && !File.Exists(value))
                     {
-                        string directoryName = Path.GetDirectoryName(value);
+                        string directoryName = Path.GetDirectoryName(Path.GetFullPath(value));
                         if (!Directory.Exists(directoryName))
                         {
                             Directory.CreateDirectory(directoryName);

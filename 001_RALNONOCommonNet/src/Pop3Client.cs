@@ -169,19 +169,21 @@ namespace RALNONO.Common.Net {
             mySocktState.Command = Pop3Commands.CONNECT;
 
             try {
-                // The first address resolved for the server is used. The socket is IPv4 only.
-                SocketCorresponder.Connect( mySocktState, new IPEndPoint( Dns.GetHostAddresses( myServer )[0], myPort ), asynchronous );
+                // The first IPv4 address resolved for the server is used. The socket is IPv4 only.
+                SocketCorresponder.Connect( mySocktState, new IPEndPoint( Array.Find( Dns.GetHostAddresses( myServer ), a => a.AddressFamily == AddressFamily.InterNetwork ), myPort ), asynchronous );
                 ReceiveData( "\r\n" );
                 // Get timestamp from initial message of POP3 for using APOP
                 timestamp = Pop3MessageParser.GetTimestamp( mySocktState.MessageBuilder.ToString() );
-                // A greeting without a timestamp fails Open even when APOP is not used.
-                if( timestamp == string.Empty ) {
+                // A greeting without a timestamp fails Open only when APOP is used.
+                if( timestamp == string.Empty && UseAPOP ) {
                     throw new Exception();
                 }
                 state = Pop3State.AUTHORIZATION;
             } catch( Exception e ) {
                 // Every failure during connect surfaces as Pop3ConnectException with the cause as
-                // inner exception.
+                // inner exception. The socket is released, so Open can be called again.
+                mySocket.Close();
+                mySocket = null;
                 throw new Pop3ConnectException( e );
             }
         }
@@ -275,12 +277,15 @@ namespace RALNONO.Common.Net {
                 mySocktState.Command = Pop3Commands.LIST;
                 SocketCorresponder.Send( mySocktState, "LIST", string.Empty, asynchronous );
                 // The LIST reply is multi-line and ends with a line holding only a dot.
-                ReceiveData( ".\r\n" );
+                ReceiveData( "\r\n.\r\n" );
                 
                 string list = mySocktState.MessageBuilder.ToString();
                 // Cleared before refilling, so entries from an earlier call do not remain.
                 mailList.Clear();
                 myMailList = Pop3MessageParser.GetMessageList( list );
+                if( myMailList == null ) {
+                    throw new Exception("メッセージのリストを取得できませんでした。");
+                }
                 
                 //--------------------------
                 // HASH To ARRAY VERSION
@@ -291,10 +296,6 @@ namespace RALNONO.Common.Net {
                 // The dictionary has no order, so the list is sorted by message number afterwards.
                 mailList.SortByNumber();
                 //--------------------------
-
-                if( myMailList == null ) {
-                    throw new Exception("メッセージのリストを取得できませんでした。");
-                }
             } catch( Exception e ) {
                 throw new Pop3Exception( e );
             }
@@ -321,7 +322,7 @@ namespace RALNONO.Common.Net {
             try {
                 mySocktState.Command = Pop3Commands.RETR;
                 SocketCorresponder.Send( mySocktState, "RETR", number, asynchronous );
-                ReceiveData( ".\r\n" );
+                ReceiveData( "\r\n.\r\n" );
                 string recvMessage = mySocktState.MessageBuilder.ToString();
                 MailData mailData = Pop3MessageParser.GetMailMessage( recvMessage );
                 if( mailData == null ) {
@@ -411,7 +412,12 @@ namespace RALNONO.Common.Net {
         /// Quit connection with POP3 server
         /// </summary>
         public void Quit() {
-            if( mySocket == null || !mySocket.Connected ) {
+            // A socket the server has dropped is only closed, so Open can be called again.
+            if( mySocket != null && !mySocket.Connected ) {
+                mySocket.Close();
+                mySocket = null;
+            }
+            if( mySocket == null ) {
                 return;
             }
 
@@ -449,9 +455,11 @@ namespace RALNONO.Common.Net {
         private void ReceiveData( string endOfData ) {
             int index;
             // Keeps reading until the buffer is longer than the terminator plus one character and
-            // ends with it. Use "\r\n" for single-line replies and ".\r\n" for multi-line ones.
+            // ends with it. Use "\r\n" for single-line replies and "\r\n.\r\n" for multi-line ones.
             do {
                 SocketCorresponder.Receive( mySocktState, asynchronous );
+                // A zero-byte read means the server closed the connection before the reply ended.
+                if( mySocktState.ReadLength == 0 ) throw new SocketReceiveException();
                 index = mySocktState.MessageBuilder.Length;
             } while( !(index > endOfData.Length + 1 && mySocktState.MessageBuilder.ToString( index - endOfData.Length, endOfData.Length ) == endOfData) );
         }

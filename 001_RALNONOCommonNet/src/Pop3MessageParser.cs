@@ -49,7 +49,7 @@ namespace RALNONO.Common.Net
             }
             try
             {
-                int index = message.IndexOf(" ", 4);
+                int index = message.IndexOf(" ", 3);
                 int startIndex = message.IndexOf(" ", index + 1);
                 return int.Parse(message.Substring(startIndex + 1, message.IndexOf("\r\n") - startIndex - 1));
             }
@@ -118,7 +118,8 @@ namespace RALNONO.Common.Net
                 TimeSpan offset = TimeSpan.Zero;
                 if (zoneIndex != -1)
                 {
-                    string zone = date.Substring(zoneIndex + 1);
+                    // A zone comment after the offset, as in "+0900 (JST)", is not part of it.
+                    string zone = date.Substring(zoneIndex + 1).Split(' ')[0];
                     if (((zone.Length == 4) && (zone != "0000")) && (int.TryParse(zone.Substring(0, 2), out hours) && int.TryParse(zone.Substring(2), out minutes)))
                     {
                         switch (date[zoneIndex])
@@ -195,10 +196,8 @@ namespace RALNONO.Common.Net
                 }
                 else
                 {
-                    if (data.Bodies.Length == (data.Bodies.IndexOf(".\r\n") + 3))
-                    {
-                        data.Body = data.Bodies.Substring(0, data.Bodies.Length - 3);
-                    }
+                    // GetBodies has already cut the ".\r\n" that ends the message.
+                    data.Body = data.Bodies;
                     BodyDecode(data);
                 }
             }
@@ -213,14 +212,15 @@ namespace RALNONO.Common.Net
         {
             if (mail.ContentTransferEncoding != "")
             {
-                string encodingType = mail.ContentTransferEncoding.Substring(0, 1).ToUpper();
+                string encodingType = mail.ContentTransferEncoding.ToUpper();
                 string contentType = mail.ContentType;
                 int index = contentType.IndexOf("charset=");
                 if (index != -1)
                 {
                     index += "charset=".Length;
-                    contentType = contentType.Substring(index, contentType.Length - index);
-                    if (encodingType == "B")
+                    // The value ends at the next parameter and may be quoted.
+                    contentType = contentType.Substring(index, contentType.Length - index).Split(';')[0].Trim().Trim('"');
+                    if (encodingType == "BASE64")
                     {
                         string bodies = mail.Bodies;
                         byte[] bytes = Convert.FromBase64String(bodies);
@@ -310,7 +310,12 @@ namespace RALNONO.Common.Net
             int index;
             while ((index = headerMember.IndexOf("=?")) != -1)
             {
-                int endIndex = headerMember.IndexOf("?=") + 2;
+                int endIndex = headerMember.IndexOf("?=", index + 2) + 2;
+                // An opener without its closing "?=" is left as it is.
+                if (endIndex == 1)
+                {
+                    return headerMember;
+                }
                 string oldValue = headerMember.Substring(index, endIndex - index);
                 index += 2;
                 int startIndex = headerMember.IndexOf("?", index) + 1;

@@ -154,9 +154,8 @@ namespace RALNONO.Common.Net
 			mySocktState.Socket = smtpSocket;
 			try
 			{
-				// Only the first resolved address is used, and the socket is IPv4. So that first
-				// address must be an IPv4 one.
-				IPEndPoint endPoint = new IPEndPoint(Dns.GetHostAddresses(myServer)[0], this.myPort);
+				// The socket is IPv4, so the first IPv4 address resolved for the server is used.
+				IPEndPoint endPoint = new IPEndPoint(Array.Find(Dns.GetHostAddresses(myServer), a => a.AddressFamily == AddressFamily.InterNetwork), this.myPort);
 				SocketCorresponder.Connect(mySocktState, endPoint, asynchronous);
 				ReceiveData();
 				if (CheckReplyCode(mySocktState.MessageBuilder.ToString(), "220"))
@@ -185,8 +184,14 @@ namespace RALNONO.Common.Net
 		/// </summary>
 		public void Quit()
 		{
-            // Quit returns without error when no connection was made.
-            if (this.smtpSocket == null || !this.smtpSocket.Connected) return;
+            // Quit returns without error when no connection was made. A socket whose Open failed
+            // is closed first, so Open can be called again.
+            if (this.smtpSocket != null && !this.smtpSocket.Connected)
+            {
+                this.smtpSocket.Close();
+                smtpSocket = null;
+            }
+            if (this.smtpSocket == null) return;
 			try
 			{
 				SocketCorresponder.Send(mySocktState, "QUIT", asynchronous);
@@ -225,7 +230,7 @@ namespace RALNONO.Common.Net
 			try
 			{
 				// EHLO
-				SocketCorresponder.Send(mySocktState, "EHLO", myServer, asynchronous);
+				SocketCorresponder.Send(mySocktState, "EHLO", Dns.GetHostName(), asynchronous);
 				ReceiveData();
 				if (!CheckReplyCode(mySocktState.MessageBuilder.ToString(), "250"))
 				{
@@ -234,7 +239,7 @@ namespace RALNONO.Common.Net
 				mySocktState.Command = SmtpCommand.MAIL;
 				
 				// MAIL:返信先
-				SocketCorresponder.Send(mySocktState, "MAIL", " FROM:" + reversePath, asynchronous);
+				SocketCorresponder.Send(mySocktState, "MAIL", "FROM:<" + reversePath + ">", asynchronous);
 				ReceiveData();
 				if (!CheckReplyCode(mySocktState.MessageBuilder.ToString(), "250"))
 				{
@@ -248,7 +253,7 @@ namespace RALNONO.Common.Net
 				// and the send goes on if at least one recipient returned 250.
 				foreach (string address in to)
 				{
-					SocketCorresponder.Send(mySocktState, "RCPT", " TO:" + address, asynchronous);
+					SocketCorresponder.Send(mySocktState, "RCPT", "TO:<" + address + ">", asynchronous);
 					ReceiveData();
 					if (!CheckReplyCode(mySocktState.MessageBuilder.ToString(), "250"))
 					{
@@ -332,8 +337,8 @@ namespace RALNONO.Common.Net
 		/// <returns></returns>
 		private bool CheckReplyCode(string message, string code)
 		{
-			// True when the code appears anywhere in the reply text.
-			if (message.IndexOf(code) > -1)
+			// True when the reply text starts with the code.
+			if (message.StartsWith(code))
 			{
 				return true;
 			}
@@ -345,18 +350,21 @@ namespace RALNONO.Common.Net
 		/// </summary>
 		private void ReceiveData()
 		{
-			// Reads until the accumulated reply ends with CRLF and is longer than three
-			// characters. Send clears MessageBuilder first, so the text checked afterwards is only
-			// the reply to the last command. For example, "250 OK\r\n" (8 characters) ends the
-			// loop.
+			// Reads until the accumulated reply ends with CRLF, is longer than three characters
+			// and its last line is not a continuation line ("250-..."). Send clears MessageBuilder
+			// first, so the text checked afterwards is only the reply to the last command. For
+			// example, "250 OK\r\n" (8 characters) ends the loop.
 			string endCode = "\r\n";
 			int endCodeLength;
 			do
 			{
 				SocketCorresponder.Receive( mySocktState, asynchronous );
+				// A zero-byte read means the server closed the connection before the reply ended.
+				if (mySocktState.ReadLength == 0) throw new SocketReceiveException();
 				endCodeLength = mySocktState.MessageBuilder.Length;
 			}while( (endCodeLength <= (endCode.Length + 1))
-				|| (mySocktState.MessageBuilder.ToString(endCodeLength-endCode.Length, endCode.Length) != endCode) );
+				|| (mySocktState.MessageBuilder.ToString(endCodeLength-endCode.Length, endCode.Length) != endCode)
+				|| System.Text.RegularExpressions.Regex.IsMatch(mySocktState.MessageBuilder.ToString(), @"(^|\n)\d{3}-[^\n]*\r\n$") );
 		}
 
 		/// <summary>
@@ -648,7 +656,8 @@ namespace RALNONO.Common.Net
 		/// <returns>メール送信時間</returns>
 		private static string MailSendDateTime()
 		{
-			string date = "Date: " + DateTime.Now.ToShortTimeString() + "\n";
+			// RFC 5322 form, e.g. "Date: Mon, 14 Dec 2026 10:00:00 +0900".
+			string date = "Date: " + DateTime.Now.ToString("ddd, dd MMM yyyy HH:mm:ss ", System.Globalization.CultureInfo.InvariantCulture) + DateTime.Now.ToString("zzz").Replace(":", "") + "\n";
 			return date;
 		}
 		#endregion
@@ -930,6 +939,8 @@ namespace RALNONO.Common.Net
 					state.Socket.BeginConnect(endPoint, new AsyncCallback(ConnectCallBack), state);
 					connected.WaitOne();
 					connected.Reset();
+					// The callback sets the event whether or not the connect succeeded.
+					if (!state.Socket.Connected) throw new SocketConnectException();
 				}
 				else
 				{
@@ -955,11 +966,14 @@ namespace RALNONO.Common.Net
 			{
 				SocketState state = (SocketState)result.AsyncState;
 				state.Socket.EndConnect(result);
-				connected.Set();
 			}
-			catch (Exception err)
+			catch (Exception)
 			{
-				throw new SocketConnectException(err);
+				// Not rethrown on this callback thread: Connect sees the socket unconnected.
+			}
+			finally
+			{
+				connected.Set();
 			}
 		}
 
@@ -1110,12 +1124,12 @@ namespace RALNONO.Common.Net
 			{
 				SocketState state = (SocketState)result.AsyncState;
 				int nReadSize = state.Socket.EndReceive(result);
-				// A zero-byte read adds nothing but still sets the event. ReceiveData then sees
-				// the same text and reads again.
+				// A zero-byte read adds nothing but still sets the event, with ReadLength 0,
+				// which the reply loops take as a closed connection.
+				state.ReadLength = nReadSize;
 				if (nReadSize > 0)
 				{
 					state.MessageBuilder.Append(System.Text.Encoding.ASCII.GetString(state.Buffer, 0, nReadSize));
-					state.ReadLength = nReadSize;
 				}
 				
 				received.Set();

@@ -30,6 +30,10 @@ namespace RALNONO.Tests
             + "--b1\r\nContent-Type: text/plain\r\nContent-Disposition: attachment;\r\n\tfilename=\"a.txt\"\r\n\r\nYXR0YWNoZWQ=\r\n"
             + "--b1--\r\n";
 
+        private const string PlainMail =
+            "From: <carol@example.com>\r\nTo: <alice@example.com>\r\nSubject: what =? this\r\nDate: Mon, 14 Dec 2026 10:00:00 +0900 (JST)\r\n"
+            + "Content-Type: text/plain; charset=\"utf-8\"; format=flowed\r\nContent-Transfer-Encoding: base64\r\n\r\n5pys5paH\r\n";
+
         private const string Listing = "-rw-r--r-- 1 ftp ftp 100 Dec 13 10:00 down.txt\r\n";
 
         [Fact]
@@ -48,24 +52,48 @@ namespace RALNONO.Tests
 
                 switch (line.Split(' ')[0])
                 {
+                    case "EHLO":
+                        // A multi-line reply in two segments.
+                        p.Writer.Write("250-test\r\n");
+                        Thread.Sleep(200);
+                        return "250 SIZE 1000000\r\n";
+                    case "RCPT": return line.Contains("nobody") ? "550 unknown user, ref 2501\r\n" : "250 ok\r\n";
                     case "DATA": inData = true; return "354 go ahead\r\n";
                     case "QUIT": return "221 bye\r\n";
                     default: return "250 ok\r\n";
                 }
             }))
             {
-                var smtp = new SmtpClient("localhost", peer.Port);
+                // A refused Open leaves the client usable after Quit.
+                var smtp = new SmtpClient("localhost", FreePort());
+                Assert.ThrowsAny<Exception>(() => smtp.Open());
+                smtp.Quit();
+                smtp.PortNumber = peer.Port;
                 smtp.CreateMailMessage("bob@example.com", new[] { "alice@example.com" }, "テスト", "body text", attachment);
                 smtp.Open();
                 smtp.SendMessageToServer(new[] { "alice@example.com" }, "bob@example.com", SmtpMessageCreator.CreateSendMail(smtp.MailBox[0]));
+                Assert.Throws<SmtpException>(() => smtp.SendMessageToServer(new[] { "nobody@example.com" }, "bob@example.com", SmtpMessageCreator.CreateSendMail(smtp.MailBox[0])));
                 smtp.Quit();
 
                 var transcript = peer.Transcript.ToString();
-                Assert.Contains("RCPT  TO:alice@example.com", transcript);
+                Assert.Contains("MAIL FROM:<bob@example.com>", transcript);
+                Assert.Contains("RCPT TO:<alice@example.com>", transcript);
                 Assert.Contains("Subject: =?iso-2022-jp?B?GyRCJUYlOSVIGyhC?=", transcript);
                 Assert.Contains(Convert.ToBase64String(Encoding.ASCII.GetBytes("attached")), transcript);
                 Assert.Contains("QUIT", transcript);
             }
+
+            // A server that closes the connection instead of answering, and an asynchronous connect that is refused.
+            using (var closing = new LoopbackPeer("220 test\r\n", (line, p) => throw new IOException()))
+            {
+                var smtp = new SmtpClient("localhost", closing.Port);
+                smtp.CreateMailMessage("bob@example.com", new[] { "alice@example.com" }, "テスト", "body text", attachment);
+                smtp.Open();
+                Assert.True(Task.Run(() => Assert.ThrowsAny<Exception>(() => smtp.SendMessageToServer(new[] { "alice@example.com" }, "bob@example.com", "text"))).Wait(10000));
+            }
+
+            var refused = new SmtpClient("localhost", FreePort()) { Asynchronous = true };
+            Assert.True(Task.Run(() => Assert.ThrowsAny<Exception>(() => refused.Open())).Wait(10000));
         }
 
         [Theory]
@@ -77,7 +105,8 @@ namespace RALNONO.Tests
         {
             const string timestamp = "<1896.697170952@test>";
             var digest = BitConverter.ToString(MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(timestamp + "secret"))).Replace("-", "").ToLower();
-            using (var peer = new LoopbackPeer("+OK ready " + timestamp + "\r\n", (line, p) =>
+            // A greeting without a timestamp is enough for USER and PASS.
+            using (var peer = new LoopbackPeer("+OK ready" + (apop ? " " + timestamp : string.Empty) + "\r\n", (line, p) =>
             {
                 var words = line.Split(' ');
                 switch (words[0])
@@ -85,8 +114,12 @@ namespace RALNONO.Tests
                     case "APOP": return words[2] == digest ? "+OK\r\n" : "-ERR\r\n";
                     case "PASS": return words[1] == "secret" ? "+OK\r\n" : "-ERR\r\n";
                     case "STAT": return "+OK 2 400\r\n";
-                    case "LIST": return "+OK\r\n1 200\r\n2 200\r\n.\r\n";
-                    case "RETR": return "+OK\r\n" + Mail + ".\r\n";
+                    case "LIST":
+                        // The first segment ends with a line whose last character is a dot.
+                        p.Writer.Write("+OK 2 messages.\r\n");
+                        Thread.Sleep(200);
+                        return "1 200\r\n2 200\r\n.\r\n";
+                    case "RETR": return "+OK\r\n" + (words[1] == "2" ? Mail : PlainMail) + ".\r\n";
                     default: return "+OK\r\n";
                 }
             }))
@@ -113,6 +146,11 @@ namespace RALNONO.Tests
                 Assert.Equal("7bit", mail.Attachments[0].ContentTransferEncoding);
                 Assert.Equal("attachment;filename=\"a.txt\"", mail.Attachments[1].ContentDisposition);
                 Assert.Equal("YXR0YWNoZWQ=", mail.Attachments[1].Body);
+                var plain = pop.MailBox[1];
+                Assert.Equal("what =? this", plain.Subject);
+                Assert.Equal(new DateTime(2026, 12, 14, 1, 0, 0), plain.DateUtc);
+                Assert.Equal("5pys5paH\r\n", plain.Body);
+                Assert.Equal("本文", plain.Bodies);
                 Assert.Contains("DELE 2", peer.Transcript.ToString());
                 Assert.Contains("RSET", peer.Transcript.ToString());
             }
@@ -131,12 +169,16 @@ namespace RALNONO.Tests
             var content = string.Join("\n", Enumerable.Range(1, 2000));
             File.WriteAllText(Path.Combine(folder, "up.txt"), content);
             byte[] stored = null;
-            using (var peer = new LoopbackPeer("220 ready\r\n", (line, p) => FtpReply(line, p, ref stored)))
+            // A multi-line greeting in one segment.
+            using (var peer = new LoopbackPeer("220-welcome\r\n220 \r\n", (line, p) => FtpReply(line, p, ref stored)))
             {
                 try
                 {
-                    var ftp = new ProtocolInterpreter { CCIPAddress = "127.0.0.1", CCPort = peer.Port };
-                    ftp.Open();
+                    // A refused Open leaves the client able to open again.
+                    var ftp = new ProtocolInterpreter { CCIPAddress = "127.0.0.1", CCPort = FreePort() };
+                    Assert.ThrowsAny<Exception>(() => ftp.Open());
+                    ftp.CCPort = peer.Port;
+                    Assert.True(Task.Run(() => ftp.Open()).Wait(10000));
                     if (password == "wrong")
                     {
                         Assert.Throws<FtpAuthorizeException>(() => ftp.Authorization("alice", password));
@@ -154,6 +196,7 @@ namespace RALNONO.Tests
 
                         ftp.FtpGetList(FileTransferType.ASCII, mode);
                         Assert.Equal(Listing, ftp.CommandResult);
+                        Assert.Contains("226 done", ftp.ResponseCode);
 
                         ftp.FtpGetFile(FileTransferType.Binary, mode, "down.txt");
                         Assert.Equal(content, File.ReadAllText(Path.Combine(folder, "down.txt")));
@@ -214,7 +257,17 @@ namespace RALNONO.Tests
                     context.Response.Close();
                 }) { IsBackground = true }.Start();
 
-                Assert.InRange(NictClient.GetDelay(prefix).TotalSeconds, -91, -89);
+                // A culture whose decimal separator is a comma reads the dot of the service all the same.
+                var culture = Thread.CurrentThread.CurrentCulture;
+                Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                try
+                {
+                    Assert.InRange(NictClient.GetDelay(prefix).TotalSeconds, -91, -89);
+                }
+                finally
+                {
+                    Thread.CurrentThread.CurrentCulture = culture;
+                }
             }
         }
 
@@ -260,6 +313,11 @@ namespace RALNONO.Tests
             client.Send((int)CommandCode.BYE, string.Empty);
             Assert.True(server.Join(10000));
             client.Close();
+
+            // The chat's listening socket is released, so the port can be listened on again.
+            var again = new TcpListener(IPAddress.Parse("127.0.0.1"), port);
+            again.Start();
+            again.Stop();
         }
 
         [Fact]
@@ -330,6 +388,9 @@ namespace RALNONO.Tests
                 var saved = new NetworkCredentialSettings(settingsPath);
                 saved.Load();
                 Assert.Equal("right", saved.Password);
+
+                // A bare file name resolves against the current directory.
+                Assert.True(new NetworkCredentialSettings { FilePath = Path.GetFileName(settingsPath) }.CanSave);
             }
             finally
             {
@@ -428,7 +489,7 @@ namespace RALNONO.Tests
                 case "LIST":
                 case "RETR":
                     var payload = words[0] == "LIST" ? Encoding.ASCII.GetBytes(Listing) : stored;
-                    peer.Writer.Write(words[0] == "LIST" ? "150 ok\r\n" : "150 ok\r\n226 done\r\n");
+                    peer.Writer.Write(words[0] == "LIST" ? "150 Opening ASCII mode data connection for /pub (127.0.0.1).\r\n" : "150 ok\r\n226 done\r\n");
                     using (var client = DataConnection())
                     {
                         client.GetStream().Write(payload, 0, payload.Length);

@@ -206,10 +206,11 @@ namespace RALNONO.Common.Net.Chat
 		
 		public void Close ()
 		{
-			// Shutdown only runs on a connected socket; the state is reset either way.
-			if ((this.mySocketState.Socket != null) && (this.mySocketState.Socket.Connected))
+			// Shutdown only runs on a connected socket; the socket is closed and the state reset
+			// either way.
+			if (this.mySocketState.Socket != null)
 			{
-				this.mySocketState.Socket.Shutdown (SocketShutdown.Both);
+				if (this.mySocketState.Socket.Connected) this.mySocketState.Socket.Shutdown (SocketShutdown.Both);
 				this.mySocketState.Socket.Close ();
 			}
 

@@ -16,6 +16,8 @@ namespace RALNONO.Common.Net.Chat
 		
 		public ChatServer ()
 		{
+			// Without a host, the server listens on this machine's address.
+			this.ip = this.LocalIP.ToString();
 			this.mySocketState = new SocketState();
 		}
 		
@@ -168,9 +170,10 @@ namespace RALNONO.Common.Net.Chat
 					this.myThread.Join ();
 				}
 			
-				if ((this.listener != null) && (this.listener.Connected))
+				// A listening socket is never connected, but it is closed so the port is free again.
+				if (this.listener != null)
 				{
-					this.listener.Shutdown (SocketShutdown.Both);
+					if (this.listener.Connected) this.listener.Shutdown (SocketShutdown.Both);
 					this.listener.Close ();
 				}
 				

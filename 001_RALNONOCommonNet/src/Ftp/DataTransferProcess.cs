@@ -73,9 +73,9 @@ namespace RALNONO.Common.Net.Ftp
                 dtpSocket.Close();
             }
             try {
-                // Binds to the first address the host name resolves to; port 0 lets the system
-                // pick a free port.
-                IPEndPoint dtpEndPoint = new IPEndPoint(Dns.GetHostAddresses(Dns.GetHostName())[0],0);
+                // Binds to the first IPv4 address the host name resolves to, as the socket is IPv4;
+                // port 0 lets the system pick a free port.
+                IPEndPoint dtpEndPoint = new IPEndPoint(Array.Find(Dns.GetHostAddresses(Dns.GetHostName()), a => a.AddressFamily == AddressFamily.InterNetwork),0);
                 // ip and port must be set beforehand; a null or unparsable address ends up as
                 // FtpConnectException.
                 IPEndPoint dcEndPoint  = new IPEndPoint(IPAddress.Parse(ip),port);
@@ -115,7 +115,7 @@ namespace RALNONO.Common.Net.Ftp
                 dtpSocket.Close();
             }
             try {
-                IPEndPoint dtpEndPoint = new IPEndPoint(Dns.GetHostAddresses(Dns.GetHostName())[0],0);
+                IPEndPoint dtpEndPoint = new IPEndPoint(Array.Find(Dns.GetHostAddresses(Dns.GetHostName()), a => a.AddressFamily == AddressFamily.InterNetwork),0);
 
                 dtpSocket = new Socket(AddressFamily.InterNetwork,
                                        SocketType.Stream,
@@ -150,6 +150,8 @@ namespace RALNONO.Common.Net.Ftp
             do {
                 SocketCorresponder.Receive(mySocktState,async);
             } while(!(socket.Poll(PWait,SelectMode.SelectRead) && socket.Available == 0));
+            // The accepted data socket of active mode is used for this transfer only.
+            if(mode == DataConnectionMode.ActiveMode) socket.Close();
             return mySocktState.MessageBuilder.ToString();
         }
 
@@ -170,6 +172,7 @@ namespace RALNONO.Common.Net.Ftp
                 // Only the first ReadLength bytes of the shared buffer belong to this read.
                 wr.Write(mySocktState.Buffer,0,mySocktState.ReadLength);
             }while(!(socket.Poll(PWait,SelectMode.SelectRead) && socket.Available == 0));
+            if(mode == DataConnectionMode.ActiveMode) socket.Close();
 
             wr.Flush();
             wr.Close();

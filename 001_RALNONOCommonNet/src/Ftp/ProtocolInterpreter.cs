@@ -100,9 +100,9 @@ namespace RALNONO.Common.Net.Ftp {
         /// </summary>
         public void Open() {
             // Calling Open again shuts down the previous control socket before a new one is
-            // created.
+            // created; one that never connected, as after a timed-out Open, is only closed.
             if( piSocket != null ) {
-                piSocket.Shutdown( SocketShutdown.Both );
+                if( piSocket.Connected ) piSocket.Shutdown( SocketShutdown.Both );
                 piSocket.Close();
             }
 
@@ -112,9 +112,9 @@ namespace RALNONO.Common.Net.Ftp {
             // here before Connect.
             piState.Socket = piSocket;
 
-            // Port 0 lets the system choose the local port. The local address is the first one
-            // returned for the host name.
-            IPEndPoint localEP = new IPEndPoint( Dns.GetHostAddresses( Dns.GetHostName() )[0], 0 );
+            // Port 0 lets the system choose the local port. The local address is the first IPv4
+            // one returned for the host name, as the socket is IPv4.
+            IPEndPoint localEP = new IPEndPoint( Array.Find( Dns.GetHostAddresses( Dns.GetHostName() ), a => a.AddressFamily == AddressFamily.InterNetwork ), 0 );
             IPEndPoint remoteEP = new IPEndPoint( IPAddress.Parse( ip ), port );
 
             piSocket.Bind( localEP ); //Control Connectionは特定のポートにバインドする必要ナシ
@@ -150,8 +150,12 @@ namespace RALNONO.Common.Net.Ftp {
         /// Close connection with FTP Server
         /// </summary>
         public void Close() {
-            // Closing an unopened or already dropped connection does nothing.
-            if( piSocket == null || !piSocket.Connected ) {
+            // Closing an unopened or already dropped connection only releases its socket.
+            if( piSocket != null && !piSocket.Connected ) {
+                piSocket.Close();
+                piSocket = null;
+            }
+            if( piSocket == null ) {
                 return;
             }
 
@@ -409,10 +413,10 @@ namespace RALNONO.Common.Net.Ftp {
                     cResult = dtp.GetReceiveData( connMode, asynchronous );
 
                     resCode = this.ReceiveData();
-                    piState.MessageBuilder.ToString().Replace( "\r\n", "." );
-                    string[] message = piState.MessageBuilder.ToString().Split( '.' );
-                    // If the buffer holds only the preliminary 125 or 150 line, one more read
-                    // fetches the completion reply.
+                    // One entry per reply line plus the empty one after the last CRLF. If the
+                    // buffer holds only the preliminary 125 or 150 line, one more read fetches the
+                    // completion reply.
+                    string[] message = piState.MessageBuilder.ToString().Replace( "\r\n", "\n" ).Split( '\n' );
                     if( 3 > message.Length ) {
                         if( CheckReplyCode( message[0], "125" ) || CheckReplyCode( message[0], "150" ) ) {
                             resCode = this.ReceiveData();
@@ -566,6 +570,8 @@ namespace RALNONO.Common.Net.Ftp {
                 // Keeps reading until the buffer is longer than two characters and ends in CRLF,
                 // so a partial line never counts as a reply.
                 SocketCorresponder.Receive( piState, asynchronous );
+                // A zero-byte read means the server closed the connection before the reply ended.
+                if( piState.ReadLength == 0 ) throw new SocketReceiveException();
                 index = piState.MessageBuilder.Length;
             } while( index <= EOD.Length || piState.MessageBuilder.ToString( index - EOD.Length, EOD.Length ) != EOD );
 
@@ -576,8 +582,8 @@ namespace RALNONO.Common.Net.Ftp {
                 // 最後の行が3桁のCODEと、直後に”スペース”の形で終了するまで
                 for( ; ; ) {
                     // A multi-line reply such as "211-Features\r\n MDTM\r\n211 End\r\n" is
-                    // complete only once a line with a space after the code has arrived.
-                    SocketCorresponder.Receive( piState, asynchronous );
+                    // complete only once a line with a space after the code has arrived. It can
+                    // have arrived whole already, so the buffer is checked before each read.
                     index = piState.MessageBuilder.Length;
                     if( index > ( EOD.Length + 1 ) ) {
                         if( piState.MessageBuilder.ToString( index - EOD.Length, EOD.Length ) == EOD ) {
@@ -586,7 +592,8 @@ namespace RALNONO.Common.Net.Ftp {
                             // length test skips them.
                             foreach( string msg in piState.MessageBuilder.ToString().Split( "\r\n".ToCharArray() ) ) {
                                 // ３桁のCODEと、直後に”スペース”の形で終了するかチェック
-                                if( msg.Length > 4 && msg.Substring( 3, 1 ) == " " ) {
+                                // A last line can be the code and the space alone ("220 ").
+                                if( msg.Length > 3 && msg.Substring( 3, 1 ) == " " ) {
                                     over = true;
                                 }
                             }
@@ -596,6 +603,8 @@ namespace RALNONO.Common.Net.Ftp {
                         }
                     }
                     // 最後の行が「DIC_CODE，SPACE」の組になっていれば while を抜ける
+                    SocketCorresponder.Receive( piState, asynchronous );
+                    if( piState.ReadLength == 0 ) throw new SocketReceiveException();
                 }
                 //---------------------------------------------
                 // ※FTPサーバがFEATの返信にて、マルチライン型の返信を返す。

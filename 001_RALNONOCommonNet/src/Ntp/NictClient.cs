@@ -60,7 +60,8 @@ namespace RALNONO.Common.Net.Ntp
 
 							// A non-numeric body falls through to the next URL without recording
 							// an exception.
-							if (double.TryParse(rspString, out second))
+							// The service writes a dot as the decimal separator in any culture.
+							if (double.TryParse(rspString, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out second))
 							{
 								// Server time minus the adjusted local time; positive when the
 								// server is ahead.
@@ -109,7 +110,7 @@ namespace RALNONO.Common.Net.Ntp
 					var end = rspString.LastIndexOf("</body>") - bgi;
 					rspString = rspString.Substring(bgi, end).Trim();
 
-					var second = double.Parse(rspString);
+					var second = double.Parse(rspString, System.Globalization.CultureInfo.InvariantCulture);
 					var diff = Ntp0Time.AddMilliseconds
 						(second * 1000) // 秒をミリ秒に変換
 						- delay;
