@@ -401,8 +401,9 @@ namespace RALNONO.Ge.ClickOnce.Core
                 {
                     error = exception;
                     // Holds this worker until the downloader reaches Stopped; the loop moves
-                    // Downloading to Stopping, then to Stopped once no file is in flight.
-                    while (state != DownloaderState.Stopped)
+                    // Downloading to Stopping, then to Stopped once no file is in flight. A
+                    // downloader that is not running, as in a GetFile after Finished, is not held.
+                    while (state == DownloaderState.Downloading || state == DownloaderState.Stopping)
                     {
                         CheckAndChangeState();
                         Thread.Sleep(100);
@@ -482,7 +483,7 @@ namespace RALNONO.Ge.ClickOnce.Core
                 if (errorCount > 2)
                 {
                     error = ex;
-                    while (state != DownloaderState.Stopped)
+                    while (state == DownloaderState.Downloading || state == DownloaderState.Stopping)
                     {
                         CheckAndChangeState();
                         Thread.Sleep(100);

@@ -66,7 +66,10 @@ namespace RALNONO.Ge.ClickOnce.Core
                 this.Icon = value;
                 notifyIcon.Icon = value;
                 // A 48x48 copy is taken for the picture; a null icon clears the picture.
-                pictureBox.Image = value != null ? new Icon(value, 48, 48).ToBitmap() : null;
+                using (Icon picture = value != null ? new Icon(value, 48, 48) : null)
+                {
+                    pictureBox.Image = picture != null ? picture.ToBitmap() : null;
+                }
             }
         }
 

@@ -184,6 +184,9 @@ namespace RALNONO.Ge.ClickOnce.Core
                 if (ad.IsFileGroupDownloaded("MainGroup"))
                 {
                     // 다운로드 상태를 확인하는 창을 표시 합니다. 
+                    // The flag is cleared before the thread starts, so a close set early by this
+                    // thread is not undone by the dialog thread.
+                    this.checkDialogClose = false;
                     checkDialogThread.Start();
                 }
                 //==============================================================
@@ -209,7 +212,7 @@ namespace RALNONO.Ge.ClickOnce.Core
                         {
                             try
                             {
-                                // Exceptions are ignored here, and the flag stays false only when
+                                // Exceptions are ignored here, and the flag stays false when
                                 // this call throws.
                                 CreateInternetShortcut(SUPPORT_URL2, Properties.Resources.SUPPORT_URL_FILENAME2);
 
@@ -777,7 +780,6 @@ namespace RALNONO.Ge.ClickOnce.Core
 
                 checkDialog.Show();
 
-                this.checkDialogClose = false;
                 while (true)
                 {
                     if (this.checkDialogClose)
@@ -837,8 +839,9 @@ namespace RALNONO.Ge.ClickOnce.Core
             }
             catch (Exception e)
             {
-                // Errors are traced and not rethrown, so the caller's catch never sees them.
+                // Errors are traced and rethrown, so the caller does not mark the link as created.
                 Trace.WriteLine(e.ToString());
+                throw;
             }
         }
         

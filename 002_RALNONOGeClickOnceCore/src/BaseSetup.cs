@@ -301,6 +301,7 @@ namespace RALNONO.Ge.ClickOnce.Core
                                 if (this.IsPatch)
                                 {
                                     MessageBox.Show(string.Format(Resources.IsNotInstalledApplication, this.DisplayName), this.DisplayName);
+                                    forwarder.Stop();
                                     return;
                                 }
 
@@ -326,6 +327,7 @@ namespace RALNONO.Ge.ClickOnce.Core
                                         MessageBox.Show(
                                             string.Format(Resources.CanNotApplyPatch, installer.Version.Major, installer.Version.Minor, installedVersion.ToString()),
                                             this.DisplayName);
+                                        forwarder.Stop();
                                         return;
                                     }
 

@@ -240,8 +240,8 @@ namespace RALNONO.Ge.ClickOnce.Core
 								continue;
 
 							string id = Encoding.ASCII.GetString(bytes).ToLower();
-							// An empty applicationName or exeName matches every identity.
-							if (id.StartsWith(applicationName) || id.StartsWith(exeName)) {
+							// An empty applicationName or exeName matches nothing.
+							if ((applicationName.Length > 0 && id.StartsWith(applicationName)) || (exeName.Length > 0 && id.StartsWith(exeName))) {
 								this.keyNames.Add(subKeyName);
 								this.keyPaths.Add(wrongKeyPath + @"\" + subKeyName);
 
@@ -303,7 +303,7 @@ namespace RALNONO.Ge.ClickOnce.Core
 										continue;
 
 									string id = Encoding.ASCII.GetString(bytes).ToLower();
-									if (id.StartsWith(applicationName) || id.StartsWith(exeName)) {
+									if ((applicationName.Length > 0 && id.StartsWith(applicationName)) || (exeName.Length > 0 && id.StartsWith(exeName))) {
 
 										this.keyNames.Add(subKeyName);
 										this.keyPaths.Add(rightKeyPath1 + @"\" + subKeyName);
@@ -350,7 +350,7 @@ namespace RALNONO.Ge.ClickOnce.Core
 										string appId = Encoding.ASCII.GetString(appIdBytes).ToLower();
 										// Unlike the other sections, appid here is tested against
 										// all three prefixes.
-										if (appId.StartsWith(uri) || appId.StartsWith(applicationName) || appId.StartsWith(exeName)) {
+										if ((uri.Length > 0 && appId.StartsWith(uri)) || (applicationName.Length > 0 && appId.StartsWith(applicationName)) || (exeName.Length > 0 && appId.StartsWith(exeName))) {
 
 											this.keyNames.Add(subKeyName2);
 											this.keyPaths.Add(rightKeyPath2 + @"\" + subKeyName + @"\" + subKeyName2);

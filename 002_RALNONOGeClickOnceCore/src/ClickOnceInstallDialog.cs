@@ -53,7 +53,9 @@ namespace RALNONO.Ge.ClickOnce.Core
 
 				this.Icon = appIcon;
 				// A 48x48 variant is requested for the logo picture box.
-				this.imgApplogo.Image = new Icon(appIcon, 48, 48).ToBitmap();
+				using (Icon logo = new Icon(appIcon, 48, 48)) {
+					this.imgApplogo.Image = logo.ToBitmap();
+				}
 			}
 			catch {
 			}

@@ -671,7 +671,8 @@ namespace RALNONO.Ge.ClickOnce.Core
             // and ManifestUri attributes.
             while (rootReader.Read())
             {
-                if (rootReader.LocalName == "DownloadItems")
+                // Only the opening tag; the closing one has no attributes.
+                if (rootReader.LocalName == "DownloadItems" && rootReader.NodeType == XmlNodeType.Element)
                 {
                     // 新バージョンを保存する
                     if (!string.IsNullOrEmpty(rootReader.GetAttribute("Version")))

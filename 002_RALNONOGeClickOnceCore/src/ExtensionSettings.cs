@@ -236,7 +236,7 @@ namespace RALNONO.Ge.ClickOnce.Core
 							try
 							{
 								// 一覧のものと異なるアイコンは削除しておく
-								clasessKey.DeleteSubKeyTree(item);
+								clsidKey.DeleteSubKeyTree(item);
 							}
 							catch
 							{

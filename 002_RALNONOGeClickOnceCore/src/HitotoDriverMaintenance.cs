@@ -216,7 +216,17 @@ namespace RALNONO.Ge.ClickOnce.Core
                         p.StartInfo.Verb = "runas";
                     }
 
-                    if (p.Start())
+                    bool started;
+                    try
+                    {
+                        started = p.Start();
+                    }
+                    catch (System.ComponentModel.Win32Exception)
+                    {
+                        // The user declined the elevation prompt.
+                        started = false;
+                    }
+                    if (started)
                     {
                         while (!p.HasExited)
                         {

@@ -39,13 +39,14 @@ namespace RALNONO.Ge.ClickOnce.Core {
                 }
             }
             Func<bool> showTimeSyncUi = () => {
-                TimeSettingDialog dialog = new TimeSettingDialog() {
+                using (TimeSettingDialog dialog = new TimeSettingDialog() {
                     StartPosition = FormStartPosition.CenterScreen,
                     Icon = icon,
                     Delay = delay
-                };
-                if (dialog.ShowDialog() == DialogResult.Yes) {
-                    return true;
+                }) {
+                    if (dialog.ShowDialog() == DialogResult.Yes) {
+                        return true;
+                    }
                 }
                 return false;
             };

@@ -85,8 +85,9 @@ namespace RALNONO.Ge.ClickOnce.Core {
                     // The relative name resolves against updateLocation, so the location must end
                     // with a slash for the file to sit in the same folder.
                     Uri uri = new Uri(this.updateLocation, UPDATESETTING_FILENAME);
-                    HttpWebRequest request = WebRequest.Create(uri) as HttpWebRequest;
-                    using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
+                    // A file share or local path gives a file request, not an HTTP one.
+                    WebRequest request = WebRequest.Create(uri);
+                    using (WebResponse response = request.GetResponse())
                     using (Stream stream = response.GetResponseStream())
                     using (StreamReader reader = new StreamReader(stream, Encoding.Unicode))
                     using (XmlReader xmlReader = XmlReader.Create(reader)) {

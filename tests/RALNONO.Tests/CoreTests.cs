@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Microsoft.Win32;
@@ -42,6 +43,17 @@ namespace RALNONO.Tests
                 Assert.True(finished.WaitOne(30000));
                 Assert.Equal(DownloaderState.Finished, downloader.State);
                 downloader.SaveInfo();
+
+                // After Finished, a file that can no longer be fetched gives null each time.
+                files.Remove("a.dll.deploy");
+                File.Delete(Path.Combine(folder, items.Single(i => i.TargetPath == "a.dll.deploy").Id.ToString()));
+                Assert.True(Task.Run(() =>
+                {
+                    for (var i = 0; i < 3; i++)
+                    {
+                        Assert.Null(downloader.GetFile(Url("a.dll.deploy")));
+                    }
+                }).Wait(20000));
             }
 
             var saved = new DownloadItems();
@@ -141,7 +153,11 @@ namespace RALNONO.Tests
         {
             var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             var saved = new DownloadItems { new DownloadItem("same.deploy", Sha1("same"), false, null, 4) { Downloaded = true }, new DownloadItem("changed.deploy", "old", false, null, 3) { Downloaded = true } };
+            saved.ManifestUri = ManifestUri;
             saved.SaveInfo(folder);
+            var loaded = new DownloadItems();
+            loaded.LoadInfo(folder);
+            Assert.Equal(ManifestUri, loaded.ManifestUri);
             File.WriteAllText(Path.Combine(folder, saved[0].Id.ToString()), "same");
             File.WriteAllText(Path.Combine(folder, saved[1].Id.ToString()), "old");
 
@@ -225,6 +241,11 @@ namespace RALNONO.Tests
             {
                 ClickOnceFolder = Path.GetTempPath(),
             };
+            // A full name with no name part matches no identity.
+            var uriOnly = new ClickOnceCleaner("http://clickonce.example/other.application", Path.GetTempPath()) { ClickOnceFolder = Path.GetTempPath() };
+            uriOnly.Load();
+            Assert.DoesNotContain(root + @"\Visibility\" + name + "_1_0", uriOnly.RegistoryKeys);
+
             cleaner.Load();
             Assert.Contains(root + @"\Visibility\" + name + "_1_0", cleaner.RegistoryKeys);
             Assert.True(cleaner.CleanupRegistories());
