@@ -279,35 +279,48 @@ namespace RALNONO.Ge.ClickOnce.WrappedClickOnce
         #region Replace delegate/events
 
         /// <summary>
-        /// Each add stores the caller's handler and attaches a forwarder to the ClickOnce event;
-        /// each remove detaches it again. The forwarder turns the ClickOnce event args into
-        /// serializable copies before raising the event to callers in another domain.
+        /// The first add attaches a forwarder to the ClickOnce event and each add stores the
+        /// caller's handler; the remove of the last handler detaches the forwarder again. The
+        /// forwarder turns the ClickOnce event args into serializable copies before raising the
+        /// event to callers in another domain.
         /// </summary>
         public event EventHandler<SerializableProgressChangedEventArgs> UpdateProgressChanged
         {
             add
             {
+                if (events[updateProgressChangedKey] == null)
+                {
+                    ApplicationDeployment.CurrentDeployment.UpdateProgressChanged += new DeploymentProgressChangedEventHandler(CurrentDeployment_UpdateProgressChanged);
+                }
                 events.AddHandler(updateProgressChangedKey, value);
-                ApplicationDeployment.CurrentDeployment.UpdateProgressChanged += new DeploymentProgressChangedEventHandler(CurrentDeployment_UpdateProgressChanged);
             }
 
             remove
             {
                 events.RemoveHandler(updateProgressChangedKey, value);
-                ApplicationDeployment.CurrentDeployment.UpdateProgressChanged -= new DeploymentProgressChangedEventHandler(CurrentDeployment_UpdateProgressChanged);
+                if (events[updateProgressChangedKey] == null)
+                {
+                    ApplicationDeployment.CurrentDeployment.UpdateProgressChanged -= new DeploymentProgressChangedEventHandler(CurrentDeployment_UpdateProgressChanged);
+                }
             }
         }
         public event EventHandler<SerializableAsyncCompletedEventArgs> UpdateCompleted
         {
             add
             {
+                if (events[updateCompletedKey] == null)
+                {
+                    ApplicationDeployment.CurrentDeployment.UpdateCompleted += new AsyncCompletedEventHandler(CurrentDeployment_UpdateCompleted);
+                }
                 events.AddHandler(updateCompletedKey, value);
-                ApplicationDeployment.CurrentDeployment.UpdateCompleted += new AsyncCompletedEventHandler(CurrentDeployment_UpdateCompleted);
             }
             remove
             {
                 events.RemoveHandler(updateCompletedKey, value);
-                ApplicationDeployment.CurrentDeployment.UpdateCompleted -= new AsyncCompletedEventHandler(CurrentDeployment_UpdateCompleted);
+                if (events[updateCompletedKey] == null)
+                {
+                    ApplicationDeployment.CurrentDeployment.UpdateCompleted -= new AsyncCompletedEventHandler(CurrentDeployment_UpdateCompleted);
+                }
             }
         }
 
@@ -315,13 +328,19 @@ namespace RALNONO.Ge.ClickOnce.WrappedClickOnce
         {
             add
             {
+                if (events[downloadFileGroupProgressChangedKey] == null)
+                {
+                    ApplicationDeployment.CurrentDeployment.DownloadFileGroupProgressChanged += new DeploymentProgressChangedEventHandler(CurrentDeployment_DownloadFileGroupProgressChanged);
+                }
                 events.AddHandler(downloadFileGroupProgressChangedKey, value);
-                ApplicationDeployment.CurrentDeployment.DownloadFileGroupProgressChanged += new DeploymentProgressChangedEventHandler(CurrentDeployment_DownloadFileGroupProgressChanged);
             }
             remove
             {
                 events.RemoveHandler(downloadFileGroupProgressChangedKey, value);
-                ApplicationDeployment.CurrentDeployment.DownloadFileGroupProgressChanged -= new DeploymentProgressChangedEventHandler(CurrentDeployment_DownloadFileGroupProgressChanged);
+                if (events[downloadFileGroupProgressChangedKey] == null)
+                {
+                    ApplicationDeployment.CurrentDeployment.DownloadFileGroupProgressChanged -= new DeploymentProgressChangedEventHandler(CurrentDeployment_DownloadFileGroupProgressChanged);
+                }
             }
         }
 
@@ -329,13 +348,19 @@ namespace RALNONO.Ge.ClickOnce.WrappedClickOnce
         {
             add
             {
+                if (events[downloadFileGroupCompletedKey] == null)
+                {
+                    ApplicationDeployment.CurrentDeployment.DownloadFileGroupCompleted += new DownloadFileGroupCompletedEventHandler(CurrentDeployment_DownloadFileGroupCompleted);
+                }
                 events.AddHandler(downloadFileGroupCompletedKey, value);
-                ApplicationDeployment.CurrentDeployment.DownloadFileGroupCompleted += new DownloadFileGroupCompletedEventHandler(CurrentDeployment_DownloadFileGroupCompleted);
             }
             remove
             {
                 events.RemoveHandler(downloadFileGroupCompletedKey, value);
-                ApplicationDeployment.CurrentDeployment.DownloadFileGroupCompleted -= new DownloadFileGroupCompletedEventHandler(CurrentDeployment_DownloadFileGroupCompleted);
+                if (events[downloadFileGroupCompletedKey] == null)
+                {
+                    ApplicationDeployment.CurrentDeployment.DownloadFileGroupCompleted -= new DownloadFileGroupCompletedEventHandler(CurrentDeployment_DownloadFileGroupCompleted);
+                }
             }
         }
 

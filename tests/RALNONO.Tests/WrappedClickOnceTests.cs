@@ -54,8 +54,14 @@ namespace RALNONO.Tests
                 var events = new EventSink();
                 deployment.UpdateProgressChanged += events.Progress;
                 deployment.UpdateCompleted += events.Completed;
+                // A second subscriber: each handler hears the completion once.
+                var other = new EventSink();
+                deployment.UpdateCompleted += other.Completed;
                 deployment.UpdateAsync();
                 Assert.True(events.Done.WaitOne(60000));
+                Thread.Sleep(500);
+                Assert.Equal(1, events.Completions);
+                Assert.Equal(1, other.Completions);
                 Assert.Null(events.Error);
                 Assert.Equal(100, events.LastPercentage);
                 Assert.True(Directory.Exists(first.Replace("_1_0_0_0", "_2_0_0_0")));
@@ -129,6 +135,8 @@ namespace RALNONO.Tests
 
             public Exception Error { get; private set; }
 
+            public int Completions { get; private set; }
+
             public string Group { get; private set; }
 
             public void Progress(object sender, SerializableProgressChangedEventArgs e)
@@ -139,6 +147,7 @@ namespace RALNONO.Tests
             public void Completed(object sender, SerializableAsyncCompletedEventArgs e)
             {
                 Error = e.Error;
+                Completions++;
                 Done.Set();
             }
 
