@@ -125,8 +125,11 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                 string urlStart = GetUrlUpdateInfo(displayName);
 
                 // A family is matched when its LastRunVersion identity starts with the
-                // UrlUpdateInfo of the uninstall entry. If no entry is found, the prefix is empty
-                // and the first family matches.
+                // UrlUpdateInfo of the uninstall entry. If no entry is found, nothing matches.
+                if (urlStart == string.Empty)
+                {
+                    return string.Empty;
+                }
                 using (RegistryKey sideBySideKey = Registry.CurrentUser.OpenSubKey(@"Software\Classes\Software\Microsoft\Windows\CurrentVersion\Deployment\SideBySide\2.0"))
                 using (RegistryKey stateManagerKey = sideBySideKey.OpenSubKey("StateManager"))
                 using (RegistryKey familiesKey = stateManagerKey.OpenSubKey("Families"))
@@ -195,6 +198,10 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
             {
                 // try to find the version info
                 string urlStart = GetUrlUpdateInfo(displayName);
+                if (urlStart == string.Empty)
+                {
+                    return string.Empty;
+                }
 
                 // Get installed files
                 using (RegistryKey sideBySideKey = Registry.CurrentUser.OpenSubKey(@"Software\Classes\Software\Microsoft\Windows\CurrentVersion\Deployment\SideBySide\2.0"))

@@ -28,12 +28,19 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            using (var appRunMonotor = new Mutex(true, "RALNONO.Ge.Deployment.Patch"))
+            using (var appRunMonotor = new Mutex(false, "RALNONO.Ge.Deployment.Patch"))
             {
-                // The mutex is requested with initial ownership, but WaitOne is still called so a
+                // The mutex is requested without initial ownership, so WaitOne owns it once and a
                 // second instance blocks here until the first one releases. Every exit path that
-                // returns early keeps the mutex until the using block disposes it.
-                appRunMonotor.WaitOne();
+                // returns early keeps the mutex until the process ends and abandons it; the
+                // waiting instance then owns it all the same.
+                try
+                {
+                    appRunMonotor.WaitOne();
+                }
+                catch (AbandonedMutexException)
+                {
+                }
 
                 using (var waittingForm = new WaittingForm())
                 {
@@ -49,13 +56,22 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                     if (SearchWizardFolder(ref wizardFolder, ref exePath))
                     {
                         // Setup refuses to continue while the server wizard, or any Management
-                        // process started from the wizard folder, is running. Reading MainModule
-                        // on a process this user cannot open throws, and that exception reaches
-                        // the unhandled exception handler.
+                        // process started from the wizard folder, is running. A process whose
+                        // MainModule cannot be read, as an elevated one or one of another
+                        // bitness, is taken as the running tool.
                         var processes = System.Diagnostics.Process.GetProcessesByName("Wizard");
                         foreach (var process in processes)
                         {
-                            if (string.Compare(process.MainModule.FileName, exePath, true) == 0)
+                            string fileName;
+                            try
+                            {
+                                fileName = process.MainModule.FileName;
+                            }
+                            catch (System.ComponentModel.Win32Exception)
+                            {
+                                fileName = exePath;
+                            }
+                            if (string.Compare(fileName, exePath, true) == 0)
                             {
                                 string message = Resources.ServerSetupToolRunningError;
                                 MessageBox.Show(waittingForm, message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -66,7 +82,16 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                         processes = System.Diagnostics.Process.GetProcessesByName("Management");
                         foreach (var process in processes)
                         {
-                            if (string.Compare(Path.GetDirectoryName(process.MainModule.FileName), wizardFolder, true) == 0)
+                            string fileName;
+                            try
+                            {
+                                fileName = process.MainModule.FileName;
+                            }
+                            catch (System.ComponentModel.Win32Exception)
+                            {
+                                fileName = exePath;
+                            }
+                            if (string.Compare(Path.GetDirectoryName(fileName), wizardFolder, true) == 0)
                             {
                                 string message = Resources.ServerSetupToolRunningError;
                                 MessageBox.Show(waittingForm, message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -242,7 +267,8 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                         catch (Exception ex)
                         {
                             WiteLog(ex.Message, ex);
-                            MessageBox.Show(waittingForm, ex.Message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            // The waiting form is closed and disposed by now, so the box has no owner.
+                            MessageBox.Show(ex.Message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
 
                         return;
@@ -403,7 +429,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                     };
 
                     // The waiting form is closed before setup runs, so the error dialog below is
-                    // shown with an owner that has already been disposed.
+                    // shown without an owner.
                     waittingForm.Close();
 
                     try
@@ -416,7 +442,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                     catch (Exception ex)
                     {
                         WiteLog(ex.Message, ex);
-                        MessageBox.Show(waittingForm, ex.Message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBox.Show(ex.Message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                     #endregion
                 }
