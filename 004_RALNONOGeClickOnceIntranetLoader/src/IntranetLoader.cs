@@ -53,7 +53,8 @@ namespace RALNONO.Ge.ClickOnce.Intranet.Loader
 				else
 				{
 					// 設定ファイルを読んで、そのホストから取得
-					Uri manifest = new Uri(updateLocation.AbsoluteUri.Replace(updateLocation.Host, locSetting.Host));
+					// Only the host part is replaced, the first occurrence, not the same text in the path.
+					Uri manifest = new Uri(new System.Text.RegularExpressions.Regex(System.Text.RegularExpressions.Regex.Escape(updateLocation.Host)).Replace(updateLocation.AbsoluteUri, locSetting.Host, 1));
 					if (UriExists(manifest))
 					{
 						return manifest;

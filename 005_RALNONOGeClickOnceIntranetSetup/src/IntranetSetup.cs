@@ -44,7 +44,8 @@ namespace RALNONO.Ge.ClickOnce.Intranet.Setup
             if (ApplicationDeployment.IsNetworkDeployed)
             {
                 var depolyment = ApplicationDeployment.CurrentDeployment;
-                deployManifestUri = new Uri(updateLocation.AbsoluteUri.Replace(updateLocation.Host, depolyment.UpdateLocation.Host));
+                // Only the host part is replaced, the first occurrence, not the same text in the path.
+                deployManifestUri = new Uri(new System.Text.RegularExpressions.Regex(System.Text.RegularExpressions.Regex.Escape(updateLocation.Host)).Replace(updateLocation.AbsoluteUri, depolyment.UpdateLocation.Host, 1));
                 return deployManifestUri;
             }
             //通过配置文件获取网址
@@ -53,7 +54,7 @@ namespace RALNONO.Ge.ClickOnce.Intranet.Setup
             // on to the local install folder.
             if (host != null && !host.Equals("localhost", StringComparison.CurrentCultureIgnoreCase))
             {
-                deployManifestUri = new Uri(updateLocation.AbsoluteUri.Replace(updateLocation.Host, host));
+                deployManifestUri = new Uri(new System.Text.RegularExpressions.Regex(System.Text.RegularExpressions.Regex.Escape(updateLocation.Host)).Replace(updateLocation.AbsoluteUri, host, 1));
                 // A configured host is used only if the manifest actually answers there; otherwise
                 // the local folder is tried.
                 if (deployManifestUri != null && UriExists(deployManifestUri))
