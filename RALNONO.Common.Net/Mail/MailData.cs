@@ -262,7 +262,7 @@ namespace RALNONO.Common.Net.Mail
 			// outside 0 to Count - 1 throws ArgumentOutOfRangeException.
 			get{ return (MailAttachment)List[index]; }
 			// CollectionBase rejects null with ArgumentNullException.
-			set{ List[index] = (object)value; }
+			set{ List[index] = value; }
 		}
 		
 		/// <summary>
@@ -327,7 +327,7 @@ namespace RALNONO.Common.Net.Mail
 		{ 
 			// An index outside 0 to Count - 1 throws ArgumentOutOfRangeException.
 			get { return (MailData)List[index]; }
-			set { List[index] = (object)value; }
+			set { List[index] = value; }
 		} 
  
 		/// <summary>

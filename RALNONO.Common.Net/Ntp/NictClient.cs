@@ -52,11 +52,11 @@ namespace RALNONO.Common.Net.Ntp
 							// Lower-cased so the body tags match in any case.
 							var rspString = sr.ReadToEnd().ToLower();
 
-							// Skips the six characters of <body>; end becomes the length of the
+							// Skips the six characters of <body>; length is the length of the
 							// body text.
-							var bgi = rspString.IndexOf("<body>") + 6;
-							var end = rspString.LastIndexOf("</body>") - bgi;
-							rspString = rspString.Substring(bgi, end).Trim();
+							var begin = rspString.IndexOf("<body>") + 6;
+							var length = rspString.LastIndexOf("</body>") - begin;
+							rspString = rspString.Substring(begin, length).Trim();
 
 							// A non-numeric body falls through to the next URL without recording
 							// an exception.
@@ -106,9 +106,9 @@ namespace RALNONO.Common.Net.Ntp
 				{
 					var rspString = sr.ReadToEnd().ToLower();
 
-					var bgi = rspString.IndexOf("<body>") + 6;
-					var end = rspString.LastIndexOf("</body>") - bgi;
-					rspString = rspString.Substring(bgi, end).Trim();
+					var begin = rspString.IndexOf("<body>") + 6;
+					var length = rspString.LastIndexOf("</body>") - begin;
+					rspString = rspString.Substring(begin, length).Trim();
 
 					var second = double.Parse(rspString, System.Globalization.CultureInfo.InvariantCulture);
 					var diff = Ntp0Time.AddMilliseconds

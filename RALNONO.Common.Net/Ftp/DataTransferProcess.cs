@@ -25,7 +25,7 @@ namespace RALNONO.Common.Net.Ftp
         private string ip;
         private int port;
         private Socket dtpSocket;
-        private FtpSocketState mySocktState;
+        private FtpSocketState mySocketState;
 
         /// <summary>
         /// Default constructor
@@ -33,7 +33,7 @@ namespace RALNONO.Common.Net.Ftp
         public DataTransferProcess()
         {
             // The receive buffer is 255 bytes, so each receive writes at most 255 bytes to a file.
-            mySocktState = new FtpSocketState(255);
+            mySocketState = new FtpSocketState(255);
         }
 
         /// <summary>
@@ -85,9 +85,9 @@ namespace RALNONO.Common.Net.Ftp
                                        ProtocolType.Tcp);
                 // The connect call takes the state, not the socket, so the state must point at the
                 // new socket first.
-                mySocktState.Socket = dtpSocket;
+                mySocketState.Socket = dtpSocket;
                 dtpSocket.Bind(dtpEndPoint);
-                SocketCorresponder.Connect(mySocktState,dcEndPoint,asynchronous);
+                SocketCorresponder.Connect(mySocketState,dcEndPoint,asynchronous);
                 // In asynchronous mode Connect can return early, so this waits in PWait steps
                 // until the socket is connected.
                 while(!dtpSocket.Connected) {
@@ -120,7 +120,7 @@ namespace RALNONO.Common.Net.Ftp
                 dtpSocket = new Socket(AddressFamily.InterNetwork,
                                        SocketType.Stream,
                                        ProtocolType.Tcp);
-                mySocktState.Socket = dtpSocket;
+                mySocketState.Socket = dtpSocket;
                 dtpSocket.Bind(dtpEndPoint);
                 // 待機
                 dtpSocket.Listen(1);
@@ -148,11 +148,11 @@ namespace RALNONO.Common.Net.Ftp
             // In active mode this blocks until the server connects.
             Socket socket = GetSocket(mode,dtpSocket);
             do {
-                SocketCorresponder.Receive(mySocktState,async);
+                SocketCorresponder.Receive(mySocketState,async);
             } while(!(socket.Poll(PWait,SelectMode.SelectRead) && socket.Available == 0));
             // The accepted data socket of active mode is used for this transfer only.
             if(mode == DataConnectionMode.ActiveMode) socket.Close();
-            return mySocktState.MessageBuilder.ToString();
+            return mySocketState.MessageBuilder.ToString();
         }
 
         /// <summary>
@@ -168,9 +168,9 @@ namespace RALNONO.Common.Net.Ftp
             Socket socket = GetSocket(mode,dtpSocket);
 
             do {
-                SocketCorresponder.Receive(mySocktState,async);
+                SocketCorresponder.Receive(mySocketState,async);
                 // Only the first ReadLength bytes of the shared buffer belong to this read.
-                wr.Write(mySocktState.Buffer,0,mySocktState.ReadLength);
+                wr.Write(mySocketState.Buffer,0,mySocketState.ReadLength);
             }while(!(socket.Poll(PWait,SelectMode.SelectRead) && socket.Available == 0));
             if(mode == DataConnectionMode.ActiveMode) socket.Close();
 
@@ -200,21 +200,21 @@ namespace RALNONO.Common.Net.Ftp
                 int a;
                 for(a = 0; a < fs.Length / SBufSize; a++) {
                     buffer = rd.ReadBytes(SBufSize);
-                    SocketCorresponder.Send(mySocktState,AddCRCode(buffer),async);
+                    SocketCorresponder.Send(mySocketState,AddCRCode(buffer),async);
                 }
                 // When the file length is a multiple of 256, this tail is empty and a zero-length
                 // send still happens.
                 rest = rd.ReadBytes((int)(fs.Length % SBufSize));
-                SocketCorresponder.Send(mySocktState,AddCRCode(rest),async);
+                SocketCorresponder.Send(mySocketState,AddCRCode(rest),async);
                 break;
             case FileTransferType.Binary:
                 int b;
                 for(b = 0; b < fs.Length / SBufSize; b++) {
                     buffer = rd.ReadBytes(SBufSize);
-                    SocketCorresponder.Send(mySocktState,buffer,async);
+                    SocketCorresponder.Send(mySocketState,buffer,async);
                 }
                 rest = rd.ReadBytes((int)(fs.Length % SBufSize));
-                SocketCorresponder.Send(mySocktState,rest,async);
+                SocketCorresponder.Send(mySocketState,rest,async);
                 break;
             }
             rd.Close();
@@ -257,13 +257,13 @@ namespace RALNONO.Common.Net.Ftp
             if(mode == DataConnectionMode.ActiveMode ) {
                 // Accept takes the server's connection on the listening socket, which stays open.
                 Socket acceptSocket = socket.Accept();
-                mySocktState.Socket = acceptSocket;
+                mySocketState.Socket = acceptSocket;
                 // Each new data connection starts with no text of the earlier ones.
-                mySocktState.MessageBuilder.Length = 0;
+                mySocketState.MessageBuilder.Length = 0;
                 return acceptSocket;
             }
             else if(mode == DataConnectionMode.PassiveMode ) {
-                mySocktState.Socket = socket;
+                mySocketState.Socket = socket;
                 return socket;
             }
             return null;

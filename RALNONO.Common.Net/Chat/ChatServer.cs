@@ -116,8 +116,8 @@ namespace RALNONO.Common.Net.Chat
 				SocketCorresponder.Accept(this.mySocketState, this.asynchronous);
 				if (this.mySocketState.Socket.Connected)
 				{
-					IPAddress ipAdress = ((IPEndPoint) this.mySocketState.Socket.RemoteEndPoint).Address;
-					ParseMessage (1, ipAdress + "に接続しました。\r\n");
+					IPAddress ipAddress = ((IPEndPoint) this.mySocketState.Socket.RemoteEndPoint).Address;
+					ParseMessage (1, ipAddress + "に接続しました。\r\n");
 
 					this.chatForm = new ChatServerForm (this.mySocketState
 						, this.asynchronous);

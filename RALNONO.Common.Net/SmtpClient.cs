@@ -623,24 +623,24 @@ namespace RALNONO.Common.Net
 					{
 						subject += ("\t");
 					}
-					byte[] encodeSted;
+					byte[] encoded;
 					// The subject is cut every 80 characters, not bytes, and each piece becomes
 					// its own encoded word on a tab-indented line. For example, 170 characters
 					// give pieces of 80, 80 and 10, on three lines.
 					if (mailSubject.Length - index < MaxEncodeLength)
 					{
-						encodeSted = uniEncoding.GetBytes(mailSubject.Substring(index));
+						encoded = uniEncoding.GetBytes(mailSubject.Substring(index));
 					}
 					else
 					{
-						encodeSted = uniEncoding.GetBytes(mailSubject.Substring(index, MaxEncodeLength));
+						encoded = uniEncoding.GetBytes(mailSubject.Substring(index, MaxEncodeLength));
 					}
 					subject += (HeaderEncodeType[0]);	// "=?"
 					subject += (EncodeTypeName);			// "iso-2022-jp"
 					subject += (HeaderEncodeType[2]);	// "?"
 					subject += (HeaderEncodeType[3]);	// "B"
 					subject += (HeaderEncodeType[2]);	// "?"
-					subject += Convert.ToBase64String(encodeSted, 0, encodeSted.Length);
+					subject += Convert.ToBase64String(encoded, 0, encoded.Length);
 					subject += (HeaderEncodeType[1]);	// "?="
 					subject += ("\n");
 
@@ -683,20 +683,20 @@ namespace RALNONO.Common.Net
 				System.Text.Encoding uniEncoding = System.Text.Encoding.GetEncoding(EncodeTypeName);
 				do
 				{
-					byte[] encodeSted;
+					byte[] encoded;
 					// An LF is added to each 80-character slice before encoding, so the decoded
 					// text has a line break after every 80 characters. Each slice is
 					// base64-encoded on its own line; 81 ASCII bytes become 108 characters.
 					if (mailBody.Length - sendPoint < MaxEncodeLength)
 					{
-						encodeSted = uniEncoding.GetBytes(mailBody.Substring(sendPoint) + "\n");
+						encoded = uniEncoding.GetBytes(mailBody.Substring(sendPoint) + "\n");
 					}
 					else
 					{
-						encodeSted = uniEncoding.GetBytes(mailBody.Substring(sendPoint, MaxEncodeLength) + "\n");
+						encoded = uniEncoding.GetBytes(mailBody.Substring(sendPoint, MaxEncodeLength) + "\n");
 					}
 
-					body += Convert.ToBase64String(encodeSted, 0, encodeSted.Length);
+					body += Convert.ToBase64String(encoded, 0, encoded.Length);
 					body += "\n";
 
 					sendPoint += MaxEncodeLength;
@@ -762,13 +762,13 @@ namespace RALNONO.Common.Net
 
 			System.Text.Encoding uniEncoding = System.Text.Encoding.GetEncoding(EncodeTypeName);
 			// The whole file name becomes one encoded word, with no splitting by length.
-			byte[] encodeSted = uniEncoding.GetBytes(description);
+			byte[] encoded = uniEncoding.GetBytes(description);
 			attach += HeaderEncodeType[0];				// "=?"
 			attach += EncodeTypeName;					// "iso-2022-jp"
 			attach += HeaderEncodeType[2];				// "?"
 			attach += HeaderEncodeType[3];				// "B"
 			attach += HeaderEncodeType[2];				// "?"
-			attach += Convert.ToBase64String(encodeSted, 0, encodeSted.Length);
+			attach += Convert.ToBase64String(encoded, 0, encoded.Length);
 			attach += HeaderEncodeType[1];				// "?="
 
 			return attach;
