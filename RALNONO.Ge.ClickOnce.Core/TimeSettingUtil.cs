@@ -23,15 +23,15 @@ namespace RALNONO.Ge.ClickOnce.Core {
         public static SyncNtpResult SyncNtpServer(Icon icon) {
             TimeSpan delay = TimeSpan.Zero;
 
-            bool useStaunardNtp = false;
+            bool useStandardNtp = false;
             try {
                 NtpClient client = new NtpClient();
                 // The standard NTP client is tried first; any exception falls through to the NICT
                 // client instead of failing outright.
                 delay = client.GetNtpData().DifferentTimeSpan;
-                useStaunardNtp = true;
+                useStandardNtp = true;
             } catch { }
-            if (!useStaunardNtp) {
+            if (!useStandardNtp) {
                 try {
                     delay = NictClient.GetDelay();
                 } catch {

@@ -23,7 +23,7 @@ namespace RALNONO.Ge.ClickOnce.Core
     {
         #region メンバー変数
         private string clickOnceLogFilePath = string.Empty;
-        private string logFileParh = string.Empty;
+        private string logFilePath = string.Empty;
         private string proxySettingPath = string.Empty;
         private const string mailTo = "setup-report@mail.example";
         /// <summary>
@@ -126,7 +126,7 @@ namespace RALNONO.Ge.ClickOnce.Core
             // any derived constructor has run. An override must not depend on fields that a
             // derived constructor sets. The trace log and the ClickOnce log share the temp folder
             // and differ only by the "ClickOnce" prefix.
-            this.logFileParh = string.Format("{0}\\{1}SetupLog.txt", Path.GetTempPath(), this.ApplicationName);
+            this.logFilePath = string.Format("{0}\\{1}SetupLog.txt", Path.GetTempPath(), this.ApplicationName);
             //プロキシ認証情報の出力ファイル
             this.proxySettingPath = string.Format("{0}\\proxyAuthenticateInfo.xml", Path.GetTempPath());
         }
@@ -154,7 +154,7 @@ namespace RALNONO.Ge.ClickOnce.Core
                 // FileMode.Create truncates the log on every run. FileShare.Read lets the file be
                 // read back for the error report. If this fails, setup continues without a file
                 // log.
-                fileStream = new FileStream(this.logFileParh, FileMode.Create, FileAccess.Write, FileShare.Read);
+                fileStream = new FileStream(this.logFilePath, FileMode.Create, FileAccess.Write, FileShare.Read);
                 logListener = new LogListener(fileStream);
                 Trace.AutoFlush = true;
                 // The listener is inserted at index 0 so it receives each trace line before any
@@ -644,12 +644,12 @@ namespace RALNONO.Ge.ClickOnce.Core
         /// <param name="message"></param>
         private void GetTraceLog(StringBuilder message)
         {
-            if (File.Exists(logFileParh))
+            if (File.Exists(logFilePath))
             {
                 try
                 {
                     message.AppendLine("[TraceLog]");
-                    message.AppendLine(File.ReadAllText(logFileParh));
+                    message.AppendLine(File.ReadAllText(logFilePath));
                 }
                 catch
                 {

@@ -18,7 +18,7 @@ namespace RALNONO.Ge.ClickOnce.Core
 		/// {0} becomes the braced CLSID. %1 is left as it is for the shell to replace with the
 		/// opened file's path.
 		/// </summary>
-		private const string OpenComanndFormat = "rundll32.exe dfshim.dll, ShOpenVerbExtension {0} %1";
+		private const string OpenCommandFormat = "rundll32.exe dfshim.dll, ShOpenVerbExtension {0} %1";
 
 
 		/// <summary>
@@ -76,15 +76,15 @@ namespace RALNONO.Ge.ClickOnce.Core
 				{
 					#region 64ビット環境の場合、32ビットアプリのレジストリへ保存するコードを実行する。
 
-					using (var currUserkey2 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry32).OpenSubKey(@"Software", true))
+					using (var currUserKey32 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.CurrentUser, Microsoft.Win32.RegistryView.Registry32).OpenSubKey(@"Software", true))
 					{
-						using (var classesKey = currUserkey2.OpenSubKey(@"Classes", true))
+						using (var classesKey = currUserKey32.OpenSubKey(@"Classes", true))
 						{
 							AttachExtension(extension, fileKind, description,
 								iconFile, appId, deploymentProviderUrl, ref guid, classesKey);
 						}
 
-						using (var key = currUserkey2.CreateSubKey(@"Microsoft\Windows\CurrentVersion\Explorer\FileExts\" + extension))
+						using (var key = currUserKey32.CreateSubKey(@"Microsoft\Windows\CurrentVersion\Explorer\FileExts\" + extension))
 						{
 							using (var subKey = key.CreateSubKey(@"OpenWithList")) {}//空
 
@@ -200,7 +200,7 @@ namespace RALNONO.Ge.ClickOnce.Core
 					{
 						using (RegistryKey commandKey = openKey.CreateSubKey(@"command"))
 						{
-							commandKey.SetValue(string.Empty, string.Format(OpenComanndFormat, guid));
+							commandKey.SetValue(string.Empty, string.Format(OpenCommandFormat, guid));
 						}
 					}
 				}

@@ -225,10 +225,10 @@ namespace RALNONO.Ge.ClickOnce.Core
                     {
                         // Lookup is by target path only. An entry that moved to another path
                         // counts as new.
-                        var persisanceAssembly = currentManifest.AssemblyReferences.FindTargetPath(asm.TargetPath);
+                        var installedAssembly = currentManifest.AssemblyReferences.FindTargetPath(asm.TargetPath);
                         // The hash comparison is case-sensitive, so two hashes that differ only in
                         // letter case count as a change.
-                        if (persisanceAssembly == null || string.Compare(asm.Hash, persisanceAssembly.Hash, false) != 0)
+                        if (installedAssembly == null || string.Compare(asm.Hash, installedAssembly.Hash, false) != 0)
                         {
                             result.Add(new DownloadItem(asm.TargetPath + ".deploy", asm.Hash, asm.IsOptional, asm.Group, asm.Size) { Updated = true });
                         }
@@ -246,8 +246,8 @@ namespace RALNONO.Ge.ClickOnce.Core
                 {
                     if (!file.IsOptional)
                     {
-                        var persisanceFile = currentManifest.FileReferences.FindTargetPath(file.TargetPath);
-                        if (persisanceFile == null || string.Compare(file.Hash, persisanceFile.Hash, false) != 0)
+                        var installedFile = currentManifest.FileReferences.FindTargetPath(file.TargetPath);
+                        if (installedFile == null || string.Compare(file.Hash, installedFile.Hash, false) != 0)
                         {
                             result.Add(new DownloadItem(file.TargetPath + ".deploy", file.Hash, file.IsOptional, file.Group, file.Size) { Updated = true });
                         }
@@ -335,8 +335,8 @@ namespace RALNONO.Ge.ClickOnce.Core
                     if (!string.IsNullOrEmpty(asm.TargetPath) && asm.IsOptional && asm.Group == group)
                     {
                         //защита от длл шейринга   
-                        var persisanceAssembly = previousApplicationManifest.AssemblyReferences.FindTargetPath(asm.TargetPath);
-                        if (persisanceAssembly == null || string.Compare(asm.Hash, persisanceAssembly.Hash, false) != 0)
+                        var installedAssembly = previousApplicationManifest.AssemblyReferences.FindTargetPath(asm.TargetPath);
+                        if (installedAssembly == null || string.Compare(asm.Hash, installedAssembly.Hash, false) != 0)
                         {
                             result.Add(new DownloadItem(asm.TargetPath + ".deploy", asm.Hash, asm.IsOptional, asm.Group, asm.Size) { Updated = true });
                         }
@@ -352,8 +352,8 @@ namespace RALNONO.Ge.ClickOnce.Core
                 {
                     if (file.IsOptional && file.Group == group)
                     {
-                        var persisanceFile = previousApplicationManifest.FileReferences.FindTargetPath(file.TargetPath);
-                        if (persisanceFile == null || string.Compare(file.Hash, persisanceFile.Hash, false) != 0)
+                        var installedFile = previousApplicationManifest.FileReferences.FindTargetPath(file.TargetPath);
+                        if (installedFile == null || string.Compare(file.Hash, installedFile.Hash, false) != 0)
                         {
                             result.Add(new DownloadItem(file.TargetPath + ".deploy", file.Hash, file.IsOptional, file.Group, file.Size) { Updated = true });
                         }
@@ -441,8 +441,8 @@ namespace RALNONO.Ge.ClickOnce.Core
                 {
                     if (!string.IsNullOrEmpty(asm.TargetPath))
                     {
-                        var persisanceAssembly = previousApplicationManifest.AssemblyReferences.FindTargetPath(asm.TargetPath);
-                        if (persisanceAssembly == null || string.Compare(asm.Hash, persisanceAssembly.Hash, false) != 0)
+                        var installedAssembly = previousApplicationManifest.AssemblyReferences.FindTargetPath(asm.TargetPath);
+                        if (installedAssembly == null || string.Compare(asm.Hash, installedAssembly.Hash, false) != 0)
                         {
                             result.Add(new DownloadItem(asm.TargetPath + ".deploy", asm.Hash, asm.IsOptional, asm.Group, asm.Size) { Updated = true });
                         }
@@ -458,8 +458,8 @@ namespace RALNONO.Ge.ClickOnce.Core
                 {
                     // File references have no empty-path filter here. An empty TargetPath would
                     // produce an entry named just ".deploy".
-                    var persisanceFile = previousApplicationManifest.FileReferences.FindTargetPath(file.TargetPath);
-                    if (persisanceFile == null || string.Compare(file.Hash, persisanceFile.Hash, false) != 0)
+                    var installedFile = previousApplicationManifest.FileReferences.FindTargetPath(file.TargetPath);
+                    if (installedFile == null || string.Compare(file.Hash, installedFile.Hash, false) != 0)
                     {
                         result.Add(new DownloadItem(file.TargetPath + ".deploy", file.Hash, file.IsOptional, file.Group, file.Size) { Updated = true });
                     }

@@ -429,7 +429,7 @@ namespace RALNONO.Ge.ClickOnce.Core
                     int t = stream.ReadByte();
                     if (t == -1)
                         throw new ApplicationException(Resources.AsyncClickOnceDownloader_cs_006);
-                    CompressType compressType = (CompressType)(byte)t;
+                    CompressType compressType = (CompressType)t;
                     // FileMode.Create truncates any earlier partial copy; if unpacking fails it
                     // can be left short, and the size check in InternalGetFilePath rejects it.
                     using (Stream dest = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read))

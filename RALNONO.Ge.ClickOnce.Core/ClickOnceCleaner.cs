@@ -14,7 +14,7 @@ namespace RALNONO.Ge.ClickOnce.Core
 	/// </summary>
 	public class ClickOnceCleaner
 	{
-		private const string ClickOnceRegistoryPath = @"Software\Classes\Software\Microsoft\Windows\CurrentVersion\Deployment";
+		private const string ClickOnceRegistryPath = @"Software\Classes\Software\Microsoft\Windows\CurrentVersion\Deployment";
 
 		private string uri = string.Empty;
 		private string applicationName = string.Empty;

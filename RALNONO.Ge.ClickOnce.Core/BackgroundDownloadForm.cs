@@ -100,13 +100,13 @@ namespace RALNONO.Ge.ClickOnce.Core
         /// <summary>
         /// SetProgress
         /// </summary>
-        public void SetProgress(double persentage)
+        public void SetProgress(double percentage)
         {
             // Truncates the value, and throws if the result is outside the bar's Minimum..Maximum
             // range. For 42.7, the bar shows 42 while the label shows "43", because format "0"
             // rounds.
-            this.progressBar.Value = (int)(persentage);
-            this.lblMessage.Text = string.Format(Properties.Resources.DownloadProgressMessage, persentage.ToString("0"));
+            this.progressBar.Value = (int)percentage;
+            this.lblMessage.Text = string.Format(Properties.Resources.DownloadProgressMessage, percentage.ToString("0"));
         }
 
         /// <summary>
