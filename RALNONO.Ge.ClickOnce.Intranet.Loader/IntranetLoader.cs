@@ -5,6 +5,7 @@ using System.Linq;
 using System.ServiceModel;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 using RALNONO.Ge.ClickOnce.Core;
@@ -54,7 +55,7 @@ namespace RALNONO.Ge.ClickOnce.Intranet.Loader
 				{
 					// 設定ファイルを読んで、そのホストから取得
 					// Only the host part is replaced, the first occurrence, not the same text in the path.
-					Uri manifest = new Uri(new System.Text.RegularExpressions.Regex(System.Text.RegularExpressions.Regex.Escape(updateLocation.Host)).Replace(updateLocation.AbsoluteUri, locSetting.Host, 1));
+					Uri manifest = new Uri(new Regex(Regex.Escape(updateLocation.Host)).Replace(updateLocation.AbsoluteUri, locSetting.Host, 1));
 					if (UriExists(manifest))
 					{
 						return manifest;
@@ -174,7 +175,7 @@ namespace RALNONO.Ge.ClickOnce.Intranet.Loader
 			bool result = false;
 			switch (b)
 			{
-				case 0: result = false; return result;
+				case 0: return false;
 				case 1: result = true; break;
 			}
 

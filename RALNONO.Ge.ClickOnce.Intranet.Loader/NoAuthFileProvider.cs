@@ -80,7 +80,7 @@ namespace RALNONO.Ge.ClickOnce.Intranet.Loader
 			//プロキシ接続設定
 			BasicHttpBinding binding = new BasicHttpBinding(BasicHttpSecurityMode.None);
 
-			binding.MaxReceivedMessageSize = (long)Int32.MaxValue;
+			binding.MaxReceivedMessageSize = Int32.MaxValue;
 			binding.ReaderQuotas.MaxArrayLength = Int32.MaxValue;
 			binding.SendTimeout = new TimeSpan(0, 0, 10, 0);
 			binding.MessageEncoding = WSMessageEncoding.Mtom;
@@ -90,8 +90,7 @@ namespace RALNONO.Ge.ClickOnce.Intranet.Loader
 			Uri address = new Uri(String.Format(@"http://{0}/Home/FileProviderService/FileProviderService.svc/stream", host));
 			EndpointAddress endpoint = new EndpointAddress(address);
 
-			ChannelFactory<IFileProviderService> factory = new ChannelFactory<IFileProviderService>(binding, endpoint);
-			return factory;
+			return new ChannelFactory<IFileProviderService>(binding, endpoint);
 		}
 		#endregion
 
