@@ -9,6 +9,7 @@ using System.Diagnostics;
 using System.Windows.Forms;
 using System.Net;
 using System.Configuration;
+using System.Text.RegularExpressions;
 
 namespace RALNONO.Ge.ClickOnce.Intranet.Setup
 {
@@ -33,8 +34,7 @@ namespace RALNONO.Ge.ClickOnce.Intranet.Setup
             {
                 return null;
             }
-            var httpForwarder = new HttpForwarder(this.updateLocation, this.deployManifestUri);
-            return httpForwarder;
+            return new HttpForwarder(this.updateLocation, this.deployManifestUri);
         }
 
         private Uri GetDeployManifestUri(Uri updateLocation)
@@ -43,9 +43,9 @@ namespace RALNONO.Ge.ClickOnce.Intranet.Setup
             //检查是否为网络部置
             if (ApplicationDeployment.IsNetworkDeployed)
             {
-                var depolyment = ApplicationDeployment.CurrentDeployment;
+                var deployment = ApplicationDeployment.CurrentDeployment;
                 // Only the host part is replaced, the first occurrence, not the same text in the path.
-                deployManifestUri = new Uri(new System.Text.RegularExpressions.Regex(System.Text.RegularExpressions.Regex.Escape(updateLocation.Host)).Replace(updateLocation.AbsoluteUri, depolyment.UpdateLocation.Host, 1));
+                deployManifestUri = new Uri(new Regex(Regex.Escape(updateLocation.Host)).Replace(updateLocation.AbsoluteUri, deployment.UpdateLocation.Host, 1));
                 return deployManifestUri;
             }
             //通过配置文件获取网址
@@ -54,7 +54,7 @@ namespace RALNONO.Ge.ClickOnce.Intranet.Setup
             // on to the local install folder.
             if (host != null && !host.Equals("localhost", StringComparison.CurrentCultureIgnoreCase))
             {
-                deployManifestUri = new Uri(new System.Text.RegularExpressions.Regex(System.Text.RegularExpressions.Regex.Escape(updateLocation.Host)).Replace(updateLocation.AbsoluteUri, host, 1));
+                deployManifestUri = new Uri(new Regex(Regex.Escape(updateLocation.Host)).Replace(updateLocation.AbsoluteUri, host, 1));
                 // A configured host is used only if the manifest actually answers there; otherwise
                 // the local folder is tried.
                 if (deployManifestUri != null && UriExists(deployManifestUri))
@@ -65,10 +65,10 @@ namespace RALNONO.Ge.ClickOnce.Intranet.Setup
             Uri deployManifestDir = new Uri(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
             if (deployManifestDir != null)
             {
-                var absoluteUri = updateLocation.AbsolutePath;
+                var absolutePath = updateLocation.AbsolutePath;
                 // The update path is appended to the folder of the running assembly, so the
                 // manifest is expected under the install folder at the same relative path.
-                deployManifestUri = new Uri(deployManifestDir + absoluteUri);
+                deployManifestUri = new Uri(deployManifestDir + absolutePath);
                 if (deployManifestUri != null && deployManifestUri.IsFile && File.Exists(deployManifestUri.LocalPath))
                 {
                     return deployManifestUri;
