@@ -34,14 +34,12 @@ namespace RALNONO.Ge.ClickOnce.WrappedClickOnce
 
         public Uri GetProxy(Uri destination)
         {
-            Uri uri = original.GetProxy(destination);
-            return uri;
+            return original.GetProxy(destination);
         }
 
         public bool IsBypassed(Uri host)
         {
-            bool bypassed = original.IsBypassed(host);
-            return bypassed;
+            return original.IsBypassed(host);
         }
     }
 }

@@ -117,10 +117,9 @@ namespace RALNONO.Ge.ClickOnce.WrappedClickOnce
                 {
                     PropertyInfo appIdentityInfo = appInfo.GetType().GetProperty("ApplicationIdentity");
                     object appIdentity = appIdentityInfo.GetValue(appInfo, null);
-                    PropertyInfo kerFormInfo = appIdentity.GetType().GetProperty("KeyForm");
-                    string kerForm = kerFormInfo.GetValue(appIdentity, null).ToString();
-                    return kerForm;
-                };
+                    PropertyInfo keyFormInfo = appIdentity.GetType().GetProperty("KeyForm");
+                    return keyFormInfo.GetValue(appIdentity, null).ToString();
+                }
 
                 return null;
             }
@@ -137,14 +136,14 @@ namespace RALNONO.Ge.ClickOnce.WrappedClickOnce
                 // Per-user registry branch where ClickOnce records visibility for each application
                 // identity.
                 string registry = @"Software\Classes\Software\Microsoft\Windows\CurrentVersion\Deployment\SideBySide\2.0\Visibility";
-                string kerForm = KerForm;
-                if (kerForm == null)
+                string keyForm = KerForm;
+                if (keyForm == null)
                 {
                     return string.Empty;
                 }
 
                 // For example, key form K gives the path ...\Visibility\K\Applications.
-                registry = registry + @"\" + kerForm + @"\Applications";
+                registry = registry + @"\" + keyForm + @"\Applications";
                 try
                 {
                     using (RegistryKey appKey = Registry.CurrentUser.OpenSubKey(registry))
@@ -374,11 +373,7 @@ namespace RALNONO.Ge.ClickOnce.WrappedClickOnce
         /// </summary>
         public SerializableUpdateCheckInfo CheckForDetailedUpdate(bool persistUpdateCheckResult)
         {
-            SerializableUpdateCheckInfo result;
-            UpdateCheckInfo checkInfo;
-            checkInfo = ApplicationDeployment.CurrentDeployment.CheckForDetailedUpdate(persistUpdateCheckResult);
-            result = new SerializableUpdateCheckInfo(checkInfo);
-            return result;
+            return new SerializableUpdateCheckInfo(ApplicationDeployment.CurrentDeployment.CheckForDetailedUpdate(persistUpdateCheckResult));
         }
 
         /// <summary>
