@@ -76,7 +76,7 @@ namespace RALNONO.Tests
         {
             using (var folder = new TestFolder())
             {
-                var client = Path.Combine(Repository, "007_RALNONOGeClickOnceIntranetCrea2T", "bin", "Debug", "RALNONO.Ge.ClickOnce.Intranet.Crea2TorsoClient.exe");
+                var client = Path.Combine(Repository, "RALNONO.Ge.ClickOnce.Intranet.Crea2TorsoClient", "bin", "Debug", "RALNONO.Ge.ClickOnce.Intranet.Crea2TorsoClient.exe");
                 using (var process = new GuiProcess(client, folder.Path))
                 {
                     Assert.True(process.WaitForWindow("RALNONO.Ge.ClickOnce.Intranet.Crea2TorsoClient.exe"));
@@ -160,7 +160,7 @@ namespace RALNONO.Tests
         {
             var folder = new TestFolder();
             var build = folder.Combine("build", "x");
-            foreach (var project in new[] { "007_RALNONOGeClickOnceIntranetCrea2T", "010_RALNONOGeClickOnceIntranetCrea2T", Path.Combine("stubs", "CREACOMPOIITorso") })
+            foreach (var project in new[] { "RALNONO.Ge.ClickOnce.Intranet.Crea2TorsoClient", "010_RALNONOGeClickOnceIntranetCrea2T", Path.Combine("stubs", "CREACOMPOIITorso") })
             {
                 foreach (var file in Directory.GetFiles(Path.Combine(Repository, project, "bin", "Debug")).Where(f => !f.EndsWith(".pdb")))
                 {
