@@ -169,7 +169,7 @@ namespace RALNONO.Tests
             }
 
             Publish(folder, "1.0.0.0");
-            foreach (var file in Directory.GetFiles(Path.Combine(Repository, "008_RALNONOGeClickOnceIntranetCrea2T", "bin", "Debug")))
+            foreach (var file in Directory.GetFiles(Path.Combine(Repository, "RALNONO.Ge.ClickOnce.Intranet.Crea2TorsoSetup", "bin", "Debug")))
             {
                 File.Copy(file, folder.Combine("setup", Path.GetFileName(file)), true);
             }
