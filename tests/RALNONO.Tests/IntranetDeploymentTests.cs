@@ -160,7 +160,7 @@ namespace RALNONO.Tests
         {
             var folder = new TestFolder();
             var build = folder.Combine("build", "x");
-            foreach (var project in new[] { "RALNONO.Ge.ClickOnce.Intranet.Crea2TorsoClient", "010_RALNONOGeClickOnceIntranetCrea2T", Path.Combine("stubs", "CREACOMPOIITorso") })
+            foreach (var project in new[] { "RALNONO.Ge.ClickOnce.Intranet.Crea2TorsoClient", "RALNONO.Ge.ClickOnce.Intranet.Crea2TorsoLoader", Path.Combine("stubs", "CREACOMPOIITorso") })
             {
                 foreach (var file in Directory.GetFiles(Path.Combine(Repository, project, "bin", "Debug")).Where(f => !f.EndsWith(".pdb")))
                 {
