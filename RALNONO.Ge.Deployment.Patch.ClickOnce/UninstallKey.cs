@@ -27,7 +27,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
         private string keyName = string.Empty;
         private string displayName = string.Empty;
         private string shortcutAppId = string.Empty;
-        private string displyVersion = string.Empty;
+        private string displayVersion = string.Empty;
         private string publisher = string.Empty;
         private string shortcutFileName = string.Empty;
         private string shortcutFolderName = string.Empty;
@@ -87,10 +87,10 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
         /// <value>
         /// The disply version.
         /// </value>
-        public string DisplyVersion
+        public string DisplayVersion
         {
-            get { return displyVersion; }
-            set { displyVersion = value ?? string.Empty; }
+            get { return displayVersion; }
+            set { displayVersion = value ?? string.Empty; }
         }
 
         /// <summary>
@@ -230,7 +230,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                                     // A missing value falls back to an empty string through the
                                     // GetValue default.
                                     key.ShortcutAppId = subkey.GetValue("ShortcutAppId", string.Empty) as string;
-                                    key.DisplyVersion = subkey.GetValue("DisplayVersion", string.Empty) as string;
+                                    key.DisplayVersion = subkey.GetValue("DisplayVersion", string.Empty) as string;
                                     key.Publisher = subkey.GetValue("Publisher", string.Empty) as string;
                                     key.ShortcutFileName = subkey.GetValue("ShortcutFileName", string.Empty) as string;
                                     key.ShortcutFolderName = subkey.GetValue("ShortcutFolderName", string.Empty) as string;
@@ -279,7 +279,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                         {
                             key.DisplayName = subkey.GetValue("DisplayName", string.Empty) as string;
                             key.ShortcutAppId = subkey.GetValue("ShortcutAppId", string.Empty) as string;
-                            key.DisplyVersion = subkey.GetValue("DisplayVersion", string.Empty) as string;
+                            key.DisplayVersion = subkey.GetValue("DisplayVersion", string.Empty) as string;
                             key.Publisher = subkey.GetValue("Publisher", string.Empty) as string;
                             key.ShortcutFileName = subkey.GetValue("ShortcutFileName", string.Empty) as string;
                             key.ShortcutFolderName = subkey.GetValue("ShortcutFolderName", string.Empty) as string;

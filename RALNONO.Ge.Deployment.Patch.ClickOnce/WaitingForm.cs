@@ -8,7 +8,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
     /// The "please wait" window that Program.Main shows while the patch works. It also owns the
     /// message boxes and the type dialog.
     /// </summary>
-    public class WaittingForm : Form
+    public class WaitingForm : Form
     {
         #region Fields
 
@@ -20,9 +20,9 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
         #region Constructors
 
         /// <summary>
-        /// Initializes a new instance of the <see cref="WaittingForm"/> class.
+        /// Initializes a new instance of the <see cref="WaitingForm"/> class.
         /// </summary>
-        public WaittingForm()
+        public WaitingForm()
         {
             InitializeComponent();
         }
@@ -59,13 +59,13 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
             this.lblMessage.Text = "Please wait...";
             this.lblMessage.TextAlign = ContentAlignment.MiddleCenter;
 
-            // WaittingForm
+            // WaitingForm
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(280, 80);
             this.ControlBox = false;
             this.Controls.Add(this.lblMessage);
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.Name = "WaittingForm";
+            this.Name = "WaitingForm";
             this.ShowInTaskbar = false;
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = Properties.Resources.ProductName;

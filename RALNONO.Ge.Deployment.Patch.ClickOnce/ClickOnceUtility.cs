@@ -281,8 +281,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                         // display name comparison ignores case, and the first match wins.
                         if (string.Compare(displayName, dn, true) == 0 && subkey.GetValueNames().Contains("ShortcutAppId"))
                         {
-                            string shortcut = subkey.GetValue("UrlUpdateInfo", string.Empty) as string;
-                            return shortcut;
+                            return subkey.GetValue("UrlUpdateInfo", string.Empty) as string;
                         }
                     }
                     finally

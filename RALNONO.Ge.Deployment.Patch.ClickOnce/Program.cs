@@ -28,7 +28,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            using (var appRunMonotor = new Mutex(false, "RALNONO.Ge.Deployment.Patch"))
+            using (var appRunMonitor = new Mutex(false, "RALNONO.Ge.Deployment.Patch"))
             {
                 // The mutex is requested without initial ownership, so WaitOne owns it once and a
                 // second instance blocks here until the first one releases. Every exit path that
@@ -36,15 +36,15 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                 // waiting instance then owns it all the same.
                 try
                 {
-                    appRunMonotor.WaitOne();
+                    appRunMonitor.WaitOne();
                 }
                 catch (AbandonedMutexException)
                 {
                 }
 
-                using (var waittingForm = new WaittingForm())
+                using (var waitingForm = new WaitingForm())
                 {
-                    waittingForm.Show();
+                    waitingForm.Show();
                     Application.DoEvents();
 
                     PrepareLog();
@@ -59,7 +59,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                         // process started from the wizard folder, is running. A process whose
                         // MainModule cannot be read, as an elevated one or one of another
                         // bitness, is taken as the running tool.
-                        var processes = System.Diagnostics.Process.GetProcessesByName("Wizard");
+                        var processes = Process.GetProcessesByName("Wizard");
                         foreach (var process in processes)
                         {
                             string fileName;
@@ -74,12 +74,12 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                             if (string.Compare(fileName, exePath, true) == 0)
                             {
                                 string message = Resources.ServerSetupToolRunningError;
-                                MessageBox.Show(waittingForm, message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                MessageBox.Show(waitingForm, message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 return;
                             }
                         }
 
-                        processes = System.Diagnostics.Process.GetProcessesByName("Management");
+                        processes = Process.GetProcessesByName("Management");
                         foreach (var process in processes)
                         {
                             string fileName;
@@ -94,7 +94,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                             if (string.Compare(Path.GetDirectoryName(fileName), wizardFolder, true) == 0)
                             {
                                 string message = Resources.ServerSetupToolRunningError;
-                                MessageBox.Show(waittingForm, message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                MessageBox.Show(waitingForm, message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 return;
                             }
                         }
@@ -102,13 +102,13 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                         // The parent process is expected to be the patch file the user started,
                         // and its name drives both the target folder and the version checks below.
                         var mainModulePath = GetParentModulePath();
-                        var applicationFile = System.IO.Path.GetFileName(mainModulePath);
+                        var applicationFile = Path.GetFileName(mainModulePath);
 
                         // The administrator check is done after the process checks, so a
                         // non-elevated user can still learn that the tools are running.
                         if (!new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator))
                         {
-                            MessageBox.Show(waittingForm, Resources.NeedAdministrativeAccountToSetup, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            MessageBox.Show(waitingForm, Resources.NeedAdministrativeAccountToSetup, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                             return;
                         }
 
@@ -121,7 +121,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                         string serverApplicationFile = Path.Combine(serverApplicationFolder, applicationFile);
                         if (File.Exists(serverApplicationFile))
                         {
-                            MessageBox.Show(waittingForm, Resources.NewVersionAlreadyInstalled, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            MessageBox.Show(waitingForm, Resources.NewVersionAlreadyInstalled, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                             return;
                         }
 
@@ -138,10 +138,10 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                             string[] files = Directory.GetFiles(serverApplicationFolder, filter, SearchOption.TopDirectoryOnly);
                             Version maxVersion = new Version(0, 0, 0, 0);
                             string maxVersionFile = string.Empty;
-                            List<string> patchFolders = new List<string>();
+                            List<string> patchFiles = new List<string>();
 
                             // Files whose version part does not parse are skipped silently and are
-                            // never added to patchFolders, so they are never deleted.
+                            // never added to patchFiles, so they are never deleted.
                             foreach (string file in files)
                             {
                                 try
@@ -150,13 +150,13 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                                     string[] splitedFileName = fileName.Split('_');
                                     Version version = new Version(splitedFileName[1]);
 
-                                    patchFolders.Add(file);
+                                    patchFiles.Add(file);
 
                                     // Any existing copy at or above the new version aborts the
                                     // install, so a patch can only move the server forward.
                                     if (version >= newVersion)
                                     {
-                                        MessageBox.Show(waittingForm, Resources.NewVersionAlreadyInstalled, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                                        MessageBox.Show(waitingForm, Resources.NewVersionAlreadyInstalled, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                                         return;
                                     }
 
@@ -173,22 +173,22 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
 
                             if (maxVersion.Major != newVersion.Major)
                             {
-                                MessageBox.Show(waittingForm, string.Format(Resources.CanNotApplyPatch, newVersion.Major, newVersion.Minor, maxVersion), Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                                MessageBox.Show(waitingForm, string.Format(Resources.CanNotApplyPatch, newVersion.Major, newVersion.Minor, maxVersion), Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                                 return;
                             }
 
                             // Every older copy except the newest is deleted. The newest old copy
                             // is kept next to the one about to be copied in, and failed deletes
                             // are ignored.
-                            if (patchFolders.Count > 1)
+                            if (patchFiles.Count > 1)
                             {
-                                patchFolders.Remove(maxVersionFile);
+                                patchFiles.Remove(maxVersionFile);
 
-                                foreach (string patchFolder in patchFolders)
+                                foreach (string patchFile in patchFiles)
                                 {
                                     try
                                     {
-                                        File.Delete(patchFolder);
+                                        File.Delete(patchFile);
                                     }
                                     catch
                                     {
@@ -219,13 +219,13 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                         // The named mutex is released before the wizard starts so that a second
                         // copy of this installer blocked in WaitOne above is not held for the
                         // whole wizard run.
-                        appRunMonotor.ReleaseMutex();
-                        waittingForm.Close();
+                        appRunMonitor.ReleaseMutex();
+                        waitingForm.Close();
 
                         // Re-acquiring with a zero timeout right after the release lets another
                         // waiting installer take over first; if it has, this instance stops before
                         // launching the wizard.
-                        if (!appRunMonotor.WaitOne(0))
+                        if (!appRunMonitor.WaitOne(0))
                         {
                             return;
                         }
@@ -242,7 +242,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                             // Rights are granted only after the wizard exits, and only if the
                             // folder exists. Otherwise the wizard keeps running while this process
                             // ends.
-                            using (var process = System.Diagnostics.Process.Start(wizardStartInfo))
+                            using (var process = Process.Start(wizardStartInfo))
                             {
                                 const string appDataFolder = @"C:\inetpub\Intranet\Backend\App_Data";
                                 if (Directory.Exists(appDataFolder))
@@ -266,7 +266,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                         }
                         catch (Exception ex)
                         {
-                            WiteLog(ex.Message, ex);
+                            WriteLog(ex.Message, ex);
                             // The waiting form is closed and disposed by now, so the box has no owner.
                             MessageBox.Show(ex.Message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
@@ -276,7 +276,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
 
                     // This is the client path, so the mutex is released at once and other
                     // instances may run alongside it.
-                    appRunMonotor.ReleaseMutex();
+                    appRunMonitor.ReleaseMutex();
 
                     string applicationName = string.Empty;
                     string applicationPath = string.Empty;
@@ -310,7 +310,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                         if (File.Exists(path))
                         {
                             applicationPath = path;
-                            applicationName = System.IO.Path.GetFileNameWithoutExtension(path);
+                            applicationName = Path.GetFileNameWithoutExtension(path);
                             executable = setups[index];
                             break;
                         }
@@ -318,7 +318,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
 
                     if (applicationName == string.Empty)
                     {
-                        MessageBox.Show(waittingForm, Resources.VersionInfoNotFound, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBox.Show(waitingForm, Resources.VersionInfoNotFound, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return;
                     }
 
@@ -326,7 +326,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                     if (uninstallKey == null)
                     {
                         var message = string.Format(Resources.ApplicationNotInstalled, applicationName);
-                        MessageBox.Show(waittingForm, message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        MessageBox.Show(waitingForm, message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                         return;
                     }
 
@@ -338,25 +338,25 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                     Version clientVersion = null;
                     // A DisplayVersion that does not parse leaves clientVersion null, and that
                     // case is reported below as missing version info.
-                    Version.TryParse(uninstallKey.DisplyVersion, out clientVersion);
+                    Version.TryParse(uninstallKey.DisplayVersion, out clientVersion);
 
                     if (currentVersion == null || clientVersion == null)
                     {
-                        MessageBox.Show(waittingForm, Resources.VersionInfoNotFound, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        MessageBox.Show(waitingForm, Resources.VersionInfoNotFound, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return;
                     }
 
                     // バージョン異なる
                     if (currentVersion.Major != clientVersion.Major)
                     {
-                        MessageBox.Show(waittingForm, string.Format(Resources.CanNotApplyPatch, currentVersion.Major, currentVersion.Minor, clientVersion), Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        MessageBox.Show(waitingForm, string.Format(Resources.CanNotApplyPatch, currentVersion.Major, currentVersion.Minor, clientVersion), Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                         return;
                     }
 
                     // クライアントにインストールされているバージョンのほうが新しい
                     if (clientVersion > currentVersion)
                     {
-                        MessageBox.Show(waittingForm, Resources.NewVersionAlreadyInstalled, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
+                        MessageBox.Show(waitingForm, Resources.NewVersionAlreadyInstalled, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Information);
                         return;
                     }
                     #endregion
@@ -367,7 +367,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                     var serverName = string.Empty;
                     using (var chooseType = new ChooseTypeDialog())
                     {
-                        if (chooseType.ShowDialog(waittingForm) != DialogResult.OK)
+                        if (chooseType.ShowDialog(waitingForm) != DialogResult.OK)
                         {
                             return;
                         }
@@ -387,18 +387,18 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                         }
                         catch (Exception ex)
                         {
-                            WiteLog(ex.Message, ex);
+                            WriteLog(ex.Message, ex);
 
                             // ファイルダウンロード通信エラーだったら
                             string message = Resources.CanNotConnectServer + Environment.NewLine + Resources.NeedUpdateInstallerOnServer;
-                            MessageBox.Show(waittingForm, message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            MessageBox.Show(waitingForm, message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                             return;
                         }
 
                         if (currentVersion > serverVersion)
                         {
                             string message = Resources.InstallerOnServerIsOlder + Environment.NewLine + Resources.NeedUpdateInstallerOnServer;
-                            MessageBox.Show(waittingForm, message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            MessageBox.Show(waitingForm, message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                             return;
                         }
 
@@ -430,18 +430,18 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
 
                     // The waiting form is closed before setup runs, so the error dialog below is
                     // shown without an owner.
-                    waittingForm.Close();
+                    waitingForm.Close();
 
                     try
                     {
-                        using (var process = System.Diagnostics.Process.Start(startInfo))
+                        using (var process = Process.Start(startInfo))
                         {
                             process.WaitForExit();
                         }
                     }
                     catch (Exception ex)
                     {
-                        WiteLog(ex.Message, ex);
+                        WriteLog(ex.Message, ex);
                         MessageBox.Show(ex.Message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                     #endregion
@@ -459,8 +459,8 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
         {
             // The default install location is tried first; the Uninstall registry entries are
             // searched only when Wizard.exe is not there.
-            wizardFolder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Example Software, Inc\Crea2Server");
-            exePath = System.IO.Path.Combine(wizardFolder, "Wizard.exe");
+            wizardFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Example Software, Inc\Crea2Server");
+            exePath = Path.Combine(wizardFolder, "Wizard.exe");
             if (File.Exists(exePath))
             {
                 return true;
@@ -504,7 +504,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
             }
             catch (Exception ex)
             {
-                WiteLog(string.Empty, ex);
+                WriteLog(string.Empty, ex);
             }
 
             if (string.IsNullOrEmpty(wizardFolder) || !Directory.Exists(wizardFolder))
@@ -526,7 +526,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
         /// </summary>
         private static void AttachUnhandledException()
         {
-            Application.ThreadException += new System.Threading.ThreadExceptionEventHandler(Application_ThreadException);
+            Application.ThreadException += new ThreadExceptionEventHandler(Application_ThreadException);
             AppDomain.CurrentDomain.UnhandledException += Application_UnhandledException;
         }
 
@@ -560,7 +560,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
 
                             for (int i = 0; i < logFiles.Length - 100; i++)
                             {
-                                System.IO.File.Delete(logList[i]);
+                                File.Delete(logList[i]);
                             }
                         }
                     }
@@ -569,7 +569,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                     }
                 }
 
-                var logFilePath = Path.Combine(logFolder, System.DateTime.Now.ToString("yyyyMMddHHmmss") + ".log");
+                var logFilePath = Path.Combine(logFolder, DateTime.Now.ToString("yyyyMMddHHmmss") + ".log");
                 var textWriteTraceListener = new TextWriterTraceListener(logFilePath);
                 Trace.AutoFlush = true;
                 // Inserting the listener at index 0 puts the file ahead of the default listener,
@@ -586,10 +586,10 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private static void Application_ThreadException(object sender, System.Threading.ThreadExceptionEventArgs e)
+        private static void Application_ThreadException(object sender, ThreadExceptionEventArgs e)
         {
             string message = "ThreadException";
-            WiteLog(message, e.Exception);
+            WriteLog(message, e.Exception);
             message += Environment.NewLine + e.Exception.Message;
             MessageBox.Show(message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
@@ -605,7 +605,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
 
             if (e.ExceptionObject == null)
             {
-                WiteLog(message);
+                WriteLog(message);
             }
             else
             {
@@ -613,16 +613,16 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
 
                 if (exception == null)
                 {
-                    WiteLog(message + Environment.NewLine + e.ExceptionObject.ToString());
+                    WriteLog(message + Environment.NewLine + e.ExceptionObject.ToString());
                 }
                 else
                 {
-                    WiteLog(message, exception);
+                    WriteLog(message, exception);
                     message += Environment.NewLine + exception.Message;
                 }
             }
 
-            System.Windows.Forms.MessageBox.Show(message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MessageBox.Show(message, Resources.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
         /// <summary>
@@ -630,7 +630,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
         /// </summary>
         /// <param name="message">トレースメッセージ。</param>
         /// <param name="exception">例外。</param>
-        public static void WiteLog(string message, Exception exception = null)
+        public static void WriteLog(string message, Exception exception = null)
         {
             // Logging must never throw into callers such as exception handlers, so every error is
             // swallowed.
@@ -658,7 +658,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
             var processId = GetParentProcessId();
 
             // This throws if the parent has already exited or its process id has been reused.
-            return System.Diagnostics.Process.GetProcessById((int)processId).MainModule.FileName;
+            return Process.GetProcessById((int)processId).MainModule.FileName;
         }
 
         /// <summary>
@@ -691,7 +691,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
         /// <param name="targetApp">PM／MR／TS</param>
         /// <param name="applicationFolder">ClickOnce配布フォルダ。</param>
         /// <remarks>この機能は、サーバーセットアップツールが旧形式で（1.xx用に配置されたフォルダ名が6桁で配置されている）ファイルを削除しないので付けた機能。</remarks>
-        [SuppressMessage("Microsoft.Usage", "CA1806:DoNotIgnoreMethodResults", MessageId = "System.IO.File.Delete(System.String)")]
+        [SuppressMessage("Microsoft.Usage", "CA1806:DoNotIgnoreMethodResults", MessageId = "File.Delete(System.String)")]
         private static void ClearOldClickOnceInstallers(string targetApp, string applicationFolder = @"C:\inetpub\Intranet\Home\Application")
         {
             if (!Directory.Exists(applicationFolder))
@@ -806,16 +806,15 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                     break;
             }
 
-            var remoteUri = new System.Uri("http://" + serverName + @"/Home/Application/" + clickOnceApplicationFolder + "/" + clickOnceApplicationFile);
-            var webRequest = System.Net.WebRequest.Create(remoteUri) as HttpWebRequest;
+            var remoteUri = new Uri("http://" + serverName + @"/Home/Application/" + clickOnceApplicationFolder + "/" + clickOnceApplicationFile);
+            var webRequest = WebRequest.Create(remoteUri) as HttpWebRequest;
             // HTTP errors and non-success status codes throw WebException, which the caller
             // reports as a connection failure.
             using (var response = (HttpWebResponse)webRequest.GetResponse())
             using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
             {
                 var clickOnceManifest = reader.ReadToEnd();
-                var installedVersion = ClickOnceUtility.GetVersionXml(clickOnceManifest);
-                return installedVersion;
+                return ClickOnceUtility.GetVersionXml(clickOnceManifest);
             }
         }
         #endregion Methods

@@ -71,7 +71,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
             }
             catch (Exception ex)
             {
-                Program.WiteLog(ex.Message, ex);
+                Program.WriteLog(ex.Message, ex);
             }
 
             if (names != null && names.Length > 0)
