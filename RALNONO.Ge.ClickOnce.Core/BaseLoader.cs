@@ -17,7 +17,7 @@ namespace RALNONO.Ge.ClickOnce.Core
     /// ClickOnceで配置したアプリケーションのローダーの基本クラスです。
     /// </para>
     /// <para>
-    /// What it does, and which lines imply it: the client starts the loader from its own folder with
+    /// The client starts the loader from its own folder with
     /// the activation data and /id:"&lt;identity&gt;" (BaseClient.CreateLoaderArguments). Run writes the
     /// trace log as BaseClient does, creates WrappedApplicationDeployment in another domain that runs
     /// from that folder (it is a MarshalByRefObject with a private constructor and an endless lease;
@@ -29,8 +29,8 @@ namespace RALNONO.Ge.ClickOnce.Core
     /// (ManifestChecker.GetDownloadItems) for the ClickOnce update or the "MainGroup" file group
     /// (the group that BaseSetup and BaseClient name), with InstallForm showing the progress, and
     /// then starts the main program from the application folder with the file arguments.
-    /// ReadRecievedStream reads a status and three strings from a stream; nothing in the code shows
-    /// where such a stream comes from, so it is only declared here.
+    /// ReadRecievedStream, which reads a status and three strings from a stream, is declared for the
+    /// derived loaders; Run does not call it.
     /// </para>
     /// </summary>
     public abstract class BaseLoader

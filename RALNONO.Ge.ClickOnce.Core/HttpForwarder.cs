@@ -15,13 +15,13 @@ namespace RALNONO.Ge.ClickOnce.Core
     /// ClickOnceの配置元（更新場所）への要求を、実際の配置元へ転送するフォワーダーです。
     /// </para>
     /// <para>
-    /// What it does and why: the setup and the published manifests name a fixed update location
+    /// The setup and the published manifests name a fixed update location
     /// (Crea2TorsoSetup.InstallUri, the deploymentProvider), while the files really come from the
     /// intranet server that the setup's "host" setting or location.xml names (IntranetSetup and
     /// IntranetLoader build that URI by replacing the host, and hand both URIs to this class).
     /// BaseSetup installs from InstallUri, keeps ForwardUrl's host in location.xml, and sets
     /// Downloader to a downloader that fetches the files through the file provider service before
-    /// ClickOnce asks for them ("GetFile of one file first"). So Start makes a local HTTP proxy the
+    /// ClickOnce asks for them. So Start makes a local HTTP proxy the
     /// default proxy for the update location's host: each request there is answered from
     /// Downloader.GetFile when the downloader has the file, else fetched from the same path beside
     /// ForwardUrl (HTTP or a local folder). Stop puts the previous proxy back.
