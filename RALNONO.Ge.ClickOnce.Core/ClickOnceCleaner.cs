@@ -112,12 +112,12 @@ namespace RALNONO.Ge.ClickOnce.Core
 					Assembly assembly = Assembly.GetEntryAssembly();
 					int k = assembly.Location.LastIndexOf(@"\");
 
-					string f1 = assembly.Location.Remove(k); ;
-					k = f1.LastIndexOf(@"\");
-					string f2 = f1.Remove(k);
+					string assemblyFolder = assembly.Location.Remove(k);
+					k = assemblyFolder.LastIndexOf(@"\");
+					string parentFolder = assemblyFolder.Remove(k);
 
-					if (string.IsNullOrEmpty(this.clickOnceFolder) || this.clickOnceFolder != f2)
-						this.clickOnceFolder = f2;
+					if (string.IsNullOrEmpty(this.clickOnceFolder) || this.clickOnceFolder != parentFolder)
+						this.clickOnceFolder = parentFolder;
 				}
 
 				return this.clickOnceFolder;
