@@ -389,7 +389,7 @@ namespace RALNONO.Ge.ClickOnce.Core
             }
             catch (Exception exception)
             {
-                System.Diagnostics.Trace.WriteLine(exception.ToString());
+                Trace.WriteLine(exception.ToString());
                 lock (listLock)
                 {
                     errorCount++;
@@ -471,7 +471,7 @@ namespace RALNONO.Ge.ClickOnce.Core
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine(ex.ToString());
+                Trace.WriteLine(ex.ToString());
                 lock (listLock)
                 {
                     errorCount++;

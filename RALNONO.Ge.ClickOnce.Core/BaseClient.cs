@@ -141,7 +141,7 @@ namespace RALNONO.Ge.ClickOnce.Core
                 // InvalidDeploymentException outside a network deployment. ad is assigned inside
                 // the condition.
                 if (!System.Deployment.Application.ApplicationDeployment.IsNetworkDeployed ||
-                    (ad = System.Deployment.Application.ApplicationDeployment.CurrentDeployment) == null)
+                    (ad = ApplicationDeployment.CurrentDeployment) == null)
                 {
                     Trace.WriteLine(Properties.Resources.BaseClient_cs_003);
                     MessageBox.Show(Properties.Resources.BaseClient_cs_004, this.clientExeName, MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -820,20 +820,20 @@ namespace RALNONO.Ge.ClickOnce.Core
                 // menu folder.
                 if (!File.Exists(shortcutPath))
                 {
-                    using (StreamWriter writer2 = new StreamWriter(shortcutPath, false, encoding))
+                    using (StreamWriter writer = new StreamWriter(shortcutPath, false, encoding))
                     {
-                        writer2.Write(urlFileContents);
-                        writer2.Flush();
+                        writer.Write(urlFileContents);
+                        writer.Flush();
                     }
                 }
                 //시작메뉴 아이콘
                 shortcutPath = Path.Combine(Path.GetDirectoryName(ApplicationProperties.Current.MenuApprefPath), fileName);
                 if (!File.Exists(shortcutPath))
                 {
-                    using (StreamWriter writer2 = new StreamWriter(shortcutPath, false, encoding))
+                    using (StreamWriter writer = new StreamWriter(shortcutPath, false, encoding))
                     {
-                        writer2.Write(urlFileContents);
-                        writer2.Flush();
+                        writer.Write(urlFileContents);
+                        writer.Flush();
                     }
                 }
             }

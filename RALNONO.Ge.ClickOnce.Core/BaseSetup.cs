@@ -32,8 +32,8 @@ namespace RALNONO.Ge.ClickOnce.Core
         /// </summary>
         private const string groupName = "MainGroup";
         private IForwarder forwarder;
-        private Thread iphmDiposeThread;
-        private DateTime? iphmDiposeThreadStart = null;
+        private Thread iphmDisposeThread;
+        private DateTime? iphmDisposeThreadStart = null;
         /// <summary>
         /// This defaults to true. Derived classes change it through IsDownloadFileGroup before Run,
         /// because Run copies it to the installer.
@@ -142,7 +142,7 @@ namespace RALNONO.Ge.ClickOnce.Core
             {
                 // The |= only adds TLS 1.1 and 1.2 and keeps the protocols already enabled. Any
                 // exception from the assignment is ignored.
-                System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             }
             catch { }
 
@@ -353,11 +353,11 @@ namespace RALNONO.Ge.ClickOnce.Core
                             if (installer != null)
                             {
                                 //IPHMのDispose延期化
-                                this.iphmDiposeThread = new Thread(this.IphmInstallerDispose);
+                                this.iphmDisposeThread = new Thread(this.IphmInstallerDispose);
                                 try
                                 {
-                                    this.iphmDiposeThread.Start(installer);
-                                    this.iphmDiposeThreadStart = DateTime.Now;
+                                    this.iphmDisposeThread.Start(installer);
+                                    this.iphmDisposeThreadStart = DateTime.Now;
                                 }
                                 catch { }
                             }
@@ -431,13 +431,13 @@ namespace RALNONO.Ge.ClickOnce.Core
                             }
 
                             //IPHMのDispose遅延化に対する処理
-                            if (this.iphmDiposeThread != null && this.iphmDiposeThreadStart != null)
+                            if (this.iphmDisposeThread != null && this.iphmDisposeThreadStart != null)
                             {
                                 // This waits up to 60 seconds, checking about once a second.
                                 // DoEvents keeps the UI message loop responsive. If the dispose
                                 // thread is still running after that, it is aborted.
-                                while (this.iphmDiposeThread.IsAlive &&
-                                    (DateTime.Now - ((DateTime)this.iphmDiposeThreadStart)).TotalSeconds < 60)
+                                while (this.iphmDisposeThread.IsAlive &&
+                                    (DateTime.Now - ((DateTime)this.iphmDisposeThreadStart)).TotalSeconds < 60)
                                 {
                                     Application.DoEvents();
                                     Thread.Sleep(1000);
@@ -445,12 +445,12 @@ namespace RALNONO.Ge.ClickOnce.Core
 
                                 try
                                 {
-                                    if (this.iphmDiposeThread.IsAlive)
+                                    if (this.iphmDisposeThread.IsAlive)
                                     {
                                         //こちらが制限したタイムアウトより長い時間Threadが稼働しているので強制的に終了させる
-                                        this.iphmDiposeThread.Abort();
+                                        this.iphmDisposeThread.Abort();
                                     }
-                                    this.iphmDiposeThread = null;
+                                    this.iphmDisposeThread = null;
                                 }
                                 catch (Exception e)
                                 {

@@ -24,7 +24,7 @@ namespace RALNONO.Ge.ClickOnce.Core
 		private List<string> keyNames = new List<string>();
 		private List<string> keyPaths = new List<string>();
 		private List<string> manifestPaths = new List<string>();
-		private List<string> chacheFolders = new List<string>();
+		private List<string> cacheFolders = new List<string>();
 
 		private string dataDirectoryPath = string.Empty;
 		private bool loaded = false;
@@ -142,7 +142,7 @@ namespace RALNONO.Ge.ClickOnce.Core
 
 		public string[] ChacheFolders
 		{
-			get { return this.chacheFolders.ToArray(); }
+			get { return this.cacheFolders.ToArray(); }
 		}
 
 
@@ -210,8 +210,8 @@ namespace RALNONO.Ge.ClickOnce.Core
 				Load();
 
 			bool succeeded = true;
-			foreach (string chacheFolder in this.chacheFolders) {
-				if (!DeleteFolders(chacheFolder))
+			foreach (string cacheFolder in this.cacheFolders) {
+				if (!DeleteFolders(cacheFolder))
 					succeeded = false;
 			}
 
@@ -277,7 +277,7 @@ namespace RALNONO.Ge.ClickOnce.Core
 								this.keyPaths.Add(rightKeyPath1 + @"\" + subKeyName);
 								string folder = Path.Combine(ClickOnceFolder, subKeyName);
 								if (Directory.Exists(folder))
-									this.chacheFolders.Add(folder);
+									this.cacheFolders.Add(folder);
 							}
 							else {
 
@@ -292,7 +292,7 @@ namespace RALNONO.Ge.ClickOnce.Core
 
 										string folder = Path.Combine(ClickOnceFolder, subKeyName);
 										if (Directory.Exists(folder))
-											this.chacheFolders.Add(folder);
+											this.cacheFolders.Add(folder);
 									}
 								}
 								else {
@@ -310,7 +310,7 @@ namespace RALNONO.Ge.ClickOnce.Core
 
 										string folder = Path.Combine(ClickOnceFolder, subKeyName);
 										if (Directory.Exists(folder))
-											this.chacheFolders.Add(folder);
+											this.cacheFolders.Add(folder);
 									}
 								}
 							}
@@ -468,7 +468,7 @@ namespace RALNONO.Ge.ClickOnce.Core
 		private static bool DeleteFolders(string dirPath)
 		{
 			bool succeeded = true;
-			foreach (string filePath in Directory.GetFiles(dirPath, "*", System.IO.SearchOption.TopDirectoryOnly)) {
+			foreach (string filePath in Directory.GetFiles(dirPath, "*", SearchOption.TopDirectoryOnly)) {
 				try {
 					File.Delete(filePath);
 				}
@@ -477,7 +477,7 @@ namespace RALNONO.Ge.ClickOnce.Core
 				}
 			}
 
-			foreach (string subFolder in Directory.GetDirectories(dirPath, "*", System.IO.SearchOption.TopDirectoryOnly)) {
+			foreach (string subFolder in Directory.GetDirectories(dirPath, "*", SearchOption.TopDirectoryOnly)) {
 				try {
 					Directory.Delete(subFolder, true);
 				}
