@@ -37,7 +37,7 @@ namespace RALNONO.Common.Net {
         private bool delete;
         // 
         private Socket mySocket;
-        private Pop3SocketState mySocktState;
+        private Pop3SocketState mySocketState;
         // Collection of mail box
         private StringDictionary myMailList;
         // Collection of reserved mail data
@@ -64,7 +64,7 @@ namespace RALNONO.Common.Net {
             myName = userName;
             myPassword = password;
 
-            mySocktState = new Pop3SocketState();
+            mySocketState = new Pop3SocketState();
 
             myMailBox = new MailCollection();
 
@@ -165,15 +165,15 @@ namespace RALNONO.Common.Net {
             }
 
             mySocket = new Socket( AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp );
-            mySocktState.Socket = mySocket;
-            mySocktState.Command = Pop3Commands.CONNECT;
+            mySocketState.Socket = mySocket;
+            mySocketState.Command = Pop3Commands.CONNECT;
 
             try {
                 // The first IPv4 address resolved for the server is used. The socket is IPv4 only.
-                SocketCorresponder.Connect( mySocktState, new IPEndPoint( Array.Find( Dns.GetHostAddresses( myServer ), a => a.AddressFamily == AddressFamily.InterNetwork ), myPort ), asynchronous );
+                SocketCorresponder.Connect( mySocketState, new IPEndPoint( Array.Find( Dns.GetHostAddresses( myServer ), a => a.AddressFamily == AddressFamily.InterNetwork ), myPort ), asynchronous );
                 ReceiveData( "\r\n" );
                 // Get timestamp from initial message of POP3 for using APOP
-                timestamp = Pop3MessageParser.GetTimestamp( mySocktState.MessageBuilder.ToString() );
+                timestamp = Pop3MessageParser.GetTimestamp( mySocketState.MessageBuilder.ToString() );
                 // A greeting without a timestamp fails Open only when APOP is used.
                 if( timestamp == string.Empty && UseAPOP ) {
                     throw new Exception();
@@ -209,32 +209,32 @@ namespace RALNONO.Common.Net {
                     MD5CryptoServiceProvider md = new MD5CryptoServiceProvider();
                     // The APOP digest is MD5 over the greeting timestamp followed by the password,
                     // as ASCII bytes.
-                    byte[] steam = md.ComputeHash( new ASCIIEncoding().GetBytes( timestamp + myPassword ) );
+                    byte[] digest = md.ComputeHash( new ASCIIEncoding().GetBytes( timestamp + myPassword ) );
                     // Converts the hash to lowercase hex without separators. For example, bytes 9E
                     // and 10 print as "9E-10" and are sent as "9e10".
-                    string hashedPassword = BitConverter.ToString( steam ).ToLower().Replace( "-", "" );
+                    string hashedPassword = BitConverter.ToString( digest ).ToLower().Replace( "-", "" );
                     md.Clear();
 
-                    mySocktState.Command = Pop3Commands.APOP;
-                    SocketCorresponder.Send( mySocktState, "APOP", myName + " " + hashedPassword, asynchronous );
+                    mySocketState.Command = Pop3Commands.APOP;
+                    SocketCorresponder.Send( mySocketState, "APOP", myName + " " + hashedPassword, asynchronous );
                     ReceiveData( "\r\n" );
-                    if( !mySocktState.MessageBuilder.ToString().StartsWith( "+OK" ) ) {
+                    if( !mySocketState.MessageBuilder.ToString().StartsWith( "+OK" ) ) {
                         throw new Exception();
                     }
                 } else {
                     // Use USER-PASS command
                    
-                    mySocktState.Command = Pop3Commands.USER;
-                    SocketCorresponder.Send( mySocktState, "USER", myName, asynchronous );
+                    mySocketState.Command = Pop3Commands.USER;
+                    SocketCorresponder.Send( mySocketState, "USER", myName, asynchronous );
                     ReceiveData( "\r\n" );
-                    if( !mySocktState.MessageBuilder.ToString().StartsWith( "+OK" ) ) {
+                    if( !mySocketState.MessageBuilder.ToString().StartsWith( "+OK" ) ) {
                         throw new Exception( "ユーザー名が間違っています。" );
                     }
 
-                    mySocktState.Command = Pop3Commands.PASS;
-                    SocketCorresponder.Send( mySocktState, "PASS", myPassword, asynchronous );
+                    mySocketState.Command = Pop3Commands.PASS;
+                    SocketCorresponder.Send( mySocketState, "PASS", myPassword, asynchronous );
                     ReceiveData( "\r\n" );                    
-                    if( !mySocktState.MessageBuilder.ToString().StartsWith( "+OK" ) ) {
+                    if( !mySocketState.MessageBuilder.ToString().StartsWith( "+OK" ) ) {
                         throw new Exception( "パスワードが間違っています。" );
                     }
                 }
@@ -258,11 +258,11 @@ namespace RALNONO.Common.Net {
             }
 
             try {
-                mySocktState.Command = Pop3Commands.STAT;
-                SocketCorresponder.Send( mySocktState, "STAT", string.Empty, asynchronous );
+                mySocketState.Command = Pop3Commands.STAT;
+                SocketCorresponder.Send( mySocketState, "STAT", string.Empty, asynchronous );
                 ReceiveData( "\r\n" );
                 
-                string number = mySocktState.MessageBuilder.ToString();
+                string number = mySocketState.MessageBuilder.ToString();
                 // A count of -1 means the STAT reply could not be parsed.
                 int count = Pop3MessageParser.GetMessageCount( number );
                 if( count == -1 ) {
@@ -274,12 +274,12 @@ namespace RALNONO.Common.Net {
                     return;
                 }
 
-                mySocktState.Command = Pop3Commands.LIST;
-                SocketCorresponder.Send( mySocktState, "LIST", string.Empty, asynchronous );
+                mySocketState.Command = Pop3Commands.LIST;
+                SocketCorresponder.Send( mySocketState, "LIST", string.Empty, asynchronous );
                 // The LIST reply is multi-line and ends with a line holding only a dot.
                 ReceiveData( "\r\n.\r\n" );
                 
-                string list = mySocktState.MessageBuilder.ToString();
+                string list = mySocketState.MessageBuilder.ToString();
                 // Cleared before refilling, so entries from an earlier call do not remain.
                 mailList.Clear();
                 myMailList = Pop3MessageParser.GetMessageList( list );
@@ -320,10 +320,10 @@ namespace RALNONO.Common.Net {
             }
 
             try {
-                mySocktState.Command = Pop3Commands.RETR;
-                SocketCorresponder.Send( mySocktState, "RETR", number, asynchronous );
+                mySocketState.Command = Pop3Commands.RETR;
+                SocketCorresponder.Send( mySocketState, "RETR", number, asynchronous );
                 ReceiveData( "\r\n.\r\n" );
-                string recvMessage = mySocktState.MessageBuilder.ToString();
+                string recvMessage = mySocketState.MessageBuilder.ToString();
                 MailData mailData = Pop3MessageParser.GetMailMessage( recvMessage );
                 if( mailData == null ) {
                     throw new Exception();
@@ -336,12 +336,12 @@ namespace RALNONO.Common.Net {
                 }
 
                 // ﾒｰﾙ削除をONにしていたら、受信ﾒｰﾙを削除する
-                mySocktState.Command = Pop3Commands.DELE;
+                mySocketState.Command = Pop3Commands.DELE;
                 // DELE only marks the message. The server removes it when the session ends with
                 // QUIT, and CancelDelete (RSET) clears the marks before that.
-                SocketCorresponder.Send( mySocktState, "DELE", number, asynchronous );
+                SocketCorresponder.Send( mySocketState, "DELE", number, asynchronous );
                 ReceiveData( "\r\n" );
-                string deleteMessage = mySocktState.MessageBuilder.ToString();
+                string deleteMessage = mySocketState.MessageBuilder.ToString();
                 if( !deleteMessage.StartsWith( "+OK" ) ) {
                     throw new Exception();
                 }
@@ -395,12 +395,12 @@ namespace RALNONO.Common.Net {
             }
 
             try {
-                mySocktState.Command = Pop3Commands.RSET;
+                mySocketState.Command = Pop3Commands.RSET;
                 // RSET unmarks every message deleted in this session. It has no effect once Quit
                 // has run.
-                SocketCorresponder.Send( mySocktState, "RSET", string.Empty, asynchronous );
+                SocketCorresponder.Send( mySocketState, "RSET", string.Empty, asynchronous );
                 ReceiveData( "\r\n" );
-                if( !mySocktState.MessageBuilder.ToString().StartsWith( "+OK" ) ) {
+                if( !mySocketState.MessageBuilder.ToString().StartsWith( "+OK" ) ) {
                     throw new Exception( "メッセージの削除をキャンセルできませんでした。");
                 }
             } catch( Exception e ) {
@@ -422,9 +422,9 @@ namespace RALNONO.Common.Net {
             }
 
             try {
-                SocketCorresponder.Send( mySocktState, "QUIT", string.Empty, asynchronous );
+                SocketCorresponder.Send( mySocketState, "QUIT", string.Empty, asynchronous );
                 ReceiveData( "\r\n" );
-                string message = mySocktState.MessageBuilder.ToString();
+                string message = mySocketState.MessageBuilder.ToString();
                 if( !message.StartsWith( "+OK" ) ) {
                     throw new Exception( "サーバーとの接続を正常に終了できませんでした。" );
                 }
@@ -436,7 +436,7 @@ namespace RALNONO.Common.Net {
                 mySocket.Shutdown( SocketShutdown.Both );
                 mySocket.Close();
                 mySocket = null;
-                mySocktState.Initialize();
+                mySocketState.Initialize();
                 if( myMailList != null ) {
                     myMailList.Clear();
                     myMailList = null;
@@ -457,11 +457,11 @@ namespace RALNONO.Common.Net {
             // Keeps reading until the buffer is longer than the terminator plus one character and
             // ends with it. Use "\r\n" for single-line replies and "\r\n.\r\n" for multi-line ones.
             do {
-                SocketCorresponder.Receive( mySocktState, asynchronous );
+                SocketCorresponder.Receive( mySocketState, asynchronous );
                 // A zero-byte read means the server closed the connection before the reply ended.
-                if( mySocktState.ReadLength == 0 ) throw new SocketReceiveException();
-                index = mySocktState.MessageBuilder.Length;
-            } while( !(index > endOfData.Length + 1 && mySocktState.MessageBuilder.ToString( index - endOfData.Length, endOfData.Length ) == endOfData) );
+                if( mySocketState.ReadLength == 0 ) throw new SocketReceiveException();
+                index = mySocketState.MessageBuilder.Length;
+            } while( !(index > endOfData.Length + 1 && mySocketState.MessageBuilder.ToString( index - endOfData.Length, endOfData.Length ) == endOfData) );
         }
         #endregion
     }

@@ -29,7 +29,7 @@ namespace RALNONO.Common.Net
 		/// <summary>SMTPソケット</summary>
 		private Socket smtpSocket = null;
 		/// <summary>状態</summary>
-		private SmtpSocketState	mySocktState;
+		private SmtpSocketState	mySocketState;
 		/// <summary>送信用のメールボックス</summary>
 		private MailCollection	myMailBox;
 
@@ -151,17 +151,17 @@ namespace RALNONO.Common.Net
 			// only then can Open be called again.
 			if (smtpSocket != null) throw new SmtpConnectException();
 			smtpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-			mySocktState.Socket = smtpSocket;
+			mySocketState.Socket = smtpSocket;
 			try
 			{
 				// The socket is IPv4, so the first IPv4 address resolved for the server is used.
 				IPEndPoint endPoint = new IPEndPoint(Array.Find(Dns.GetHostAddresses(myServer), a => a.AddressFamily == AddressFamily.InterNetwork), this.myPort);
-				SocketCorresponder.Connect(mySocktState, endPoint, asynchronous);
+				SocketCorresponder.Connect(mySocketState, endPoint, asynchronous);
 				ReceiveData();
-				if (CheckReplyCode(mySocktState.MessageBuilder.ToString(), "220"))
+				if (CheckReplyCode(mySocketState.MessageBuilder.ToString(), "220"))
 				{	
 					// コネクション確立の場合
-					this.mySocktState.Command = SmtpCommand.EHLO;
+					this.mySocketState.Command = SmtpCommand.EHLO;
 				}
 				else
 				{
@@ -194,9 +194,9 @@ namespace RALNONO.Common.Net
             if (this.smtpSocket == null) return;
 			try
 			{
-				SocketCorresponder.Send(mySocktState, "QUIT", asynchronous);
+				SocketCorresponder.Send(mySocketState, "QUIT", asynchronous);
 				ReceiveData();
-				if (!CheckReplyCode(mySocktState.MessageBuilder.ToString(), "221"))
+				if (!CheckReplyCode(mySocketState.MessageBuilder.ToString(), "221"))
 				{
 					throw new Exception("サーバーとの接続を正常に終了できませんでした。");
 				}
@@ -214,7 +214,7 @@ namespace RALNONO.Common.Net
 				this.smtpSocket.Shutdown(SocketShutdown.Both);
 				this.smtpSocket.Close();
 				smtpSocket = null;
-				mySocktState.Initialize();
+				mySocketState.Initialize();
 				myMailBox.Clear();
 			}
 		}
@@ -230,22 +230,22 @@ namespace RALNONO.Common.Net
 			try
 			{
 				// EHLO
-				SocketCorresponder.Send(mySocktState, "EHLO", Dns.GetHostName(), asynchronous);
+				SocketCorresponder.Send(mySocketState, "EHLO", Dns.GetHostName(), asynchronous);
 				ReceiveData();
-				if (!CheckReplyCode(mySocktState.MessageBuilder.ToString(), "250"))
+				if (!CheckReplyCode(mySocketState.MessageBuilder.ToString(), "250"))
 				{
-					throw new Exception(mySocktState.MessageBuilder.ToString());
+					throw new Exception(mySocketState.MessageBuilder.ToString());
 				}
-				mySocktState.Command = SmtpCommand.MAIL;
+				mySocketState.Command = SmtpCommand.MAIL;
 				
 				// MAIL:返信先
-				SocketCorresponder.Send(mySocktState, "MAIL", "FROM:<" + reversePath + ">", asynchronous);
+				SocketCorresponder.Send(mySocketState, "MAIL", "FROM:<" + reversePath + ">", asynchronous);
 				ReceiveData();
-				if (!CheckReplyCode(mySocktState.MessageBuilder.ToString(), "250"))
+				if (!CheckReplyCode(mySocketState.MessageBuilder.ToString(), "250"))
 				{
-					throw new Exception(mySocktState.MessageBuilder.ToString());
+					throw new Exception(mySocketState.MessageBuilder.ToString());
 				}
-				mySocktState.Command = SmtpCommand.RCPT;
+				mySocketState.Command = SmtpCommand.RCPT;
 				
 				// RCPT:送信先
 				string toAddress = string.Empty;
@@ -253,40 +253,40 @@ namespace RALNONO.Common.Net
 				// and the send goes on if at least one recipient returned 250.
 				foreach (string address in to)
 				{
-					SocketCorresponder.Send(mySocktState, "RCPT", "TO:<" + address + ">", asynchronous);
+					SocketCorresponder.Send(mySocketState, "RCPT", "TO:<" + address + ">", asynchronous);
 					ReceiveData();
-					if (!CheckReplyCode(mySocktState.MessageBuilder.ToString(), "250"))
+					if (!CheckReplyCode(mySocketState.MessageBuilder.ToString(), "250"))
 					{
-						if (CheckReplyCode(mySocktState.MessageBuilder.ToString(), "550"))
+						if (CheckReplyCode(mySocketState.MessageBuilder.ToString(), "550"))
 						{
 							toAddress += ("受信者アドレスが不正です。\r\n");
-							toAddress += (mySocktState.MessageBuilder.ToString() + "\r\n");
+							toAddress += (mySocketState.MessageBuilder.ToString() + "\r\n");
 						}
 						else
 						{
-							toAddress += (mySocktState.MessageBuilder.ToString() + "\r\n");
+							toAddress += (mySocketState.MessageBuilder.ToString() + "\r\n");
 						}
 					}
 					else
 					{
 						// Command was set to RCPT before the loop, so reaching DATA here means at
 						// least one RCPT was accepted.
-						mySocktState.Command = SmtpCommand.DATA;
+						mySocketState.Command = SmtpCommand.DATA;
 					}
 				}
 				// Only when every recipient was refused does the collected rejection text become
 				// the exception message.
-				if (mySocktState.Command != SmtpCommand.DATA)
+				if (mySocketState.Command != SmtpCommand.DATA)
 				{
 					throw new SmtpException(toAddress);
 				}
 
 				// DATA:本文
-				SocketCorresponder.Send(mySocktState, "DATA", asynchronous);
+				SocketCorresponder.Send(mySocketState, "DATA", asynchronous);
 				ReceiveData();
-				if (!CheckReplyCode(mySocktState.MessageBuilder.ToString(), "354"))
+				if (!CheckReplyCode(mySocketState.MessageBuilder.ToString(), "354"))
 				{
-					throw new Exception(mySocktState.MessageBuilder.ToString());
+					throw new Exception(mySocketState.MessageBuilder.ToString());
 				}
 				// Headers and body parts are joined with bare LF. Here each line is sent
 				// separately, and Send adds CRLF to it, so the server receives CRLF line endings.
@@ -296,17 +296,17 @@ namespace RALNONO.Common.Net
 					// A line starting with "." gets a second ".", so the server does not read it
 					// as the end-of-data line.
 					msgStr[i] = DoPeriodHandling(msgStr[i], true);
-					SocketCorresponder.Send(mySocktState, msgStr[i], asynchronous);
+					SocketCorresponder.Send(mySocketState, msgStr[i], asynchronous);
 				}
 				// With the CRLF that Send appends, this gives the CRLF "." CRLF sequence that ends
 				// the DATA section.
-				SocketCorresponder.Send(mySocktState, "\r\n.", asynchronous);
+				SocketCorresponder.Send(mySocketState, "\r\n.", asynchronous);
 				ReceiveData();
-				if (!CheckReplyCode(mySocktState.MessageBuilder.ToString(), "250"))
+				if (!CheckReplyCode(mySocketState.MessageBuilder.ToString(), "250"))
 				{
-					throw new Exception(mySocktState.MessageBuilder.ToString());
+					throw new Exception(mySocketState.MessageBuilder.ToString());
 				}
-				mySocktState.Command = SmtpCommand.QUIT;
+				mySocketState.Command = SmtpCommand.QUIT;
 			}
 			catch (SocketSendException err)
 			{
@@ -325,7 +325,7 @@ namespace RALNONO.Common.Net
 		/// </summary>
 		private void SmtpInitialize()
 		{
-			mySocktState = new SmtpSocketState();
+			mySocketState = new SmtpSocketState();
 			myMailBox = new MailCollection();
 		}
 
@@ -358,13 +358,13 @@ namespace RALNONO.Common.Net
 			int endCodeLength;
 			do
 			{
-				SocketCorresponder.Receive( mySocktState, asynchronous );
+				SocketCorresponder.Receive( mySocketState, asynchronous );
 				// A zero-byte read means the server closed the connection before the reply ended.
-				if (mySocktState.ReadLength == 0) throw new SocketReceiveException();
-				endCodeLength = mySocktState.MessageBuilder.Length;
+				if (mySocketState.ReadLength == 0) throw new SocketReceiveException();
+				endCodeLength = mySocketState.MessageBuilder.Length;
 			}while( (endCodeLength <= (endCode.Length + 1))
-				|| (mySocktState.MessageBuilder.ToString(endCodeLength-endCode.Length, endCode.Length) != endCode)
-				|| System.Text.RegularExpressions.Regex.IsMatch(mySocktState.MessageBuilder.ToString(), @"(^|\n)\d{3}-[^\n]*\r\n$") );
+				|| (mySocketState.MessageBuilder.ToString(endCodeLength-endCode.Length, endCode.Length) != endCode)
+				|| System.Text.RegularExpressions.Regex.IsMatch(mySocketState.MessageBuilder.ToString(), @"(^|\n)\d{3}-[^\n]*\r\n$") );
 		}
 
 		/// <summary>
