@@ -281,15 +281,15 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                     string applicationName = string.Empty;
                     string applicationPath = string.Empty;
                     string folder = string.Empty;
-                    string prepare = string.Empty;
+                    string clickOnceApplicationFile = string.Empty;
                     string executable = string.Empty;
 
                     // バージョン確認に使用するClickOnceパッケージを取得
                     string[] applications = new string[0];
 
                     // The package set depends on the OS bitness. The first of the three products
-                    // whose package exists under Home\Application decides folder, prepare and
-                    // executable.
+                    // whose package exists under Home\Application decides folder, clickOnceApplicationFile
+                    // and executable.
                     if (Environment.Is64BitOperatingSystem)
                     {
                         applications = new string[] { "PatternMagic II(x64).application", "MarkerMagic II(x64).application", "CREACOMPO II Torso(x64).application" };
@@ -305,8 +305,8 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
                     for (int index = 0; index < 3; index++)
                     {
                         folder = folders[index];
-                        prepare = applications[index];
-                        string path = Path.Combine(clickOnceApplicationFolder, folder, prepare);
+                        clickOnceApplicationFile = applications[index];
+                        string path = Path.Combine(clickOnceApplicationFolder, folder, clickOnceApplicationFile);
                         if (File.Exists(path))
                         {
                             applicationPath = path;
@@ -383,7 +383,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
 
                         try
                         {
-                            serverVersion = GetServerDeploymentVersion(serverName, folder, prepare);
+                            serverVersion = GetServerDeploymentVersion(serverName, folder, clickOnceApplicationFile);
                         }
                         catch (Exception ex)
                         {
