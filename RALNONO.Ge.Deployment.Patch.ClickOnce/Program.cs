@@ -691,7 +691,7 @@ namespace RALNONO.Ge.Deployment.Patch.ClickOnce
         /// <param name="targetApp">PM／MR／TS</param>
         /// <param name="applicationFolder">ClickOnce配布フォルダ。</param>
         /// <remarks>この機能は、サーバーセットアップツールが旧形式で（1.xx用に配置されたフォルダ名が6桁で配置されている）ファイルを削除しないので付けた機能。</remarks>
-        [SuppressMessage("Microsoft.Usage", "CA1806:DoNotIgnoreMethodResults", MessageId = "File.Delete(System.String)")]
+        [SuppressMessage("Microsoft.Usage", "CA1806:DoNotIgnoreMethodResults", MessageId = "System.IO.File.Delete(System.String)")]
         private static void ClearOldClickOnceInstallers(string targetApp, string applicationFolder = @"C:\inetpub\Intranet\Home\Application")
         {
             if (!Directory.Exists(applicationFolder))
