@@ -118,7 +118,9 @@ namespace RALNONO.Ge.ClickOnce.Core
                     byte[] body = this.GetFile(url);
                     var header = body == null ? "HTTP/1.1 404 Not Found\r\nContent-Length: 0\r\n"
                         : "HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nContent-Type: application/octet-stream\r\n";
-                    var bytes = Encoding.ASCII.GetBytes(header + "Connection: close\r\n\r\n");
+                    // A client that talks through a proxy reads Proxy-Connection, not Connection, to learn
+                    // that this connection is not kept for its next request.
+                    var bytes = Encoding.ASCII.GetBytes(header + "Connection: close\r\nProxy-Connection: close\r\n\r\n");
                     stream.Write(bytes, 0, bytes.Length);
                     if (body != null && request[0] != "HEAD")
                     {
